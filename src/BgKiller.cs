@@ -37,7 +37,7 @@ namespace Ixnero
             set { Settings.SetBool("boost.keepPeriph", value); }
         }
 
-        private static readonly HashSet<string> SysNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        internal static readonly HashSet<string> SysNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "explorer","dwm","csrss","winlogon","wininit","lsass","services","smss","svchost","sihost","taskhostw",
             "ctfmon","fontdrvhost","RuntimeBroker","ShellExperienceHost","StartMenuExperienceHost","SearchHost",

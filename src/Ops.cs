@@ -20,7 +20,7 @@ namespace Ixnero
         public object Value, Default;          // Value == null => aplicar é apagar o valor
         public RegistryValueKind Kind;
 
-        public RegOp(string hive, string path, string name, object value, RegistryValueKind kind, object def)
+        public RegOp(string hive, string path, string name, object value, RegistryValueKind kind, object def = null)
         { Hive = hive; Path = path; Name = name; Value = value; Kind = kind; Default = def; }
 
         string BKey { get { return "REG|" + Hive + "|" + Path + "|" + Name; } }

@@ -34,6 +34,14 @@ namespace Ixnero
 
         const string RuntimeId = "{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";
 
+        // O System.Windows.Forms do Mono não tem DeviceDpi: lá vale o DPI da tela.
+        new int DeviceDpi
+        {
+            get { try { return FormDpi(); } catch (MissingMethodException) { using (var g = CreateGraphics()) return (int)g.DpiX; } }
+        }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        int FormDpi() { return base.DeviceDpi; }
+
         public MainWindow(bool hidden)
         {
             Instance = this;
