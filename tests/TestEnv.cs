@@ -20,11 +20,21 @@ namespace Hippo.Tests
                 if (!(Environment.GetEnvironmentVariable(v) ?? "").StartsWith(Root))
                     throw new InvalidOperationException(v + " fora de " + Root + ": rode com tests/test.runsettings.");
             if (Directory.Exists(Root)) Directory.Delete(Root, true);
-            foreach (var d in new[] { "home", "reg", "tmp" }) Directory.CreateDirectory(Path.Combine(Root, d));
+            foreach (var d in new[] { "home", "reg", "tmp", "standin" }) Directory.CreateDirectory(Path.Combine(Root, d));
+            // as ferramentas do Windows vêm de stubs/bin
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs", "bin"))) dir = dir.Parent;
+            if (dir != null) Environment.SetEnvironmentVariable("PATH", Path.Combine(dir.FullName, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Commands.Register();
         }
 
         public static void Init() { }
+
+        /// <summary>Arquivo de estado inicial de um substituto de stubs/bin (tarefas, pacotes, boot).</summary>
+        public static void Standin(string file, params string[] lines)
+        {
+            File.WriteAllLines(Path.Combine(Root, "standin", file), lines);
+        }
 
         public static Dictionary<string, object> Call(string cmd, Dictionary<string, object> args = null)
         {
