@@ -12,6 +12,8 @@ namespace Ixnero
         const string Tcpip = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters";
         const string NetProfile = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile";
         const string WifiSub = "19cbb8fa-5279-450e-9fac-8a3d5fedd0c1", WifiSave = "12bbebe6-58d6-4636-95bb-3217ef867c1a";
+        const string CpuSub = "54533251-82be-4824-96c1-47b60b740d00", CoreMin = "0cc5b647-c1df-4637-891a-dec35c318583";
+        const string MemMgmt = @"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management", Mouse = @"Control Panel\Mouse";
 
         static List<Tweak> all;
         static readonly object L = new object();
@@ -62,6 +64,63 @@ namespace Ixnero
             var v4 = T("ipv4_pref", "LAT", 4, "Preferir IPv4 ao IPv6", "Conexões saem primeiro por IPv4, que em muitas operadoras tem rota melhor até os servidores de jogo.",
                 Dw("HKLM", @"SYSTEM\CurrentControlSet\Services\Tcpip6\Parameters", "DisabledComponents", 0x20, null));
             v4.Reboot = true; v4.Risk = 1; l.Add(v4);
+
+            // ---------- dispositivos, boot, placa de vídeo ----------
+            var usb = T("usb_power", "PWR", 2, "USB sem suspensão seletiva", "Mouse, teclado e headset USB não entram em economia: some o engasgo do primeiro clique.",
+                Dyn.Group(Dyn.UsbPower));
+            usb.LaptopSkip = true; usb.Reboot = true; l.Add(usb);
+            var win = T("windowed_games", "GPU", 2, "Otimizações para jogos em janela", "Jogo em janela ou sem borda usa o modo de apresentação moderno: menos input lag, igual à tela cheia.",
+                Dyn.WindowedGames());
+            win.MinBuild = 22000; l.Add(win);
+            l.Add(T("dx_vrr", "GPU", 3, "Sem a otimização de VRR do Windows", "Tira a camada do Windows que mexe na taxa variável em jogos antigos: evita tremida em monitor G-Sync/FreeSync.",
+                Dyn.DxKey("VRROptimizeEnable", "0")));
+            var tick = T("dynamic_tick_off", "BOOT", 4, "Tick dinâmico desligado", "O relógio do Windows não para pra economizar energia: timer mais estável em jogo.",
+                Dyn.BcdFlag("disabledynamictick"));
+            tick.Reboot = true; tick.BitLockerSkip = true; tick.Risk = 3; l.Add(tick);
+            var clock = T("platform_clock", "BOOT", 3, "Relógio da plataforma no padrão", "Tira o 'useplatformclock' que outros otimizadores ligam: ele deixa o timer mais lento.",
+                Dyn.PlatformClockDefault());
+            clock.Reboot = true; clock.BitLockerSkip = true; l.Add(clock);
+            var hpet = T("hpet_off", "BOOT", 4, "HPET desligado no Gerenciador de Dispositivos", "Desativa o timer de eventos de alta precisão: em alguns PCs dá menos latência, em outros piora. Teste.",
+                Dyn.HpetDevice());
+            hpet.Risk = 2; l.Add(hpet);
+            l.Add(T("nvidia_telemetry_off", "GPU", 2, "Telemetria da NVIDIA desligada", "As tarefas agendadas que mandam dados de uso pra NVIDIA param de rodar.",
+                Dyn.NvidiaTelemetry()));
+            var hags = T("hags_on", "GPU", 3, "Agendamento de GPU acelerado por hardware", "A própria placa organiza a fila de quadros: menos latência e CPU livre. Precisa de driver recente.",
+                Dyn.RegIfKey("HKLM", @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode", 2, 1));
+            hags.Reboot = true; l.Add(hags);
+            var mit = T("mitigations_off", "SEC", 4, "Proteções Spectre e Meltdown desligadas", "Em processador antigo devolve desempenho perdido com as correções de segurança.",
+                Dyn.DwordBits("HKLM", MemMgmt, "FeatureSettingsOverride", 3), Dyn.DwordBits("HKLM", MemMgmt, "FeatureSettingsOverrideMask", 3));
+            mit.Risk = 3; mit.Reboot = true; mit.Warn = "Deixa o PC vulnerável a ataques de Spectre/Meltdown. Só num PC usado pra jogar."; l.Add(mit);
+
+            // ---------- mouse, teclado, menus ----------
+            var mouse = T("mouse_accel_off", "INPUT", 1, "Aceleração do mouse desligada", "A mira anda o mesmo tanto que a sua mão, em qualquer velocidade.",
+                Sz("HKCU", Mouse, "MouseSpeed", "0", "1"), Sz("HKCU", Mouse, "MouseThreshold1", "0", "6"), Sz("HKCU", Mouse, "MouseThreshold2", "0", "10"),
+                Sz("HKCU", Mouse, "MouseSensitivity", "10", null));
+            mouse.After = () => { Dyn.ApplyMouse(); Dyn.ApplyMouseSpeed(); }; l.Add(mouse);
+            var kb = T("keyboard_fast", "INPUT", 2, "Teclado com resposta rápida", "Menor atraso antes de repetir a tecla e repetição na velocidade máxima.",
+                Sz("HKCU", @"Control Panel\Keyboard", "KeyboardDelay", "0", "1"), Sz("HKCU", @"Control Panel\Keyboard", "KeyboardSpeed", "31", null));
+            kb.After = Dyn.ApplyKeyboard; l.Add(kb);
+            var menu = T("menu_delay", "DEF", 1, "Menus sem atraso", "Os menus do Windows abrem na hora, sem a espera de 0,4 s.",
+                Sz("HKCU", @"Control Panel\Desktop", "MenuShowDelay", "0", "400"));
+            menu.After = Dyn.ApplyMenuDelay; l.Add(menu);
+
+            // ---------- Windows ----------
+            l.Add(T("telemetry_off", "DEF", 2, "Telemetria do Windows desligada", "O serviço que manda dados de uso pra Microsoft e as tarefas que analisam o PC param.",
+                new SvcOp("DiagTrack", 4, 2),
+                new TaskOp(@"\Microsoft\Windows\Application Experience\Microsoft Compatibility Appraiser"),
+                new TaskOp(@"\Microsoft\Windows\Customer Experience Improvement Program\Consolidator")));
+            l.Add(T("game_dvr_off", "GAME", 1, "Gravação em segundo plano (Game DVR) desligada", "O Windows para de gravar o jogo o tempo todo esperando você pedir um clipe.",
+                Dw("HKCU", @"System\GameConfigStore", "GameDVR_Enabled", 0, 1), Dw("HKLM", @"SOFTWARE\Policies\Microsoft\Windows\GameDVR", "AllowGameDVR", 0, null)));
+            l.Add(T("cpu_priority", "CPU", 2, "Processador focado no programa em primeiro plano", "O Windows dá fatias de tempo maiores pro jogo que está na tela.",
+                Dw("HKLM", @"SYSTEM\CurrentControlSet\Control\PriorityControl", "Win32PrioritySeparation", 0x26, 2)));
+
+            // ---------- energia ----------
+            var plan = T("hippo_plan", "PWR", 2, "Plano de energia Hippo Ultimate", "Uma cópia do Desempenho Máximo do Windows, ativa: processador sem frear e sem cochilo.",
+                new FuncOp(Plans.Detect, Plans.Apply, Plans.Revert));
+            plan.LaptopSkip = true; l.Add(plan);
+            var park = T("core_parking_off", "PWR", 3, "Núcleos do processador sempre acordados", "O Windows para de desligar núcleos pra economizar: nada de esperar núcleo acordar no meio da partida.",
+                new PowerOp(CpuSub, CoreMin, 100, 5));
+            park.LaptopSkip = true; l.Add(park);
             return l;
         }
     }

@@ -10,6 +10,22 @@ namespace Ixnero
         /// <summary>Níveis 3 e 4 são do Hippo PRO.</summary>
         public static bool Allowed(Tweak t) { return Lic.Pro || t.Level <= 2; }
 
+        static IEnumerable<Tweak> AllTweaks() { return Catalog.All.Concat(Fortnite.Tweaks).Concat(Valorant.Tweaks); }
+
+        static Tweak FindTweak(string id)
+        {
+            var t = AllTweaks().FirstOrDefault(x => x.Id == id);
+            if (t == null) throw new UserError("Ajuste não encontrado: " + id);
+            return t;
+        }
+
+        static Dictionary<string, object> TweakView(Tweak t)
+        {
+            return new Dictionary<string, object> { { "id", t.Id }, { "cat", t.Cat }, { "name", t.Name }, { "desc", t.Desc }, { "warn", t.Warn },
+                { "level", t.Level }, { "risk", t.Risk }, { "reboot", t.Reboot }, { "laptopSkip", t.LaptopSkip }, { "state", t.State.ToString() },
+                { "busy", t.Busy }, { "allowed", Allowed(t) } };
+        }
+
         static object Ms(DateTime? d) { return d.HasValue ? (object)J.ToMs(d.Value) : null; }
 
         static Dictionary<string, object> View(Snap s)
@@ -47,6 +63,42 @@ namespace Ixnero
             Bridge.On("wu.get", a => new Dictionary<string, object> { { "until", Ms(WuPause.PausedUntil()) } });
             Bridge.On("wu.pause", a => { WuPause.Pause(a.I("days", 7)); return Ms(WuPause.PausedUntil()); });
             Bridge.On("wu.resume", a => { WuPause.Resume(); return null; });
+
+            // ---------- Otimizações ----------
+            Bridge.On("tweaks.list", a => new Dictionary<string, object> {
+                { "tweaks", Catalog.All.Select(TweakView).ToList() }, { "backups", Backup.Count }, { "laptop", SysInfo.Laptop } });
+            Bridge.On("tweaks.toggle", a => { Act.ToggleTweak(FindTweak(a.S("id"))); return null; });
+            Bridge.On("tweaks.apply", a =>
+            {
+                var chosen = a.List("ids").Select(FindTweak).ToList();
+                var j = new Job("tweaks", "Otimizando o Windows");
+                return Job.Start(j, job =>
+                {
+                    job.Run(job.Add("Ponto de restauração", "life-buoy"), () =>
+                    {
+                        string e = RestorePoint.Create("Hippo Optimizer - antes das otimizações");
+                        if (e != null) throw new UserError(e);
+                        return "criado";
+                    });
+                    int ok = 0, total = 0;
+                    foreach (var t in chosen)
+                    {
+                        if (!Allowed(t)) { job.Notes.Add(t.Name + ": ajuste do Hippo PRO, pulado."); continue; }
+                        if (t.LaptopSkip && SysInfo.Laptop) { job.Notes.Add(t.Name + ": pulado no notebook."); continue; }
+                        total++;
+                        bool done = job.Run(job.Add(t.Name, "sliders"), () =>
+                        {
+                            t.Busy = true;
+                            try { if (!t.Apply()) throw new UserError(t.LastError ?? "não aplicou"); }
+                            finally { t.Busy = false; }
+                            return t.State == TweakState.Applied ? "aplicado" : t.State == TweakState.Partial ? "aplicado em parte" : "não se aplica neste PC";
+                        });
+                        if (done) { ok++; if (t.Reboot) job.Reboot = true; }
+                    }
+                    job.Summary = ok + " de " + total + " ajustes aplicados.";
+                });
+            });
+            Bridge.On("tweaks.refresh", a => { Probe.Reset(); foreach (var t in AllTweaks()) t.Refresh(); return null; });
 
             // ---------- Ajustes ----------
             Bridge.On("settings.get", a => Prefs.ToDictionary(kv => kv.Key, kv => kv.Value is bool ? (object)Settings.GetBool(kv.Key, (bool)kv.Value) : Settings.Get(kv.Key, (string)kv.Value)));

@@ -25,7 +25,7 @@ evts.toast = d => toast(d);
 evts.job = d => jobPanel(d);
 evts.license = d => badge(d);
 evts.refresh = () => show(current, true);
-evts.upsell = d => proNotice((d || 'Isto') + ' faz parte do Hippo PRO.');
+evts.upsell = d => { proNotice((d || 'Isto') + ' faz parte do Hippo PRO.'); show(current, true); };
 
 // ---------- ajudantes ----------
 function h(tag, attrs, ...kids) {
@@ -144,6 +144,34 @@ page('home', 'Início', async el => {
           wu.until ? btn('Retomar agora', async () => { await call('wu.resume'); show('home', true); }) : null); })()));
   await tick();
   timer = setInterval(() => tick().catch(() => {}), 2000);
+});
+
+// ---------- Otimizações ----------
+const cats = { LAT: 'Rede e latência', GPU: 'Placa de vídeo', BOOT: 'Boot e timers', CPU: 'Processador', INPUT: 'Mouse e teclado', PWR: 'Energia',
+  DEF: 'Windows', SEC: 'Segurança', GAME: 'Jogos', game: 'Jogos', API: 'APIs', RSRC: 'Recursos', SSD: 'SSD', STOR: 'Armazenamento', KNOB: 'Ajustes finos', OPT: 'Opcionais' };
+const states = { Applied: ['ativo', 'ok'], Partial: ['em parte', 'warn'], NotApplied: ['desligado', 'dim'], NA: ['não se aplica', 'dim'] };
+// um ajuste com interruptor (Act.ToggleTweak: o aviso e o refresh trazem o resultado)
+function tweakRow(t, pick) {
+  const [label, cls] = states[t.state] || [t.state, 'dim'];
+  return h('div', { class: 'row' }, pick,
+    h('div', { class: 'grow' }, h('b', {}, t.name), t.allowed ? null : h('span', { class: 'badge pro' }, 'PRO'), ' ', h('small', { class: cls }, t.busy ? 'aplicando…' : label),
+      h('div', { class: 'dim' }, t.desc), t.warn ? h('div', { class: 'err' }, t.warn) : null, t.reboot ? h('small', { class: 'dim' }, 'Pede reiniciar.') : null),
+    t.state === 'NA' ? null : sw(t.state === 'Applied', () => call('tweaks.toggle', { id: t.id })));
+}
+page('tweaks', 'Otimizações', async el => {
+  const d = await call('tweaks.list');
+  const picks = {};
+  const groups = {};
+  for (const t of d.tweaks) (groups[t.cat] = groups[t.cat] || []).push(t);
+  el.append(card(null,
+    btn('Aplicar selecionados', () => call('tweaks.apply', { ids: Object.keys(picks).filter(id => picks[id].checked) }), 'main'),
+    btn('Atualizar', async () => { await call('tweaks.refresh'); show('tweaks', true); }),
+    h('span', { class: 'dim' }, ' ' + d.backups + ' valores originais guardados pra voltar atrás.')));
+  for (const [cat, list] of Object.entries(groups))
+    el.append(card(cats[cat] || cat, list.map(t => {
+      picks[t.id] = h('input', { type: 'checkbox', checked: t.level >= 1 && t.level <= 3 && !(t.laptopSkip && d.laptop) });
+      return tweakRow(t, picks[t.id]);
+    })));
 });
 
 // ---------- Ajustes ----------

@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Ixnero;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Hippo.Tests
+{
+    // Otimizações: os comandos e as regras do catálogo
+    public class TweakTests
+    {
+        const string Iface = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\{hippo-test}";
+        public TweakTests() { TestEnv.Init(); }
+
+        static Dictionary<string, object> A(string k, object v) { return new Dictionary<string, object> { { k, v } }; }
+        static Tweak Find(string id) { return Catalog.All.First(t => t.Id == id); }
+        static void WaitIdle(Tweak t) { for (int i = 0; i < 200 && (t.Busy || t.State == TweakState.NA && i < 5); i++) Thread.Sleep(25); Thread.Sleep(50); for (int i = 0; i < 200 && t.Busy; i++) Thread.Sleep(25); }
+
+        [Fact]
+        public void ListShowsCatalogWithPermissions()
+        {
+            var d = (Dictionary<string, object>)TestEnv.Call("tweaks.list")["data"];
+            var list = (List<Dictionary<string, object>>)d["tweaks"];
+            Assert.Contains(list, t => (string)t["id"] == "nagle_off" && (bool)t["allowed"]);
+            Assert.Contains(list, t => (string)t["id"] == "int_moderation_off" && !(bool)t["allowed"]);
+            Assert.Equal(31, list.Count);
+        }
+
+        [Fact]
+        public void ToggleNagleWritesEachInterfaceAndRestoresAbsent()
+        {
+            Reg.Set("HKLM", Iface, "DhcpIPAddress", "192.168.0.10", RegistryValueKind.String);
+            var t = Find("nagle_off"); t.Refresh();
+            TestEnv.Call("tweaks.toggle", A("id", "nagle_off"));
+            WaitIdle(t);
+            Assert.Equal(TweakState.Applied, t.State);
+            Assert.Equal(1, Reg.Get("HKLM", Iface, "TCPNoDelay"));
+            Assert.Equal(0, Reg.Get("HKLM", Iface, "TcpDelAckTicks"));
+            TestEnv.Call("tweaks.toggle", A("id", "nagle_off"));
+            WaitIdle(t);
+            Assert.Null(Reg.Get("HKLM", Iface, "TCPNoDelay"));
+            Assert.Null(Reg.Get("HKLM", Iface, "TcpAckFrequency"));
+        }
+
+        [Fact]
+        public void ProTweakAnswersUpsellAndChangesNothing()
+        {
+            var sent = new List<string>();
+            Bridge.Send = s => { lock (sent) sent.Add(s); };
+            var t = Find("int_moderation_off"); var before = t.State;
+            Assert.True((bool)TestEnv.Call("tweaks.toggle", A("id", "int_moderation_off"))["ok"]);
+            Assert.Contains(sent, s => s.Contains("\"evt\":\"upsell\""));
+            Assert.Equal(before, t.State);
+            Assert.False((bool)TestEnv.Call("tweaks.toggle", A("id", "nao_existe"))["ok"]);
+        }
+
+        [Fact]
+        public void BatchSkipsProAndLaptopAndRunsAStepPerTweak()
+        {
+            SysInfo.Laptop = true;
+            try
+            {
+                var r = TestEnv.Call("tweaks.apply", A("ids", new[] { "menu_delay", "int_moderation_off", "usb_power" }));
+                Assert.True((bool)r["ok"]);
+                while (Job.Busy) Thread.Sleep(20);
+                var j = Job.Current;
+                Assert.Equal(new[] { "Ponto de restauração", Find("menu_delay").Name }, j.Steps.Select(s => s.Name).ToArray());
+                Assert.All(j.Steps, s => Assert.Equal(2, s.State));
+                Assert.Equal(2, j.Notes.Count);
+                Assert.Equal("0", Reg.Get("HKCU", @"Control Panel\Desktop", "MenuShowDelay"));
+            }
+            finally { SysInfo.Laptop = false; Find("menu_delay").Revert(); }
+            Assert.Null(Reg.Get("HKCU", @"Control Panel\Desktop", "MenuShowDelay"));   // estava ausente: volta ausente
+        }
+
+        [Fact]
+        public void RefreshReReadsBootFlags()
+        {
+            TestEnv.Standin("bcd.txt", "disabledynamictick yes");
+            Assert.True((bool)TestEnv.Call("tweaks.refresh")["ok"]);
+            Assert.Equal(TweakState.Applied, Find("dynamic_tick_off").State);
+            TestEnv.Standin("bcd.txt");
+            TestEnv.Call("tweaks.refresh");
+            Assert.Equal(TweakState.NotApplied, Find("dynamic_tick_off").State);
+        }
+
+        [Fact]
+        public void RefreshCountsNaPartialAndApplied()
+        {
+            var t = new Tweak();
+            t.Ops.Add(new FuncOp(() => OpState.NA, () => { }, () => { }));
+            t.Refresh(); Assert.Equal(TweakState.NA, t.State);
+            t.Ops.Add(new FuncOp(() => OpState.Applied, () => { }, () => { }));
+            t.Refresh(); Assert.Equal(TweakState.Applied, t.State);
+            t.Ops.Add(new FuncOp(() => OpState.NotApplied, () => { }, () => { }));
+            t.Refresh(); Assert.Equal(TweakState.Partial, t.State);
+            t.Ops.Add(new FuncOp(() => { throw new Exception("x"); }, () => { }, () => { }));
+            t.Refresh(); Assert.Equal(TweakState.Partial, t.State);
+        }
+
+        [Fact]
+        public void RevertWithoutBackupUsesDefaultOrDeletes()
+        {
+            Reg.Set("HKLM", @"SOFTWARE\HippoTest\Sem", "a", 5, RegistryValueKind.DWord);
+            Reg.Set("HKLM", @"SOFTWARE\HippoTest\Sem", "b", 5, RegistryValueKind.DWord);
+            new RegOp("HKLM", @"SOFTWARE\HippoTest\Sem", "a", 1, RegistryValueKind.DWord, 9).Revert();
+            new RegOp("HKLM", @"SOFTWARE\HippoTest\Sem", "b", 1, RegistryValueKind.DWord).Revert();
+            Assert.Equal(9, Reg.Get("HKLM", @"SOFTWARE\HippoTest\Sem", "a"));
+            Assert.Null(Reg.Get("HKLM", @"SOFTWARE\HippoTest\Sem", "b"));
+        }
+
+        [Fact]
+        public void AllowedByLevelWithoutLicence()
+        {
+            Assert.True(Commands.Allowed(new Tweak { Level = 2 }));
+            Assert.False(Commands.Allowed(new Tweak { Level = 3 }));
+            Assert.False(Commands.Allowed(new Tweak { Level = 4 }));
+        }
+
+        [Fact]
+        public void BitLockerBlocksBootTweaks()
+        {
+            TestEnv.Standin("bcd.txt");
+            Probe.Reset();
+            SysInfo.BitLockerOn = true;
+            try
+            {
+                var t = Find("dynamic_tick_off");
+                Assert.False(t.Apply());
+                Assert.Contains("BitLocker", t.LastError);
+                Assert.Null(Probe.BcdFlag("disabledynamictick"));
+            }
+            finally { SysInfo.BitLockerOn = false; }
+        }
+
+        [Fact]
+        public void PlanTweakCreatesActivatesAndRemovesOurPlan()
+        {
+            var t = Find("hippo_plan");
+            Assert.True(t.Apply());
+            string ours = Plans.FindOurs();
+            Assert.NotNull(ours);
+            Assert.Equal(TweakState.Applied, t.State);
+            Assert.True(t.Revert());
+            Assert.Null(Plans.FindOurs());
+            Assert.Equal(TweakState.NotApplied, t.State);
+        }
+
+        [Fact]
+        public void GameTweaksComeFromBuildForWithTheirNames()
+        {
+            Assert.Equal(new[] { "fn_gpu", "fn_io", "fn_fso", "fn_cpu", "fn_qos" }, Fortnite.Tweaks.Take(5).Select(t => t.Id).ToArray());
+            Assert.Equal("Prioridade de rede pro Valorant (QoS)", Valorant.Tweaks.First(t => t.Id == "vl_qos").Name);
+            Assert.Contains("o Valorant", Valorant.Tweaks.First(t => t.Id == "vl_cpu").Name);
+            Assert.Equal(TweakState.NA, Fortnite.Tweaks.First(t => t.Id == "fn_gpu").State);   // sem o .exe instalado
+        }
+    }
+}
