@@ -550,7 +550,8 @@ namespace Ixnero
                 Bg.Run(delegate
                 {
                     long freed = Booster.PurgeStandby() + Ixnero.MemTools.FlushModified();
-                    tray.ShowBalloonTip(3000, "Memória liberada", freed > 0 ? Fmt.Size(freed) + " liberados." : "A memória já estava livre.", ToolTipIcon.Info);
+                    BeginInvoke(new Action(() =>   // o balão é da thread da janela (no Mono, fora dela não aparece)
+                    tray.ShowBalloonTip(3000, "Memória liberada", freed > 0 ? Fmt.Size(freed) + " liberados." : "A memória já estava livre.", ToolTipIcon.Info)));
                 });
             });
             menu.Items.Add(new ToolStripSeparator());

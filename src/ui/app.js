@@ -130,12 +130,13 @@ page('home', 'Início', async el => {
         ['Ligado há', s.uptimeH.toFixed(1) + ' h'], ['Timer', s.timerMs.toFixed(2) + ' ms'], ['Processos', s.procCount || '-'], ['Boost', s.boost ? 'ligado' : 'desligado']]))),
       card('Quem mais usa o processador', table([['Processo', p => p.Name], ['CPU', p => p.Cpu + '%'], ['RAM', p => size(p.Ram)]], s.top || [])));
   }
-  const st = (k, f) => [k, (f || (x => x))(stats.now[k]) + (stats.base ? ' (antes ' + (f || (x => x))(stats.base[k]) + ')' : '')];
+  const st = (label, k, f) => [label, (f || (x => x))(stats.now[k]) + (stats.base ? ' (antes ' + (f || (x => x))(stats.base[k]) + ')' : '')];
   el.append(
     card('Seu PC', kv([['Processador', info.cpu], ['Núcleos', info.cores], ['Placa de vídeo', info.gpu], ['Sistema', info.os], ['Memória', info.ram],
       ['Notebook', yes(info.laptop)], ['Versão do Hippo', info.version], ['Plano', info.license.pro ? 'PRO' : 'grátis']])),
     live,
-    card('Desde a linha de base', kv([st('procs'), st('services'), st('startup'), st('ramUsed', size), st('timer', x => x + ' ms'), st('applied')]),
+    card('Desde a linha de base', kv([st('Processos', 'procs'), st('Serviços rodando', 'services'), st('Na inicialização', 'startup'), st('RAM em uso', 'ramUsed', size),
+      st('Timer', 'timer', x => x + ' ms'), st('Ajustes ativos', 'applied')]),
       h('p', { class: 'dim' }, 'Linha de base de ' + (stats.base ? when(stats.base.when) : '-')),
       btn('Nova linha de base', async () => { await call('stats.reset'); show('home', true); })),
     card('Windows Update', h('p', {}, wu.until ? 'Pausado até ' + when(wu.until) : 'Atualizações ligadas.'),
