@@ -35,6 +35,43 @@ namespace Ixnero
                 { "ramUsed", s.RamUsed }, { "timer", s.Timer }, { "applied", s.Applied }, { "when", J.ToMs(s.When) } };
         }
 
+        // o formulário de config do jogo vem como dicionário com os nomes dos campos
+        static T Form<T>(Args a) { return new System.Web.Script.Serialization.JavaScriptSerializer().ConvertToType<T>(a.O("settings")); }
+
+        // abrir o jogo com Boost: só no PRO
+        static void BoostFor(string game, Args a)
+        {
+            if (!a.B("boost") || !Lic.Pro) return;
+            Booster.Activate(Settings.GetBool("boost.kill", true), Settings.GetBool("boost.ram", true), Settings.GetBool("boost.timer", true));
+            Booster.BeginSession(game);
+        }
+
+        static List<FnRegion> Regions(string game) { return game == "vl" ? Valorant.Regions : FnNet.Regions; }
+
+        static FnRegion Region(Args a)
+        {
+            var r = Regions(a.S("game")).FirstOrDefault(x => x.Id == a.S("region"));
+            if (r == null) throw new UserError("Região desconhecida.");
+            return r;
+        }
+
+        static Dictionary<string, object> RegionsView(string game)
+        {
+            var best = game == "vl" ? Valorant.Best : FnNet.Best;
+            return new Dictionary<string, object> {
+                { "regions", Regions(game).Select(r => new Dictionary<string, object> { { "id", r.Id }, { "name", r.Name }, { "city", r.City }, { "ms", r.Ms }, { "testing", r.Testing }, { "host", r.BestHost } }).ToList() },
+                { "best", best != null ? best.Id : null }, { "testing", game == "vl" ? Valorant.Testing : FnNet.Testing },
+                { "progress", game == "vl" ? Valorant.QualityProgress : FnNet.QualityProgress }, { "connection", FnNet.ConnectionType() } };
+        }
+
+        // opções do Boost: as quatro do Booster.Activate, periféricos e o Modo Jogo
+        static readonly Dictionary<string, Func<bool>> BoostOptions = new Dictionary<string, Func<bool>>
+        {
+            { "boost.kill", () => Settings.GetBool("boost.kill", true) }, { "boost.ram", () => Settings.GetBool("boost.ram", true) },
+            { "boost.timer", () => Settings.GetBool("boost.timer", true) }, { "boost.killall", () => Settings.GetBool("boost.killall", true) },
+            { "keepPeriph", () => BgKiller.KeepPeripherals }, { "gamemode", () => GameMode.Enabled }
+        };
+
         // chave -> padrão (bool) ou texto
         static readonly Dictionary<string, object> Prefs = new Dictionary<string, object>
         {
@@ -99,6 +136,153 @@ namespace Ixnero
                 });
             });
             Bridge.On("tweaks.refresh", a => { Probe.Reset(); foreach (var t in AllTweaks()) t.Refresh(); return null; });
+
+            // ---------- Boost e memória ----------
+            Bridge.On("boost.get", a => new Dictionary<string, object> {
+                { "active", Booster.Active }, { "pro", Lic.Pro }, { "timerMs", Booster.TimerMs() }, { "game", Booster.RunningGame() }, { "autoGame", Booster.AutoGame },
+                { "targets", Booster.Targets.Select(t => new Dictionary<string, object> { { "id", t.Id }, { "name", t.Name }, { "selected", t.Selected }, { "running", t.RunningCount() } }).ToList() },
+                { "options", BoostOptions.Keys.ToDictionary(k => k, k => BoostOptions[k]()) }, { "frozen", MemTools.FrozenCount } });
+            Bridge.On("boost.on", a =>
+            {
+                if (!Lic.Pro) throw new UserError("Boost é do Hippo PRO", "pro");
+                var r = Booster.Activate(Settings.GetBool("boost.kill", true), Settings.GetBool("boost.ram", true), Settings.GetBool("boost.timer", true));
+                Toast.Show("Boost ligado", r.Killed + " apps fechados · " + Fmt.Size(r.RamFreed) + " de RAM · timer " + r.TimerMs.ToString("0.0") + " ms" + (r.Paused > 0 ? " · " + r.Paused + " serviços pausados" : ""), "ok");
+                return null;
+            });
+            Bridge.On("boost.off", a => { Booster.ManualOff(); Booster.Deactivate(); return null; });
+            Bridge.On("boost.option", a =>
+            {
+                string key = a.S("key"); bool on = a.B("on");
+                if (!BoostOptions.ContainsKey(key)) throw new UserError("Opção desconhecida: " + key);
+                if (key == "keepPeriph") BgKiller.KeepPeripherals = on;
+                else if (key == "gamemode") GameMode.Enabled = on;
+                else Settings.SetBool(key, on);
+                return null;
+            });
+            Bridge.On("boost.target", a =>
+            {
+                var t = Booster.Targets.FirstOrDefault(x => x.Id == a.S("id"));
+                if (t == null) throw new UserError("Programa desconhecido.");
+                t.Selected = a.B("on");
+                return null;
+            });
+            Bridge.On("bg.scan", a => BgKiller.Scan());
+            Bridge.On("bg.close", a =>
+            {
+                int asked; long freed;
+                int closed = BgKiller.Close(a.List("exes"), out asked, out freed);
+                return new Dictionary<string, object> { { "closed", closed }, { "asked", asked }, { "freed", freed } };
+            });
+            Bridge.On("bg.keep", a => { BgKiller.SetKeep(a.S("exe"), a.B("keep")); return null; });
+            Bridge.On("bg.freeze", a => MemTools.Freeze(a.List("exes")));
+            Bridge.On("bg.unfreeze", a => MemTools.Unfreeze());
+            Bridge.On("sessions.get", a => new Dictionary<string, object> {
+                { "history", GameSession.History().Select(r => new Dictionary<string, object> { { "game", r.Game }, { "start", J.ToMs(r.Start) }, { "minutes", r.Minutes },
+                    { "cpuAvg", r.CpuAvg }, { "coreMax", r.CoreMax }, { "gpuAvg", r.GpuAvg }, { "ramMax", r.RamMax }, { "key", r.Key }, { "verdict", r.Verdict },
+                    { "tip", r.Tip }, { "fpsAvg", r.FpsAvg }, { "fpsLow", r.FpsLow } }).ToList() },
+                { "enabled", GameSession.Enabled }, { "fpsOn", GameSession.FpsOn }, { "fpsSupported", FpsMeter.Supported } });
+            Bridge.On("sessions.option", a =>
+            {
+                if (a.S("key") == "fps") GameSession.FpsOn = a.B("on"); else GameSession.Enabled = a.B("on");
+                return null;
+            });
+            Bridge.On("mem.get", a => new Dictionary<string, object> { { "status", MemTools.Get() }, { "top", MemTools.Top(10) } });
+            Bridge.On("mem.purge", a => Booster.PurgeStandby());
+            Bridge.On("mem.flush", a => MemTools.FlushModified());
+            Bridge.On("mem.trim", a =>
+            {
+                long freed;
+                int n = MemTools.TrimWorkingSets(out freed);
+                return new Dictionary<string, object> { { "trimmed", n }, { "freed", freed } };
+            });
+
+            // ---------- Jogos ----------
+            Bridge.On("fn.get", a =>
+            {
+                var c = Fortnite.Read();
+                return new Dictionary<string, object> { { "installed", Fortnite.Installed }, { "running", Fortnite.Running() }, { "config", Fortnite.ConfigExists },
+                    { "backup", Fortnite.HasBackup }, { "readOnly", Fortnite.ReadOnly }, { "settings", c }, { "issues", Fortnite.Audit(c) }, { "eac", Fortnite.EacProblem() },
+                    { "tweaks", Fortnite.Tweaks.Select(TweakView).ToList() }, { "hz", Display.RefreshRate() } };
+            });
+            Bridge.On("fn.save", a => { Fortnite.Write(Form<FnSettings>(a)); return null; });
+            Bridge.On("fn.preset", a => Fortnite.Preset(a.I("which")));
+            Bridge.On("fn.fix", a => { var c = Fortnite.Read(); Fortnite.FixIssues(c); Fortnite.Write(c); return null; });
+            Bridge.On("fn.restore", a => { Fortnite.RestoreBackup(); return null; });
+            Bridge.On("fn.readonly", a => { Fortnite.ReadOnly = a.B("on"); return null; });
+            Bridge.On("fn.eacfix", a => { Fortnite.FixEac(); return null; });
+            Bridge.On("fn.launch", a => { Fortnite.Launch(); BoostFor("Fortnite", a); return null; });
+            Bridge.On("vl.get", a =>
+            {
+                var c = Valorant.Read();
+                return new Dictionary<string, object> { { "installed", Valorant.Installed }, { "running", Valorant.Running() }, { "config", Valorant.ConfigExists },
+                    { "backup", Valorant.HasBackup }, { "readOnly", Valorant.ReadOnly }, { "settings", c }, { "issues", Valorant.Audit(c) },
+                    { "tweaks", Valorant.Tweaks.Select(TweakView).ToList() },
+                    { "vanguard", Valorant.VanguardChecks().Select(v => new Dictionary<string, object> { { "title", v.Title }, { "detail", v.Detail }, { "ok", v.Ok }, { "fixText", v.Fix != null ? v.FixText : null } }).ToList() },
+                    { "pod", Valorant.LastPodRegion() },
+                    { "crosshairs", VlCrosshair.Presets.Select(x => { var c2 = VlCrosshair.Rgb(x.Color); return new Dictionary<string, object> { { "name", x.Name }, { "note", x.Note }, { "code", x.Code }, { "colour", "#" + c2.R.ToString("X2") + c2.G.ToString("X2") + c2.B.ToString("X2") } }; }).ToList() } };
+            });
+            Bridge.On("vl.save", a => Valorant.Write(Form<VlSettings>(a)));
+            Bridge.On("vl.competitive", a => Valorant.Competitive(Valorant.Read()));
+            Bridge.On("vl.restore", a => Valorant.RestoreBackup());
+            Bridge.On("vl.readonly", a => { Valorant.ReadOnly = a.B("on"); return null; });
+            Bridge.On("vl.vgfix", a =>
+            {
+                var checks = Valorant.VanguardChecks();
+                int i = a.I("index", -1);
+                if (i < 0 || i >= checks.Count || checks[i].Fix == null) throw new UserError("Esse item não tem conserto automático.");
+                checks[i].Fix();
+                return null;
+            });
+            Bridge.On("vl.killriot", a => Valorant.KillRiot());
+            Bridge.On("vl.launch", a => { Valorant.Launch(); BoostFor("Valorant", a); return null; });
+            Bridge.On("net.regions", a => RegionsView(a.S("game")));
+            Bridge.On("net.test", a =>
+            {
+                string g = a.S("game");
+                Action update = () => Bridge.Emit("regions", RegionsView(g));
+                if (g == "vl") Valorant.TestRegions(update); else FnNet.TestRegions(update);
+                return RegionsView(g);
+            });
+            Bridge.On("net.quality", a => a.S("game") == "vl" ? Valorant.Quality(Region(a)) : FnNet.Quality(Region(a)));
+            Bridge.On("net.live", a =>
+            {
+                if (!a.B("on")) { FnNet.LiveStop(); return null; }
+                FnNet.LiveStart(Region(a), () =>
+                {
+                    int[] s = FnNet.LiveSamples();
+                    int cur, avg, jitter; double loss;
+                    FnNet.LiveStats(s, 30, out cur, out avg, out jitter, out loss);
+                    Bridge.Emit("live", new Dictionary<string, object> { { "region", FnNet.LiveRegion }, { "cur", cur }, { "avg", avg }, { "jitter", jitter }, { "loss", loss }, { "samples", s } });
+                });
+                return null;
+            });
+            Bridge.On("net.trace", a =>
+            {
+                var r = Region(a);
+                var hops = FnNet.Trace(r.BestHost ?? r.Hosts[0], h => Bridge.Emit("hop", h));
+                int level;
+                string verdict = FnNet.Verdict(hops, out level);
+                return new Dictionary<string, object> { { "hops", hops }, { "verdict", verdict }, { "level", level } };
+            });
+            Bridge.On("net.gateway", a =>
+            {
+                var gw = FnNet.Gateway();
+                if (gw == null) throw new UserError("Não achei o roteador desta rede.");
+                return new Dictionary<string, object> { { "gateway", gw.ToString() }, { "quality", FnNet.QuickQuality(gw.ToString(), 20) } };
+            });
+            Bridge.On("games.list", a => GameOpt.Games);
+            Bridge.On("games.add", a =>
+            {
+                string path = a.S("path").Trim().Trim('"');
+                if (!path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) throw new UserError("Escolha o arquivo .exe do jogo.");
+                var g = GameOpt.Games; g.Add(path); GameOpt.Games = g;
+                return GameOpt.Games;
+            });
+            Bridge.On("games.remove", a =>
+            {
+                var g = GameOpt.Games; g.RemoveAll(x => x.Equals(a.S("path"), StringComparison.OrdinalIgnoreCase)); GameOpt.Games = g;
+                return GameOpt.Games;
+            });
 
             // ---------- Ajustes ----------
             Bridge.On("settings.get", a => Prefs.ToDictionary(kv => kv.Key, kv => kv.Value is bool ? (object)Settings.GetBool(kv.Key, (bool)kv.Value) : Settings.Get(kv.Key, (string)kv.Value)));

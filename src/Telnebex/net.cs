@@ -172,7 +172,7 @@ namespace Ixnero
                 IPAddress local;
                 using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
-                    s.Connect("8.8.8.8", 53);
+                    s.Connect(Settings.Get("net.probe", "8.8.8.8"), 53);   // só escolhe a rota (UDP não manda nada)
                     local = ((IPEndPoint)s.LocalEndPoint).Address;
                 }
                 foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())

@@ -175,6 +175,128 @@ page('tweaks', 'Otimizações', async el => {
     })));
 });
 
+// ---------- Boost e memória ----------
+page('boost', 'Boost e memória', async el => {
+  const [b, bg, mem, ses] = await Promise.all([call('boost.get'), call('bg.scan'), call('mem.get'), call('sessions.get')]);
+  const opt = (key, label, desc) => row(label, desc, sw(b.options[key], on => call('boost.option', { key, on })));
+  const again = () => show('boost', true);
+  el.append(
+    card('Boost', row(b.active ? 'Boost ligado' : 'Boost desligado', (b.game ? 'Jogo aberto: ' + b.game + ' · ' : '') + 'timer ' + b.timerMs.toFixed(2) + ' ms' + (b.pro ? '' : ' · Hippo PRO'),
+        sw(b.active, on => call(on ? 'boost.on' : 'boost.off').then(again))),
+      opt('boost.kill', 'Fechar programas em segundo plano'), opt('boost.killall', 'Fechar todos os que podem fechar', 'Desligado, fecha só os marcados na lista abaixo.'),
+      opt('boost.ram', 'Liberar a memória RAM'), opt('boost.timer', 'Timer do Windows em 0,5 ms'),
+      opt('keepPeriph', 'Manter os programas de mouse e teclado', 'Fechar eles pode mudar o DPI e as macros.'), opt('gamemode', 'Pausar serviços opcionais (Modo Jogo)'),
+      b.frozen ? row(b.frozen + ' processo(s) congelado(s)', null, btn('Acordar', () => call('bg.unfreeze').then(again))) : null),
+    card('Programas que o Boost fecha', table([['Programa', t => t.name], ['Abertos', t => t.running], ['Fechar', t => sw(t.selected, on => call('boost.target', { id: t.id, on }))]], b.targets)),
+    card('Em segundo plano agora', table([
+      ['Programa', a => h('span', {}, h('b', {}, a.Name), a.Villain ? h('div', { class: 'warn' }, '⚠ ' + a.VillainWhy) : null, h('div', { class: 'dim' }, a.Exe + (a.Count > 1 ? ' · ' + a.Count + ' processos' : '')))],
+      ['RAM', a => size(a.Ram)],
+      ['Situação', a => a.Keep ? 'fica aberto: ' + a.Keep : 'pode fechar'],
+      ['', a => h('span', {},
+        a.Keep ? null : btn('Fechar', async () => { const r = await call('bg.close', { exes: [a.Exe] }); toast({ title: r.closed ? 'Fechado' : 'Não fechou', msg: r.asked ? 'O programa pediu pra salvar antes.' : size(r.freed) + ' liberados', kind: r.closed ? 'ok' : 'warn' }); again(); }),
+        a.Keep ? null : btn('Congelar', async () => { const n = await call('bg.freeze', { exes: [a.Exe] }); toast({ title: 'Congelar', msg: n + ' processo(s) postos pra dormir', kind: 'ok' }); again(); }),
+        btn(a.UserKeep ? 'Tirar da minha lista' : 'Sempre manter', () => call('bg.keep', { exe: a.Exe, keep: !a.UserKeep }).then(again)))]], bg)),
+    card('Memória', kv([['Em uso', mem.status.Pct + '% (' + mem.status.Pressure + ')'], ['Total', size(mem.status.Total)], ['Usada', size(mem.status.Used)],
+        ['Cache (standby)', size(mem.status.Standby)], ['Modificada', size(mem.status.Modified)], ['Livre', size(mem.status.Free)]]),
+      btn('Limpar o cache', async () => toast({ title: 'Memória', msg: size(await call('mem.purge')) + ' liberados', kind: 'ok' })),
+      btn('Gravar a memória modificada', async () => toast({ title: 'Memória', msg: size(await call('mem.flush')) + ' gravados', kind: 'ok' })),
+      btn('Enxugar os programas', async () => { const r = await call('mem.trim'); toast({ title: 'Memória', msg: r.trimmed + ' programas enxugados · ' + size(r.freed) + ' liberados', kind: 'ok' }); }),
+      table([['Programa', p => p.Name], ['Tipo', p => p.Kind], ['Processos', p => p.Count], ['RAM', p => size(p.Ram)]], mem.top)),
+    card('Análise de partidas', row('Analisar as partidas', 'Enquanto um jogo roda, o Hippo anota CPU, placa e RAM e diz o que segurou o FPS.', sw(ses.enabled, on => call('sessions.option', { key: 'enabled', on }))),
+      row('Medir o FPS', ses.fpsSupported ? null : 'O medidor de FPS precisa do Windows rodando como administrador.', sw(ses.fpsOn, on => call('sessions.option', { key: 'fps', on }))),
+      ses.history.length ? table([['Partida', r => h('span', {}, h('b', {}, r.game), h('div', { class: 'dim' }, when(r.start) + ' · ' + r.minutes + ' min'))],
+        ['Veredito', r => h('span', {}, h('b', {}, r.verdict), h('div', { class: 'dim' }, r.tip))]], ses.history) : h('p', { class: 'dim' }, 'Nenhuma partida analisada ainda.')));
+});
+
+// ---------- Jogos ----------
+// formulário a partir de [campo, rótulo, opções]: opções = null (sim/não), 'n' (número) ou lista de nomes
+function form(values, fields) {
+  const inputs = {};
+  const el = h('div', { class: 'kv' }, fields.flatMap(([k, label, opts]) => {
+    let i;
+    if (opts === null) i = h('input', { type: 'checkbox', checked: !!values[k] });
+    else if (opts === 'n') i = h('input', { type: 'number', value: values[k] });
+    else i = h('select', {}, opts.map((o, n) => h('option', { value: n + (opts.base || 0), selected: n + (opts.base || 0) === values[k] }, o)));
+    inputs[k] = i;
+    return [h('span', {}, label), h('span', {}, i)];
+  }));
+  el.read = () => Object.assign({}, values, Object.fromEntries(Object.entries(inputs).map(([k, i]) => [k, i.type === 'checkbox' ? i.checked : +i.value])));
+  return el;
+}
+const q4 = ['Baixa', 'Média', 'Alta', 'Épica'], win3 = ['Tela cheia', 'Janela sem borda', 'Janela'];
+const reflex = Object.assign(['Desligado (sem NVIDIA)', 'Desligado', 'Ligado', 'Ligado + Boost'], { base: -1 });
+const fnFields = [['Perf', 'Modo Desempenho', null], ['Fps', 'Limite de FPS (0 = sem)', 'n'], ['LobbyFps', 'FPS no lobby', 'n'], ['Res3D', 'Resolução 3D (%)', 'n'],
+  ['View', 'Distância de visão', q4], ['Effects', 'Efeitos e sombras', q4], ['Textures', 'Texturas', q4], ['Window', 'Modo de tela', win3], ['Reflex', 'NVIDIA Reflex', reflex],
+  ['VSync', 'VSync', null], ['MotionBlur', 'Desfoque de movimento', null], ['Grass', 'Grama', null], ['ShowFps', 'Mostrar FPS', null], ['MultiThread', 'Renderização multithread', null],
+  ['Headphones3D', 'Áudio 3D', null], ['Hdr', 'HDR', null], ['MouseAccelOff', 'Sem aceleração do mouse', null], ['ResX', 'Largura', 'n'], ['ResY', 'Altura', 'n']];
+const vlFields = [['Quality', 'Qualidade gráfica', q4], ['Window', 'Modo de tela', win3], ['VSync', 'VSync', null], ['Letterbox', 'Letterbox', null],
+  ['Extras', 'Sem bloom e distorção', null], ['ResX', 'Largura', 'n'], ['ResY', 'Altura', 'n']];
+let netGame = 'fn';
+const issues = list => list.length ? h('ul', {}, list.map(i => h('li', {}, h('b', {}, i.Title), ' · ', h('span', { class: 'dim' }, i.Why)))) : h('p', { class: 'ok' }, 'Nada custando FPS na config.');
+const status = d => h('p', { class: 'dim' }, (d.installed ? 'Instalado' : 'Não encontrado') + ' · ' + (d.running ? 'aberto agora' : 'fechado') + ' · ' +
+  (d.config ? 'config encontrada' : 'sem config (abra o jogo uma vez)') + (d.backup ? ' · backup guardado' : ''));
+page('games', 'Jogos', async el => {
+  const [fn, vl, games, net] = await Promise.all([call('fn.get'), call('vl.get'), call('games.list'), call('net.regions', { game: netGame })]);
+  const again = () => show('games', true);
+  const ok = msg => () => { toast({ title: 'Pronto', msg, kind: 'ok' }); again(); };
+  const fnForm = form(fn.settings, fnFields), vlForm = form(vl.settings, vlFields);
+  const fill = (f, box) => v => { const n = form(v, f === 'fn' ? fnFields : vlFields); box.replaceChildren(n); box.form = n; };
+  const fnBox = h('div', {}, fnForm), vlBox = h('div', {}, vlForm); fnBox.form = fnForm; vlBox.form = vlForm;
+  const boostFn = h('input', { type: 'checkbox' }), boostVl = h('input', { type: 'checkbox' });
+  el.append(
+    card('Fortnite', status(fn),
+      row('Config só leitura', 'O jogo não desfaz o que você salvou.', sw(fn.readOnly, on => call('fn.readonly', { on }))),
+      fn.eac ? row(fn.eac, 'O jogo não abre sem ele.', btn('Religar', () => call('fn.eacfix').then(ok('Easy Anti-Cheat religado.')))) : null,
+      h('h2', {}, 'O que está pesando'), issues(fn.issues), fn.issues.length ? btn('Corrigir tudo', () => call('fn.fix').then(ok('Config corrigida e salva.')), 'main') : null,
+      h('h2', {}, 'Configurações'), h('div', {}, ['Mais FPS', 'Equilibrado', 'Qualidade'].map((t, i) => btn(t, () => call('fn.preset', { which: i }).then(fill('fn', fnBox))))), fnBox,
+      btn('Salvar', () => call('fn.save', { settings: fnBox.form.read() }).then(ok('Config do Fortnite salva.')), 'main'),
+      fn.backup ? btn('Voltar o backup', () => call('fn.restore').then(ok('Config original de volta.'))) : null,
+      h('div', {}, h('label', {}, boostFn, ' com Boost'), btn('Abrir o Fortnite', () => call('fn.launch', { boost: boostFn.checked }))),
+      h('h2', {}, 'Ajustes do Windows pro Fortnite'), fn.tweaks.map(t => tweakRow(t))),
+    card('Valorant', status(vl), vl.pod ? h('p', {}, 'Servidor que a Riot te deu por último: ' + vl.pod) : null,
+      row('Config só leitura', null, sw(vl.readOnly, on => call('vl.readonly', { on }))),
+      h('h2', {}, 'Vanguard'), vl.vanguard.map((v, i) => row(v.title, v.detail, v.ok ? h('span', { class: 'ok' }, '✓') : v.fixText ? btn(v.fixText, () => call('vl.vgfix', { index: i }).then(ok(v.title + ': religado.'))) : h('span', { class: 'warn' }, '!'))),
+      btn('Destravar Riot Client', async () => toast({ title: 'Riot Client', msg: (await call('vl.killriot')) + ' processos fechados', kind: 'ok' })),
+      h('h2', {}, 'O que está pesando'), issues(vl.issues),
+      h('h2', {}, 'Configurações'), btn('Perfil competitivo', () => call('vl.competitive').then(fill('vl', vlBox))), vlBox,
+      btn('Salvar', async () => { const n = await call('vl.save', { settings: vlBox.form.read() }); ok('Config salva em ' + n + ' conta(s).')(); }, 'main'),
+      vl.backup ? btn('Voltar o backup', () => call('vl.restore').then(ok('Config original de volta.'))) : null,
+      h('div', {}, h('label', {}, boostVl, ' com Boost'), btn('Abrir o Valorant', () => call('vl.launch', { boost: boostVl.checked }))),
+      h('h2', {}, 'Miras'), table([['', c => h('span', { style: 'display:inline-block;width:14px;height:14px;border-radius:50%;background:' + c.colour })],
+        ['Mira', c => h('span', {}, h('b', {}, c.name), h('div', { class: 'dim' }, c.note))], ['Código', c => h('input', { type: 'text', value: c.code, readonly: true, onclick: e => e.target.select() })]], vl.crosshairs),
+      h('h2', {}, 'Ajustes do Windows pro Valorant'), vl.tweaks.map(t => tweakRow(t))),
+    netCard(net),
+    card('Seus jogos', h('p', { class: 'dim' }, 'O Boost automático e o Modo Foco seguem também estes jogos.'),
+      games.map(g => row(g, null, btn('Tirar', () => call('games.remove', { path: g }).then(again)))),
+      (() => { const i = h('input', { type: 'text', placeholder: 'C:\\Jogos\\MeuJogo\\jogo.exe', style: 'width:60%' });
+        return h('div', {}, i, btn('Adicionar', () => call('games.add', { path: i.value }).then(again), 'main')); })()));
+});
+// conexão: regiões, qualidade, ping ao vivo, rota e roteador
+function netCard(net) {
+  const box = h('div'), out = h('div'), live = h('div');
+  const regions = d => box.replaceChildren(table([['Região', r => h('span', {}, h('b', {}, r.name), h('div', { class: 'dim' }, r.city))],
+    ['Ping', r => r.testing ? 'testando…' : r.ms > 0 ? r.ms + ' ms' + (d.best === r.id ? ' ★' : '') : r.ms < 0 ? 'sem resposta' : '-'],
+    ['', r => h('span', {}, btn('Qualidade', async () => { const q = await call('net.quality', { game: netGame, region: r.id }); out.replaceChildren(quality(q)); }),
+      netGame === 'fn' ? btn('Rota', () => trace(r.id)) : null, netGame === 'fn' ? sw(false, on => call('net.live', { region: r.id, on })) : null)]], d.regions),
+    h('p', { class: 'dim' }, 'Conexão: ' + (d.connection || '-')));
+  const quality = q => card(q.Region || q.Host, h('div', { class: 'big' }, q.Verdict || (q.Avg + ' ms')),
+    kv([['Média', q.Avg + ' ms'], ['Mín / máx', q.Min + ' / ' + q.Max + ' ms'], ['Jitter', q.Jitter + ' ms'], ['Perda', q.Lost + ' de ' + q.Sent]]), q.Tip ? h('p', { class: 'dim' }, q.Tip) : null);
+  async function trace(region) {
+    const list = h('ol');
+    out.replaceChildren(card('Rota', list));
+    evts.hop = hp => list.append(h('li', {}, (hp.Host || hp.Ip || '*') + ' · ' + (hp.Avg < 0 ? 'sem resposta' : hp.Avg + ' ms')));
+    const r = await call('net.trace', { region });
+    out.append(h('p', { class: ['err', 'warn', 'ok', 'ok'][r.level] }, r.verdict));
+  }
+  evts.regions = regions;
+  evts.live = d => live.replaceChildren(h('p', {}, 'Ao vivo · ' + d.region + ': ' + (d.cur > 0 ? d.cur + ' ms' : 'perdido') + ' · média ' + d.avg + ' ms · jitter ' + d.jitter + ' ms · perda ' + d.loss.toFixed(0) + '%'),
+    spark(d.samples.map(x => Math.min(100, x < 0 ? 100 : x))));
+  regions(net);
+  const pick = h('select', { onchange: e => { netGame = e.target.value; show('games', true); } }, [['fn', 'Fortnite'], ['vl', 'Valorant']].map(([v, t]) => h('option', { value: v, selected: v === netGame }, t)));
+  return card('Conexão', h('div', {}, pick, btn('Testar regiões', () => call('net.test', { game: netGame }).then(regions), 'main'),
+    btn('Testar o roteador', async () => { const r = await call('net.gateway'); out.replaceChildren(quality(Object.assign(r.quality, { Region: 'Roteador ' + r.gateway }))); })), box, live, out);
+}
+
 // ---------- Ajustes ----------
 page('settings', 'Ajustes', async el => {
   const s = await call('settings.get');

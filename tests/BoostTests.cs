@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Ixnero;
+using Xunit;
+
+namespace Hippo.Tests
+{
+    // Boost e memória: os comandos e as regras do Booster, BgKiller e GameSession
+    public class BoostTests
+    {
+        public BoostTests() { TestEnv.Init(); }
+
+        static Dictionary<string, object> A(params object[] kv)
+        {
+            var d = new Dictionary<string, object>();
+            for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
+            return d;
+        }
+        static object Data(string cmd, Dictionary<string, object> args = null)
+        {
+            var r = TestEnv.Call(cmd, args);
+            Assert.True((bool)r["ok"], cmd + ": " + (r.ContainsKey("error") ? r["error"] : ""));
+            return r["data"];
+        }
+
+        // um processo com nome de jogo conhecido (cópia do sleep chamada cs2)
+        static Process FakeGame(string name = "cs2")
+        {
+            string exe = Path.Combine(TestEnv.Root, "tmp", name);
+            if (!File.Exists(exe)) { File.Copy("/bin/sleep", exe); Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit(); }
+            return Process.Start(new ProcessStartInfo(exe, "120") { UseShellExecute = false });
+        }
+
+        [Fact]
+        public void BoostOnIsProAndOffSwitchesOff()
+        {
+            var r = TestEnv.Call("boost.on");
+            Assert.False((bool)r["ok"]);
+            Assert.Equal("pro", r["code"]);
+            Assert.False(Booster.Active);
+            Booster.Active = true;
+            Data("boost.off");
+            Assert.False(Booster.Active);
+        }
+
+        [Fact]
+        public void BoostGetOptionsAndTargets()
+        {
+            Data("boost.option", A("key", "boost.killall", "on", false));
+            Data("boost.option", A("key", "keepPeriph", "on", false));
+            Data("boost.target", A("id", "spotify", "on", true));
+            var d = (Dictionary<string, object>)Data("boost.get");
+            var opts = (Dictionary<string, bool>)d["options"];
+            Assert.False(opts["boost.killall"]);
+            Assert.False(BgKiller.KeepPeripherals);
+            Assert.True(Booster.Targets.First(t => t.Id == "spotify").Selected);
+            Assert.False((bool)TestEnv.Call("boost.option", A("key", "licenca", "on", true))["ok"]);
+            Assert.False((bool)TestEnv.Call("boost.target", A("id", "nada", "on", true))["ok"]);
+            Data("boost.option", A("key", "boost.killall", "on", true));
+            Data("boost.option", A("key", "keepPeriph", "on", true));
+        }
+
+        [Fact]
+        public void KillTargetSelectionDefaultsAndPersists()
+        {
+            var chrome = Booster.Targets.First(t => t.Id == "chrome");
+            var onedrive = Booster.Targets.First(t => t.Id == "onedrive");
+            Assert.False(chrome.Selected);
+            Assert.True(onedrive.Selected);
+            onedrive.Selected = false;
+            Assert.Equal("0", Settings.Get("kill.onedrive", null));
+            onedrive.Selected = true;
+        }
+
+        [Fact]
+        public void ScanKeepAndCloseFollowTheRules()
+        {
+            using (var p = FakeGame("hippo-bg-test"))
+            {
+                try
+                {
+                    Thread.Sleep(200);
+                    var list = (List<BgApp>)Data("bg.scan");
+                    var me = list.First(a => a.Exe == "hippo-bg-test");
+                    Assert.NotNull(me.Keep);   // sob o Mono a pasta do Windows é "": todo caminho conta como do Windows
+                    Data("bg.keep", A("exe", "hippo-bg-test", "keep", true));
+                    Assert.Contains("hippo-bg-test", BgKiller.UserKeep);
+                    Assert.True(((List<BgApp>)Data("bg.scan")).First(a => a.Exe == "hippo-bg-test").UserKeep);
+                    var closed = (Dictionary<string, object>)Data("bg.close", A("exes", new[] { "hippo-bg-test" }));
+                    Assert.Equal(0, closed["closed"]);   // mantido: o Close recusa
+                    Assert.False(p.HasExited);
+                    Assert.Equal(0, Data("bg.freeze", A("exes", new[] { "hippo-bg-test" })));
+                    Assert.Equal(0, Data("bg.unfreeze"));
+                    Data("bg.keep", A("exe", "hippo-bg-test", "keep", false));
+                    Assert.DoesNotContain("hippo-bg-test", BgKiller.UserKeep);
+                }
+                finally { p.Kill(); }
+            }
+        }
+
+        [Fact]
+        public void GameTickFollowsTheGame()
+        {
+            Booster.AutoGame = true;
+            var p = FakeGame();
+            try
+            {
+                Thread.Sleep(2200);
+                Booster.GameTick();
+                Assert.True(Booster.Active);
+                Assert.Equal("Counter-Strike 2", Booster.AutoGameName);
+                p.Kill(); p.WaitForExit();
+                Thread.Sleep(2200);
+                Booster.GameTick();
+                Assert.False(Booster.Active);
+            }
+            finally { Booster.AutoGame = false; Booster.Active = false; if (!p.HasExited) p.Kill(); }
+        }
+
+        [Fact]
+        public void SessionVerdictsComeFromTheSamples()
+        {
+            Func<int[][], SessionReport> finish = samples =>
+            {
+                var t = typeof(GameSession);
+                var f = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+                t.GetField("game", f).SetValue(null, "Teste");
+                t.GetField("start", f).SetValue(null, DateTime.UtcNow.AddMinutes(-3));
+                var list = (List<int[]>)t.GetField("samples", f).GetValue(null);
+                list.Clear(); list.AddRange(samples);
+                t.GetMethod("Finish", f).Invoke(null, null);
+                t.GetField("game", f).SetValue(null, null);
+                return GameSession.History()[0];
+            };
+            int[][] six(int cpu, int core, int gpu, int ram, int clk) { return Enumerable.Range(0, 6).Select(_ => new[] { cpu, core, gpu, ram, clk }).ToArray(); }
+            Assert.Equal("thermal", finish(six(50, 60, 70, 50, 20)).Key);
+            Assert.Equal("ram", finish(six(50, 60, 70, 95, 0)).Key);
+            Assert.Equal("gpu", finish(six(40, 50, 95, 50, 0)).Key);
+            Assert.Equal("cpu", finish(six(60, 95, 50, 50, 0)).Key);
+            Assert.Equal("cap", finish(six(20, 40, 40, 50, 0)).Key);
+            Assert.Equal("ok", finish(six(50, 75, 75, 50, -1)).Key);
+            var d = (Dictionary<string, object>)Data("sessions.get");
+            var hist = (List<Dictionary<string, object>>)d["history"];
+            Assert.Equal("ok", hist[0]["key"]);
+            Assert.False((bool)d["fpsSupported"]);
+            Assert.Contains("Sem gargalo claro", File.ReadAllText(Path.Combine(Paths.Data, "partidas.log")));
+        }
+
+        [Fact]
+        public void SessionOptionsSwitch()
+        {
+            Data("sessions.option", A("key", "fps", "on", false));
+            Data("sessions.option", A("key", "enabled", "on", false));
+            Assert.False(GameSession.FpsOn);
+            Assert.False(GameSession.Enabled);
+            GameSession.Enabled = true; GameSession.FpsOn = true;
+        }
+
+        [Fact]
+        public void MemoryStatusAndActionsAnswerWithoutTheWindowsApi()
+        {
+            var d = (Dictionary<string, object>)Data("mem.get");
+            Assert.NotEmpty((List<MemTools.Proc>)d["top"]);
+            Assert.Equal(0L, Data("mem.purge"));
+            Assert.Equal(0L, Data("mem.flush"));
+            Assert.True((int)((Dictionary<string, object>)Data("mem.trim"))["trimmed"] >= 0);
+        }
+    }
+}
