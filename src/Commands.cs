@@ -35,6 +35,14 @@ namespace Ixnero
                 { "ramUsed", s.RamUsed }, { "timer", s.Timer }, { "applied", s.Applied }, { "when", J.ToMs(s.When) } };
         }
 
+        // ícone como data URL (a política do painel aceita imagens data:)
+        static string Png(System.Drawing.Image img)
+        {
+            if (img == null) return null;
+            try { using (var ms = new System.IO.MemoryStream()) { img.Save(ms, System.Drawing.Imaging.ImageFormat.Png); return "data:image/png;base64," + Convert.ToBase64String(ms.ToArray()); } }
+            catch { return null; }
+        }
+
         // o formulário de config do jogo vem como dicionário com os nomes dos campos
         static T Form<T>(Args a) { return new System.Web.Script.Serialization.JavaScriptSerializer().ConvertToType<T>(a.O("settings")); }
 
@@ -283,6 +291,46 @@ namespace Ixnero
                 var g = GameOpt.Games; g.RemoveAll(x => x.Equals(a.S("path"), StringComparison.OrdinalIgnoreCase)); GameOpt.Games = g;
                 return GameOpt.Games;
             });
+
+            // ---------- Sistema ----------
+            Bridge.On("startup.list", a => StartupMgr.Load().Select(e => new Dictionary<string, object> {
+                { "name", e.Name }, { "key", e.ApprovedName }, { "command", e.Command }, { "publisher", e.Publisher }, { "location", e.Location },
+                { "enabled", e.Enabled }, { "essential", StartupMgr.IsEssential(e) }, { "icon", Png(e.Icon) } }).ToList());
+            Bridge.On("startup.set", a =>
+            {
+                var e = StartupMgr.Load().FirstOrDefault(x => x.Location == a.S("location") && (x.ApprovedName == a.S("name") || x.Name == a.S("name")));
+                if (e == null) throw new UserError("Esse programa não está mais na inicialização.");
+                StartupMgr.SetEnabled(e, a.B("enabled"));
+                return null;
+            });
+            Bridge.On("debloat.list", a => { Debloat.Refresh(); return Debloat.Apps; });
+            Bridge.On("debloat.remove", a =>
+            {
+                var want = new HashSet<string>(a.List("packages"), StringComparer.OrdinalIgnoreCase);
+                var apps = Debloat.Apps.Where(x => want.Contains(x.Package)).ToList();
+                if (apps.Count == 0) throw new UserError("Escolha pelo menos um app.");
+                return Job.Start(new Job("debloat", "Removendo apps"), job =>
+                {
+                    foreach (var app in apps)
+                        job.Run(job.Add(app.Name, "trash-2"), () => { Debloat.Remove(new[] { app }); return "removido"; });
+                    job.Summary = job.Steps.Count(x => x.State == 2) + " de " + apps.Count + " apps removidos.";
+                });
+            });
+            Bridge.On("expert.gpu", a =>
+            {
+                string primary, dedicated;
+                bool wrong = Expert.WrongPort(out primary, out dedicated);
+                return new Dictionary<string, object> { { "gpus", Expert.Gpus() }, { "link", Expert.GpuLink() }, { "wrongPort", wrong }, { "primary", primary }, { "dedicated", dedicated } };
+            });
+            Bridge.On("expert.latency", a =>
+            {
+                int sec = a.I("seconds", 10);
+                if (sec < 1 || sec > 60) throw new UserError("Escolha de 1 a 60 segundos.");
+                return Expert.TestLatency(sec);
+            });
+            Bridge.On("expert.disk", a => Expert.TestDisk());
+            Bridge.On("expert.bloat", a => Expert.TestBufferbloat());
+            Bridge.On("expert.restartgpu", a => Expert.RestartGpuDriver());
 
             // ---------- Ajustes ----------
             Bridge.On("settings.get", a => Prefs.ToDictionary(kv => kv.Key, kv => kv.Value is bool ? (object)Settings.GetBool(kv.Key, (bool)kv.Value) : Settings.Get(kv.Key, (string)kv.Value)));

@@ -218,14 +218,18 @@ namespace Ixnero
             public int Idle = -1, Loaded = -1, Extra = -1, Jitter = -1, Mbps = -1;
         }
 
+        // pra onde o teste pinga e de onde baixa (settings; o padrão é o de sempre)
+        static string PingHost { get { return Settings.Get("bloat.ping", "1.1.1.1"); } }
+        static string DownloadUrl { get { return Settings.Get("bloat.url", "https://speed.cloudflare.com/__down?bytes=100000000"); } }
+
         public static Bloat TestBufferbloat(int seconds = 8)
         {
             var r = new Bloat();
             using (Ping p = new Ping())
             {
                 var idle = new List<int>();
-                for (int i = 0; i < 10; i++) { int m = PingMs(p, "1.1.1.1"); if (m >= 0) idle.Add(m); System.Threading.Thread.Sleep(150); }
-                if (idle.Count < 3) { r.Verdict = "Sem resposta do teste"; r.Tip = "A internet não respondeu ao ping (1.1.1.1). Confira a conexão e tente de novo."; return r; }
+                for (int i = 0; i < 10; i++) { int m = PingMs(p, PingHost); if (m >= 0) idle.Add(m); System.Threading.Thread.Sleep(150); }
+                if (idle.Count < 3) { r.Verdict = "Sem resposta do teste"; r.Tip = "A internet não respondeu ao ping (" + PingHost + "). Confira a conexão e tente de novo."; return r; }
                 var stop = new System.Threading.ManualResetEvent(false);
                 long bytes = 0;
                 var sw = Stopwatch.StartNew();
@@ -240,7 +244,7 @@ namespace Ixnero
                             System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
                             while (!stop.WaitOne(0))
                             {
-                                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://speed.cloudflare.com/__down?bytes=100000000");
+                                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(DownloadUrl);
                                 req.Timeout = 8000; req.ReadWriteTimeout = 8000; req.UserAgent = "Hippo Optimizer/" + Updater.Ver;
                                 using (var resp = req.GetResponse()) using (var s = resp.GetResponseStream())
                                 {
@@ -256,7 +260,7 @@ namespace Ixnero
                 System.Threading.Thread.Sleep(1500);
                 var loaded = new List<int>();
                 DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-                while (DateTime.UtcNow < end) { int m = PingMs(p, "1.1.1.1"); if (m >= 0) loaded.Add(m); System.Threading.Thread.Sleep(200); }
+                while (DateTime.UtcNow < end) { int m = PingMs(p, PingHost); if (m >= 0) loaded.Add(m); System.Threading.Thread.Sleep(200); }
                 stop.Set();
                 double sec = sw.Elapsed.TotalSeconds;
                 foreach (var t in workers) t.Join(2000);

@@ -297,6 +297,36 @@ function netCard(net) {
     btn('Testar o roteador', async () => { const r = await call('net.gateway'); out.replaceChildren(quality(Object.assign(r.quality, { Region: 'Roteador ' + r.gateway }))); })), box, live, out);
 }
 
+// ---------- Sistema ----------
+page('system', 'Sistema', async el => {
+  const [boot, apps] = await Promise.all([call('startup.list'), call('debloat.list')]);
+  const again = () => show('system', true);
+  const picks = {};
+  const result = h('div');
+  const test = (label, cmd, args, view) => btn(label, async () => { result.replaceChildren(h('p', { class: 'dim' }, 'Testando…')); result.replaceChildren(view(await call(cmd, args && args()))); });
+  const secs = h('select', {}, [5, 10, 30].map(n => h('option', { value: n, selected: n === 10 }, n + ' s')));
+  el.append(
+    card('Inicialização do Windows', boot.length ? boot.map(e => row(
+      h('span', {}, e.icon ? h('img', { src: e.icon, width: 16, height: 16 }) : null, ' ', e.name, e.essential ? h('span', { class: 'badge' }, 'essencial') : null),
+      (e.publisher ? e.publisher + ' · ' : '') + e.location + ' · ' + e.command,
+      sw(e.enabled, on => call('startup.set', { location: e.location, name: e.key, enabled: on })))) : h('p', { class: 'dim' }, 'Nada abre junto com o Windows.')),
+    card('Apps que vêm com o Windows', apps.filter(x => x.Installed).map(x => {
+      picks[x.Package] = h('input', { type: 'checkbox' });
+      return row(x.Name, x.Note, picks[x.Package]);
+    }), apps.some(x => x.Installed) ? btn('Remover selecionados', () => call('debloat.remove', { packages: Object.keys(picks).filter(k => picks[k].checked) }), 'main')
+      : h('p', { class: 'dim' }, 'Nenhum app da lista está instalado.')),
+    card('Testes de especialista',
+      test('Placa de vídeo e PCIe', 'expert.gpu', null, g => card('Placa de vídeo', kv([['Placas', g.gpus.join(', ') || 'não identificadas'],
+        ['PCIe', g.link.Width > 0 ? 'x' + g.link.Width + ' de x' + g.link.WidthMax + ' · geração ' + g.link.Gen + ' de ' + g.link.GenMax : 'não medido'],
+        ['Resizable BAR', g.link.Rebar === null ? 'não medido' : yes(g.link.Rebar)],
+        ['Monitor na porta certa', g.wrongPort ? h('span', { class: 'err' }, 'não: o monitor está na placa ' + g.primary + ', ligue na ' + g.dedicated) : 'sim ou não medido']]))),
+      h('span', {}, secs, test('Latência', 'expert.latency', () => ({ seconds: +secs.value }), r => card(r.Verdict, kv([['Média', r.Avg + ' µs'], ['99%', r.P99 + ' µs'], ['Máximo', r.Max + ' µs'], ['Picos', r.Spikes], ['Amostras', r.Samples]]), h('p', { class: 'dim' }, r.Tip)))),
+      test('Disco', 'expert.disk', null, r => card(r.Verdict || 'Disco', kv([['Disco', r.Drive], ['Escrita', r.WriteMBs + ' MB/s'], ['Leitura', r.ReadMBs + ' MB/s']]))),
+      test('Bufferbloat', 'expert.bloat', null, r => card((r.Grade ? 'Nota ' + r.Grade + ' · ' : '') + r.Verdict, kv([['Ping parado', r.Idle + ' ms'], ['Ping com download', r.Loaded + ' ms'], ['Aumento', r.Extra + ' ms'], ['Download', r.Mbps + ' Mb/s']]), h('p', { class: 'dim' }, r.Tip))),
+      test('Reiniciar o driver de vídeo', 'expert.restartgpu', null, n => h('p', {}, n + ' placa(s) reiniciada(s).')),
+      result));
+});
+
 // ---------- Ajustes ----------
 page('settings', 'Ajustes', async el => {
   const s = await call('settings.get');
