@@ -35,6 +35,13 @@ namespace Ixnero
                 { "ramUsed", s.RamUsed }, { "timer", s.Timer }, { "applied", s.Applied }, { "when", J.ToMs(s.When) } };
         }
 
+        static AutoDef Auto(Args a)
+        {
+            var x = Automations.Find(a.S("id"));
+            if (x == null) throw new UserError("Automação desconhecida.");
+            return x;
+        }
+
         // ícone como data URL (a política do painel aceita imagens data:)
         static string Png(System.Drawing.Image img)
         {
@@ -331,6 +338,61 @@ namespace Ixnero
             Bridge.On("expert.disk", a => Expert.TestDisk());
             Bridge.On("expert.bloat", a => Expert.TestBufferbloat());
             Bridge.On("expert.restartgpu", a => Expert.RestartGpuDriver());
+
+            // ---------- Automações e processos ----------
+            Bridge.On("auto.list", a => new Dictionary<string, object> {
+                { "all", Automations.All.Select(x => new Dictionary<string, object> { { "id", x.Id }, { "name", x.Name }, { "icon", x.Icon }, { "desc", x.Desc },
+                    { "interval", x.Interval }, { "options", x.Options }, { "every", Automations.Every(x) }, { "on", Automations.IsOn(x) }, { "pro", x.Pro },
+                    { "runs", x.Run != null }, { "last", Ms(Automations.Last(x) == DateTime.MinValue ? (DateTime?)null : Automations.Last(x)) },
+                    { "next", x.Interval && Automations.IsOn(x) ? Ms(Automations.Next(x)) : null } }).ToList() },
+                { "history", Automations.History() } });
+            Bridge.On("auto.set", a =>
+            {
+                var x = Auto(a);
+                if (a.B("on") && x.Pro && !Lic.Pro) throw new UserError(x.Name + " é do Hippo PRO.", "pro");
+                Automations.SetOn(x, a.B("on"));
+                return null;
+            });
+            Bridge.On("auto.every", a => { Automations.SetEvery(Auto(a), a.I("min")); return null; });
+            Bridge.On("auto.run", a =>
+            {
+                var x = Auto(a);
+                if (x.Run == null) throw new UserError(x.Name + " roda sozinha quando o jogo abre ou fecha.");
+                return Automations.RunOne(x, true);
+            });
+            Bridge.On("auto.recommended", a => Automations.EnableRecommended());
+            Bridge.On("lasso.get", a => new Dictionary<string, object> {
+                { "rules", Lasso.Rules.Select(r => new Dictionary<string, object> { { "exe", r.Exe }, { "priority", r.Priority }, { "priorityName", Lasso.PriorityName(r.Priority) },
+                    { "cpu", r.Cpu }, { "cpuName", Lasso.CpuName(r.Cpu) }, { "io", r.IoHigh }, { "noEco", r.NoEco } }).ToList() },
+                { "focus", Lasso.Focus }, { "proBalance", Lasso.ProBalance }, { "launchers", Lasso.CalmLaunchers }, { "pcores", Lasso.FocusPcores },
+                { "hybrid", Cpu.Hybrid }, { "cpu", Cpu.Describe() }, { "contained", Lasso.ContainedNames() }, { "game", Lasso.FocusGame } });
+            Bridge.On("lasso.set", a =>
+            {
+                string exe = a.S("exe").Trim();
+                if (exe.Length == 0 || exe.IndexOfAny(new[] { '\\', '/', ';', '|' }) >= 0) throw new UserError("Digite só o nome do programa, como jogo.exe.");
+                Lasso.SetRule(new ProcRule { Exe = exe, Priority = a.I("priority"), Cpu = a.I("cpu"), IoHigh = a.B("io"), NoEco = a.B("noEco") });
+                return null;
+            });
+            Bridge.On("lasso.remove", a =>
+            {
+                var r = Lasso.RuleFor(a.S("exe"));
+                if (r == null) throw new UserError("Não há regra pra esse programa.");
+                Lasso.RemoveRule(r);
+                return null;
+            });
+            Bridge.On("lasso.option", a =>
+            {
+                bool on = a.B("on");
+                switch (a.S("key"))
+                {
+                    case "focus": Lasso.Focus = on; break;
+                    case "proBalance": Lasso.ProBalance = on; break;
+                    case "launchers": Lasso.CalmLaunchers = on; break;
+                    case "pcores": Lasso.FocusPcores = on; break;
+                    default: throw new UserError("Opção desconhecida.");
+                }
+                return null;
+            });
 
             // ---------- Ajustes ----------
             Bridge.On("settings.get", a => Prefs.ToDictionary(kv => kv.Key, kv => kv.Value is bool ? (object)Settings.GetBool(kv.Key, (bool)kv.Value) : Settings.Get(kv.Key, (string)kv.Value)));

@@ -327,6 +327,38 @@ page('system', 'Sistema', async el => {
       result));
 });
 
+// ---------- Automações e processos ----------
+const prios = [[0, 'Padrão'], [1, 'Baixa'], [5, 'Abaixo do normal'], [2, 'Normal'], [6, 'Acima do normal'], [3, 'Alta']];
+page('auto', 'Automações e processos', async el => {
+  const [au, la] = await Promise.all([call('auto.list'), call('lasso.get')]);
+  const again = () => show('auto', true);
+  const f = { exe: h('input', { type: 'text', placeholder: 'jogo.exe' }), priority: h('select', {}, prios.map(([v, t]) => h('option', { value: v }, t))),
+    cpu: h('select', {}, [[0, 'Todos os núcleos'], [1, 'Só núcleos P'], [2, 'Sem o núcleo 0']].map(([v, t]) => h('option', { value: v }, t))),
+    io: h('input', { type: 'checkbox' }), noEco: h('input', { type: 'checkbox' }) };
+  const edit = r => { f.exe.value = r.exe; f.priority.value = r.priority; f.cpu.value = r.cpu; f.io.checked = r.io; f.noEco.checked = r.noEco; };
+  const opt = (key, label, desc, on) => row(label, desc, sw(on, v => call('lasso.option', { key, on: v })));
+  el.append(
+    card('Automações', btn('Ligar as recomendadas', async () => { toast({ title: 'Automações', msg: (await call('auto.recommended')) + ' ligadas', kind: 'ok' }); again(); }, 'main'),
+      au.all.map(x => row(h('span', {}, x.name, x.pro ? h('span', { class: 'badge pro' }, 'PRO') : null),
+        h('span', {}, x.desc, h('div', {}, (x.last ? 'Última vez: ' + when(x.last) : '') + (x.next ? ' · próxima: ' + when(x.next) : ''))),
+        h('span', {}, x.interval ? h('select', { onchange: e => call('auto.every', { id: x.id, min: +e.target.value }).then(again) },
+            x.options.map(m => h('option', { value: m, selected: m === x.every }, m < 60 ? m + ' min' : m < 1440 ? m / 60 + ' h' : m / 1440 + ' dia(s)'))) : null,
+          x.runs ? btn('Rodar agora', async () => { toast({ title: x.name, msg: await call('auto.run', { id: x.id }), kind: 'ok' }); again(); }) : null,
+          sw(x.on, on => call('auto.set', { id: x.id, on }).then(again))))),
+      h('h2', {}, 'O que rodou'), au.history.length ? table([['Quando', l => l[0]], ['Automação', l => l[1]], ['Resultado', l => l[2]]], au.history) : h('p', { class: 'dim' }, 'Nada ainda.')),
+    card('Regras de processo', h('p', { class: 'dim' }, la.cpu),
+      table([['Programa', r => r.exe], ['Prioridade', r => r.priorityName], ['Núcleos', r => r.cpuName], ['Disco alto', r => yes(r.io)], ['Sem modo eco', r => yes(r.noEco)],
+        ['', r => h('span', {}, btn('Editar', () => edit(r)), btn('Tirar', () => call('lasso.remove', { exe: r.exe }).then(again)))]], la.rules),
+      h('div', { class: 'kv' }, h('span', {}, 'Programa'), f.exe, h('span', {}, 'Prioridade'), f.priority, h('span', {}, 'Núcleos'), f.cpu,
+        h('span', {}, 'Prioridade alta de disco'), f.io, h('span', {}, 'Fora do modo eficiência'), f.noEco),
+      btn('Salvar regra', () => call('lasso.set', { exe: f.exe.value, priority: +f.priority.value, cpu: +f.cpu.value, io: f.io.checked, noEco: f.noEco.checked }).then(again), 'main')),
+    card('Modo Foco', opt('focus', 'Modo Foco', 'Com um jogo aberto: jogo em prioridade alta e fora do modo eficiência.', la.focus),
+      opt('proBalance', 'Segurar quem pesa', 'Programa de fundo que passa de 8% de CPU fica em prioridade baixa até se acalmar.', la.proBalance),
+      opt('launchers', 'Launchers quietos', 'Epic, Steam, Riot e outros em prioridade baixa enquanto você joga.', la.launchers),
+      la.hybrid ? opt('pcores', 'Jogo só nos núcleos P', null, la.pcores) : null,
+      h('p', { class: 'dim' }, la.game ? 'Focando em ' + la.game + '. Segurando: ' + (la.contained.join(', ') || 'ninguém') : 'Nenhum jogo em foco agora.')));
+});
+
 // ---------- Ajustes ----------
 page('settings', 'Ajustes', async el => {
   const s = await call('settings.get');
