@@ -35,6 +35,18 @@ namespace Ixnero
                 { "ramUsed", s.RamUsed }, { "timer", s.Timer }, { "applied", s.Applied }, { "when", J.ToMs(s.When) } };
         }
 
+        static System.Threading.CancellationTokenSource login;
+
+        static Dictionary<string, object> UserView()
+        {
+            var u = Discord.User;
+            if (u == null) return null;
+            ulong id;
+            string avatar = !string.IsNullOrEmpty(u.Avatar) ? "https://cdn.discordapp.com/avatars/" + u.Id + "/" + u.Avatar + ".png?size=128"
+                : "https://cdn.discordapp.com/embed/avatars/" + ((ulong.TryParse(u.Id, out id) ? id >> 22 : 0) % 6) + ".png";
+            return new Dictionary<string, object> { { "id", u.Id }, { "name", string.IsNullOrEmpty(u.GlobalName) ? u.Username : u.GlobalName }, { "avatar", avatar } };
+        }
+
         static AutoDef Auto(Args a)
         {
             var x = Automations.Find(a.S("id"));
@@ -393,6 +405,41 @@ namespace Ixnero
                 }
                 return null;
             });
+
+            // ---------- Conta ----------
+            Bridge.On("account.get", a => new Dictionary<string, object> { { "user", UserView() }, { "license", Lic.View() }, { "hwid", Hwid.Get() } });
+            Bridge.On("account.login", a =>
+            {
+                var cts = new System.Threading.CancellationTokenSource();
+                login = cts;
+                string err = Discord.Login(cts.Token);
+                if (err == "cancel") throw new UserError("Login cancelado.");
+                if (err != null) throw new UserError(err);
+                switch (Discord.Verify())
+                {
+                    case MemberStatus.Member: break;
+                    case MemberStatus.NotMember: throw new UserError("Entre no servidor do Hippo no Discord e tente de novo.");
+                    case MemberStatus.Offline: throw new UserError("Sem conexão com o Discord. Tente de novo.");
+                    default: throw new UserError("O Discord não aceitou o acesso. Tente entrar de novo.");
+                }
+                Bg.Run(() => Lic.Recheck());
+                return UserView();
+            });
+            Bridge.On("account.cancel", a => { var c = login; if (c != null) c.Cancel(); return null; });
+            Bridge.On("account.logout", a => { Discord.Forget(); return null; });
+            Bridge.On("license.activate", a =>
+            {
+                string key = a.S("key").Trim();
+                if (key.Length == 0) throw new UserError("Cole a sua key.");
+                var c = Cloud.Check(key, License.IsHippo(key), true);
+                if (!c.Ok) throw new UserError(string.IsNullOrEmpty(c.Reason) ? "Key não aceita." : c.Reason);
+                License.Save(key);
+                Lic.State = c;
+                Bridge.Emit("license", Lic.View());
+                return Lic.View();
+            });
+            Bridge.On("license.remove", a => { License.Remove(); Lic.State = null; Bridge.Emit("license", Lic.View()); return Lic.View(); });
+            Bridge.On("license.recheck", a => { Lic.Recheck(); return Lic.View(); });
 
             // ---------- Ajustes ----------
             Bridge.On("settings.get", a => Prefs.ToDictionary(kv => kv.Key, kv => kv.Value is bool ? (object)Settings.GetBool(kv.Key, (bool)kv.Value) : Settings.Get(kv.Key, (string)kv.Value)));

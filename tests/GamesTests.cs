@@ -111,7 +111,10 @@ namespace Hippo.Tests
         [Fact]
         public void LaunchWithoutProOpensWithoutBoost()
         {
-            Data("fn.launch", A("boost", true));
+            string path = Environment.GetEnvironmentVariable("PATH");   // o "navegador" dos testes recebe o link da Epic
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(TestEnv.Repo, "tests", "browser") + ":" + path);
+            try { Data("fn.launch", A("boost", true)); }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
             Assert.False(Booster.Active);
             var r = TestEnv.Call("vl.launch", A("boost", true));
             Assert.False((bool)r["ok"]);

@@ -13,6 +13,7 @@ namespace Hippo.Tests
     public static class TestEnv
     {
         public const string Root = "/tmp/hippo-tests";
+        public static readonly string Repo;
 
         static TestEnv()
         {
@@ -24,7 +25,8 @@ namespace Hippo.Tests
             // as ferramentas do Windows vêm de stubs/bin
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs", "bin"))) dir = dir.Parent;
-            if (dir != null) Environment.SetEnvironmentVariable("PATH", Path.Combine(dir.FullName, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Repo = dir.FullName;
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Commands.Register();
         }
 

@@ -67,7 +67,13 @@ namespace Ixnero
         public static void Open(string target)
         {
             try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
-            catch (Exception e) { Log.Write("Abrir " + target + ": " + e.Message); }
+            catch (Exception e)
+            {
+                // fora do Windows o Mono nem sempre acha quem abre o endereço: o xdg-open abre o padrão
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    try { Process.Start(new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false }); return; } catch { }
+                Log.Write("Abrir " + target + ": " + e.Message);
+            }
         }
     }
 }

@@ -16,7 +16,9 @@ namespace Ixnero
     // then member/guild check via /users/@me/guilds/{guild}/member.
     public static class Discord
     {
-        const string Api = "https://discord.com/api/v10";
+        // endereço do Discord (setting "discord.url"; o padrão é o de verdade)
+        static string Base { get { return Settings.Get("discord.url", "https://discord.com").TrimEnd('/'); } }
+        static string Api { get { return Base + "/api/v10"; } }
 
         public static string Token;
         public static DateTime TokenExpires;
@@ -98,7 +100,7 @@ namespace Ixnero
         public static string Login(CancellationToken ct)
         {
             string state = Guid.NewGuid().ToString("N");
-            string url = "https://discord.com/oauth2/authorize?client_id=YOUR_DISCORD_CLIENT_ID&response_type=token&redirect_uri=" + Uri.EscapeDataString(RedirectUri)
+            string url = Base + "/oauth2/authorize?client_id=YOUR_DISCORD_CLIENT_ID&response_type=token&redirect_uri=" + Uri.EscapeDataString(RedirectUri)
                 + "&scope=" + Uri.EscapeDataString("identify guilds.members.read") + "&state=" + state + "&prompt=none";
             var listeners = new List<TcpListener>();
             try

@@ -359,6 +359,27 @@ page('auto', 'Automações e processos', async el => {
       h('p', { class: 'dim' }, la.game ? 'Focando em ' + la.game + '. Segurando: ' + (la.contained.join(', ') || 'ninguém') : 'Nenhum jogo em foco agora.')));
 });
 
+// ---------- Conta ----------
+const plans = { free: 'Grátis', keygen: 'Key do PC', monthly: 'Mensal' };
+page('account', 'Conta', async el => {
+  const d = await call('account.get');
+  const lic = d.license;
+  badge(lic);
+  const again = () => show('account', true);
+  const key = h('input', { type: 'text', placeholder: 'HIPPO-XXXXX-XXXXX-XXXXX-XXXXX ou IXNERO-...', style: 'width:70%' });
+  const hwid = h('input', { type: 'text', value: d.hwid, readonly: true, onclick: e => e.target.select() });
+  el.append(
+    card('Discord', d.user ? row(h('span', {}, h('img', { src: d.user.avatar, width: 32, height: 32, style: 'border-radius:50%;vertical-align:middle' }), ' ', d.user.name), 'ID ' + d.user.id,
+        btn('Sair', () => call('account.logout').then(again)))
+      : h('div', {}, h('p', { class: 'dim' }, 'Entre com o Discord pra usar a sua assinatura.'),
+        btn('Entrar com Discord', () => call('account.login').then(again), 'main'), btn('Cancelar', () => call('account.cancel')))),
+    card('Este PC', row('ID do PC', 'Mande este código pra receber uma key deste PC.', hwid)),
+    card('Plano', kv([['Plano', lic.pro ? 'PRO · ' + (plans[lic.plan] || lic.plan) : 'Grátis'], ['Situação', lic.status + (lic.offline ? ' (sem conexão, usando a última conferência)' : '')],
+        ['Key', lic.key || '-'], ['Validade', lic.lifetime ? 'vitalícia' : when(lic.expires)]]), lic.reason ? h('p', { class: 'warn' }, lic.reason) : null,
+      h('div', {}, key, btn('Ativar', () => call('license.activate', { key: key.value }).then(again), 'main')),
+      lic.key ? btn('Remover', () => call('license.remove').then(again)) : null, lic.key ? btn('Verificar de novo', () => call('license.recheck').then(again)) : null));
+});
+
 // ---------- Ajustes ----------
 page('settings', 'Ajustes', async el => {
   const s = await call('settings.get');

@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Numerics;
+using System.Threading;
+using Ixnero;
+using Xunit;
+
+namespace Hippo.Tests
+{
+    // Conta: login do Discord pelo substituto de stubs/Services e a licença, que continua valendo
+    public class AccountTests : IDisposable
+    {
+        static Process services;
+        readonly string path;
+
+        public AccountTests()
+        {
+            TestEnv.Init();
+            if (services == null)
+            {
+                string exe = Path.Combine(TestEnv.Repo, "stubs", "Services", "bin", "Debug", "net48", "HippoServices.exe");
+                services = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" 47820") { UseShellExecute = false, RedirectStandardOutput = true });
+                services.StandardOutput.ReadLine();   // no ar
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { services.Kill(); } catch { } };
+            }
+            Settings.Set("discord.url", "http://127.0.0.1:47820");
+            Settings.Set("cloud.url", "http://127.0.0.1:47820");
+            path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(TestEnv.Repo, "tests", "browser") + ":" + path);
+        }
+
+        public void Dispose() { Environment.SetEnvironmentVariable("PATH", path); }
+
+        static Dictionary<string, object> A(params object[] kv)
+        {
+            var d = new Dictionary<string, object>();
+            for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
+            return d;
+        }
+        static object Data(string cmd, Dictionary<string, object> args = null)
+        {
+            var r = TestEnv.Call(cmd, args);
+            Assert.True((bool)r["ok"], cmd + ": " + (r.ContainsKey("error") ? r["error"] : ""));
+            return r["data"];
+        }
+        static string Error(string cmd, Dictionary<string, object> args = null)
+        {
+            var r = TestEnv.Call(cmd, args);
+            Assert.False((bool)r["ok"]);
+            return (string)r["error"];
+        }
+
+        [Fact]
+        public void LoginShowsTheUserSurvivesARestartAndLogoutForgets()
+        {
+            var u = (Dictionary<string, object>)Data("account.login");
+            Assert.Equal("jogador", u["name"]);
+            var acc = (Dictionary<string, object>)Data("account.get");
+            Assert.Equal(u["id"], ((Dictionary<string, object>)acc["user"])["id"]);
+            Assert.Equal(19, ((string)acc["hwid"]).Length);
+            Discord.User = null; Discord.Token = null;   // "reinício"
+            Assert.True(Discord.LoadSaved());
+            Assert.Equal("jogador", Discord.User.Username);
+            Data("account.logout");
+            Assert.Null(((Dictionary<string, object>)Data("account.get"))["user"]);
+            Assert.False(Discord.LoadSaved());
+        }
+
+        [Fact]
+        public void LoginCanBeCancelled()
+        {
+            Settings.Set("discord.url", "http://127.0.0.1:47821");   // ninguém responde: o login fica esperando
+            string err = null;
+            var t = new Thread(() => err = Error("account.login"));
+            t.Start();
+            Thread.Sleep(500);
+            Data("account.cancel");
+            Assert.True(t.Join(5000));
+            Assert.Equal("Login cancelado.", err);
+        }
+
+        [Fact]
+        public void NoKeyIsAcceptedAndThePlanStaysFree()
+        {
+            Assert.Equal("Cole a sua key.", Error("license.activate", A("key", " ")));
+            Assert.Contains("formato inválido", Error("license.activate", A("key", "IXNERO-abc!")));
+            Assert.Contains("formato inválido", Error("license.activate", A("key", "HIPPO-1234")));
+            var blob = new byte[68]; blob[0] = 1;
+            Assert.Contains("não é válida para este PC", Error("license.activate", A("key", License.Prefix + License.B64Url(blob))));
+            const string hippo = "HIPPO-ACDEF-HJKMN-PRTWX-Y3467";
+            Assert.Contains("Discord", Error("license.activate", A("key", hippo)));   // sem login não dá pra conferir
+            Data("account.login");
+            try { Assert.Equal("Key não encontrada.", Error("license.activate", A("key", hippo))); }   // o servidor recusa
+            finally { Data("account.logout"); }
+            Assert.Null(License.Stored());
+            Assert.False(Lic.Pro);
+            Assert.Equal("none", ((Dictionary<string, object>)Data("license.recheck"))["status"]);
+            Assert.Equal("free", ((Dictionary<string, object>)Data("license.remove"))["plan"]);
+        }
+
+        [Fact]
+        public void LicenseCheckFormatsAndRefusals()
+        {
+            // um par de chaves só do teste: o app nunca aceita estas keys (a chave pública dele é outra)
+            var d = BigInteger.Parse("4242424242424242424242424242");
+            BigInteger qx, qy; Ecc.PublicFromPrivate(d, out qx, out qy);
+            const string pc = "ACDE-FHJK-MNPR-TWXY";
+            Assert.True(License.Check(License.Create(pc, 0, 0, d), pc, qx, qy).Valid);
+            var life = License.Check(License.CreateUntil(pc, null, 3, d), pc, qx, qy);
+            Assert.True(life.Valid && life.Lifetime && life.Flags == 3);
+            Assert.Contains("venceu", License.Check(License.CreateUntil(pc, DateTime.UtcNow.AddHours(-2), 0, d), pc, qx, qy).Error);
+            Assert.Contains("não é válida para este PC", License.Check(License.Create(pc, 30, 0, d), "ACDE-FHJK-MNPR-TWXA", qx, qy).Error);
+            Assert.False(License.Check(License.Create(pc, 30, 0, d)).Valid);   // com a chave pública do app
+            Assert.Equal("HIPPO-ACDEF-HJKMN-PRTWX-Y3467", License.NormalizeHippo(" hippo acdef-hjkmn prtwx y3467 "));
+            Assert.Equal("", License.NormalizeHippo("HIPPO-ACDEF"));
+            Assert.Equal("HIPPO-ACDEF-•••••-•••••-Y3467", License.Masked("HIPPO-ACDEF-HJKMN-PRTWX-Y3467"));
+            Assert.Equal("IXNERO-abcdef•••wxyz", License.Masked("IXNERO-abcdefghijklmnopqrstuvwxyz"));
+            Assert.Equal("ACDE-FHJK-MNPR-TWXY", Hwid.Normalize("acde fhjk-mnpr.twxy"));
+            Assert.False(Hwid.LooksValid("ACDE-FHJK"));
+        }
+
+        [Fact]
+        public void RecheckKeepsACachedLicenceThroughItsGraceWhileOffline()
+        {
+            const string hippo = "HIPPO-ACDEF-HJKMN-PRTWX-Y3467";
+            License.Save(hippo);
+            Settings.Set("cloud.url", "http://127.0.0.1:1");   // servidor fora do ar
+            Discord.User = new DiscordUser { Id = "1", Username = "x" }; Discord.Token = "t";
+            try
+            {
+                var cached = new CloudCheck { Status = CloudStatus.Active, Ok = true, GraceUntil = DateTime.UtcNow.AddDays(1), Expires = DateTime.UtcNow.AddDays(20) };
+                Lic.State = cached;
+                Assert.Same(cached, Lic.Recheck());
+                Assert.True(Lic.Pro);
+                Assert.Equal("active", Lic.View()["status"]);
+                cached.GraceUntil = DateTime.UtcNow.AddMinutes(-1);   // a carência acabou
+                Assert.Equal(CloudStatus.Offline, Lic.Recheck().Status);
+                Assert.False(Lic.Pro);
+                Assert.Equal("offline", Lic.View()["status"]);
+                Lic.State = null;
+                Assert.Equal("checking", Lic.View()["status"]);
+            }
+            finally { Lic.State = null; License.Remove(); Discord.User = null; Discord.Token = null; }
+            Assert.Equal("none", Lic.View()["status"]);
+            Assert.Equal("free", Lic.View()["plan"]);
+        }
+    }
+}
