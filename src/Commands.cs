@@ -411,7 +411,8 @@ namespace Ixnero
             Bridge.On("account.login", a =>
             {
                 var cts = new System.Threading.CancellationTokenSource();
-                login = cts;
+                var old = System.Threading.Interlocked.Exchange(ref login, cts);
+                if (old != null) { old.Cancel(); System.Threading.Thread.Sleep(300); }   // o login anterior solta a porta
                 string err = Discord.Login(cts.Token);
                 if (err == "cancel") throw new UserError("Login cancelado.");
                 if (err != null) throw new UserError(err);
