@@ -152,6 +152,8 @@ namespace Ixnero
                         total++;
                         bool done = job.Run(job.Add(t.Name, "sliders"), () =>
                         {
+                            t.Refresh();
+                            if (t.State == TweakState.NA) return "não se aplica neste PC";
                             t.Busy = true;
                             try { if (!t.Apply()) throw new UserError(t.LastError ?? "não aplicou"); }
                             finally { t.Busy = false; }
