@@ -7,25 +7,31 @@ using System.Numerics;
 using System.Threading;
 using Ixnero;
 using Xunit;
+using static Hippo.Tests.TestEnv;
 
 namespace Hippo.Tests
 {
-    // Conta: login do Discord pelo substituto de stubs/Services e a licença, que continua valendo
-    public class AccountTests : IDisposable
+    // o substituto do Discord e do servidor de licenças (stubs/Services), no ar durante os testes da Conta
+    public class ServicesFixture : IDisposable
     {
-        static Process services;
+        readonly Process p;
+        public ServicesFixture()
+        {
+            string exe = Path.Combine(TestEnv.Repo, "stubs", "Services", "bin", "Debug", "net48", "HippoServices.exe");
+            p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" 47820") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            if (p.StandardOutput.ReadLine() == null) throw new InvalidOperationException("stubs/Services não subiu: " + p.StandardError.ReadToEnd());
+        }
+        public void Dispose() { try { p.Kill(); } catch { } }
+    }
+
+    // Conta: login do Discord pelo substituto de stubs/Services e a licença, que continua valendo
+    public class AccountTests : IClassFixture<ServicesFixture>, IDisposable
+    {
         readonly string path;
 
         public AccountTests()
         {
             TestEnv.Init();
-            if (services == null)
-            {
-                string exe = Path.Combine(TestEnv.Repo, "stubs", "Services", "bin", "Debug", "net48", "HippoServices.exe");
-                services = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" 47820") { UseShellExecute = false, RedirectStandardOutput = true });
-                services.StandardOutput.ReadLine();   // no ar
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { services.Kill(); } catch { } };
-            }
             Settings.Set("discord.url", "http://127.0.0.1:47820");
             Settings.Set("cloud.url", "http://127.0.0.1:47820");
             path = Environment.GetEnvironmentVariable("PATH");
@@ -34,18 +40,13 @@ namespace Hippo.Tests
 
         public void Dispose() { Environment.SetEnvironmentVariable("PATH", path); }
 
-        static Dictionary<string, object> A(params object[] kv)
+        // o login espera o navegador até 10 min: no teste, desiste em 20 s
+        static Dictionary<string, object> Login()
         {
-            var d = new Dictionary<string, object>();
-            for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-            return d;
+            using (new Timer(_ => TestEnv.Call("account.cancel"), null, 20000, Timeout.Infinite))
+                return (Dictionary<string, object>)Data("account.login");
         }
-        static object Data(string cmd, Dictionary<string, object> args = null)
-        {
-            var r = TestEnv.Call(cmd, args);
-            Assert.True((bool)r["ok"], cmd + ": " + (r.ContainsKey("error") ? r["error"] : ""));
-            return r["data"];
-        }
+
         static string Error(string cmd, Dictionary<string, object> args = null)
         {
             var r = TestEnv.Call(cmd, args);
@@ -56,7 +57,7 @@ namespace Hippo.Tests
         [Fact]
         public void LoginShowsTheUserSurvivesARestartAndLogoutForgets()
         {
-            var u = (Dictionary<string, object>)Data("account.login");
+            var u = Login();
             Assert.Equal("jogador", u["name"]);
             var acc = (Dictionary<string, object>)Data("account.get");
             Assert.Equal(u["id"], ((Dictionary<string, object>)acc["user"])["id"]);
@@ -92,7 +93,7 @@ namespace Hippo.Tests
             Assert.Contains("não é válida para este PC", Error("license.activate", A("key", License.Prefix + License.B64Url(blob))));
             const string hippo = "HIPPO-ACDEF-HJKMN-PRTWX-Y3467";
             Assert.Contains("Discord", Error("license.activate", A("key", hippo)));   // sem login não dá pra conferir
-            Data("account.login");
+            Login();
             try { Assert.Equal("Key não encontrada.", Error("license.activate", A("key", hippo))); }   // o servidor recusa
             finally { Data("account.logout"); }
             Assert.Null(License.Stored());

@@ -8,6 +8,7 @@ using System.Threading;
 using Ixnero;
 using Microsoft.Win32;
 using Xunit;
+using static Hippo.Tests.TestEnv;
 
 namespace Hippo.Tests
 {
@@ -16,25 +17,6 @@ namespace Hippo.Tests
     {
         public AutoTests() { TestEnv.Init(); }
 
-        static Dictionary<string, object> A(params object[] kv)
-        {
-            var d = new Dictionary<string, object>();
-            for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-            return d;
-        }
-        static object Data(string cmd, Dictionary<string, object> args = null)
-        {
-            var r = TestEnv.Call(cmd, args);
-            Assert.True((bool)r["ok"], cmd + ": " + (r.ContainsKey("error") ? r["error"] : ""));
-            return r["data"];
-        }
-        static Process Start(string name)
-        {
-            string exe = Path.Combine(TestEnv.Root, "tmp", name);
-            File.Copy("/bin/sleep", exe, true);
-            Process.Start("chmod", "+x " + exe).WaitForExit();
-            return Process.Start(exe, "60");
-        }
         static void ResetTick() { typeof(Automations).GetField("lastTick", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue); }
         static void MakeDue(string id) { Settings.Set("auto." + id + ".last", DateTime.UtcNow.AddDays(-30).Ticks.ToString()); }
 
@@ -106,7 +88,7 @@ namespace Hippo.Tests
             Automations.SetOn(Automations.Find("guard"), true);
             MakeDue("dns"); MakeDue("guard");
             var guardBefore = Automations.Last(Automations.Find("guard"));
-            var p = Start("cs2");
+            var p = Sleeper("cs2");
             try
             {
                 Thread.Sleep(2200);
@@ -147,7 +129,7 @@ namespace Hippo.Tests
         public void LassoRuleWritesIfeoSetsPriorityAndRemovesBack()
         {
             const string key = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\hippo-lasso.exe\PerfOptions";
-            var p = Start("hippo-lasso");
+            var p = Sleeper("hippo-lasso");
             try
             {
                 Thread.Sleep(200);

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using Ixnero;
 using Xunit;
+using static Hippo.Tests.TestEnv;
 
 namespace Hippo.Tests
 {
@@ -14,26 +15,7 @@ namespace Hippo.Tests
     {
         public BoostTests() { TestEnv.Init(); }
 
-        static Dictionary<string, object> A(params object[] kv)
-        {
-            var d = new Dictionary<string, object>();
-            for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-            return d;
-        }
-        static object Data(string cmd, Dictionary<string, object> args = null)
-        {
-            var r = TestEnv.Call(cmd, args);
-            Assert.True((bool)r["ok"], cmd + ": " + (r.ContainsKey("error") ? r["error"] : ""));
-            return r["data"];
-        }
 
-        // um processo com nome de jogo conhecido (cópia do sleep chamada cs2)
-        static Process FakeGame(string name = "cs2")
-        {
-            string exe = Path.Combine(TestEnv.Root, "tmp", name);
-            if (!File.Exists(exe)) { File.Copy("/bin/sleep", exe); Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit(); }
-            return Process.Start(new ProcessStartInfo(exe, "120") { UseShellExecute = false });
-        }
 
         [Fact]
         public void BoostOnIsProAndOffSwitchesOff()
@@ -79,7 +61,7 @@ namespace Hippo.Tests
         [Fact]
         public void ScanKeepAndCloseFollowTheRules()
         {
-            using (var p = FakeGame("hippo-bg-test"))
+            using (var p = Sleeper("hippo-bg-test"))
             {
                 try
                 {
@@ -106,7 +88,7 @@ namespace Hippo.Tests
         public void GameTickFollowsTheGame()
         {
             Booster.AutoGame = true;
-            var p = FakeGame();
+            var p = Sleeper("cs2");
             try
             {
                 Thread.Sleep(2200);

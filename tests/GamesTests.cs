@@ -6,6 +6,7 @@ using System.Threading;
 using Ixnero;
 using Microsoft.Win32;
 using Xunit;
+using static Hippo.Tests.TestEnv;
 
 namespace Hippo.Tests
 {
@@ -20,18 +21,6 @@ namespace Hippo.Tests
             Settings.Set("net.probe", "127.0.0.1");
         }
 
-        static Dictionary<string, object> A(params object[] kv)
-        {
-            var d = new Dictionary<string, object>();
-            for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-            return d;
-        }
-        static object Data(string cmd, Dictionary<string, object> args = null)
-        {
-            var r = TestEnv.Call(cmd, args);
-            Assert.True((bool)r["ok"], cmd + ": " + (r.ContainsKey("error") ? r["error"] : ""));
-            return r["data"];
-        }
         // o formulário volta do painel como JSON
         static Dictionary<string, object> Settings_(object o) { var js = new System.Web.Script.Serialization.JavaScriptSerializer(); return js.Deserialize<Dictionary<string, object>>(js.Serialize(o)); }
 
@@ -190,9 +179,7 @@ namespace Hippo.Tests
             Data("games.add", A("path", exe + ".exe"));
             Assert.Contains(exe + ".exe", (List<string>)Data("games.list"));
             Assert.False((bool)TestEnv.Call("games.add", A("path", @"C:\Jogos\leia-me.txt"))["ok"]);
-            File.Copy("/bin/sleep", exe, true);
-            System.Diagnostics.Process.Start("chmod", "+x " + exe).WaitForExit();
-            var p = System.Diagnostics.Process.Start(exe, "30");
+            var p = Sleeper("hippo-meujogo");
             try { Thread.Sleep(2200); Assert.Equal("hippo-meujogo", Booster.RunningGame()); }
             finally { p.Kill(); }
             Data("games.remove", A("path", exe + ".exe"));

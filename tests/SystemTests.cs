@@ -6,6 +6,7 @@ using System.Threading;
 using Ixnero;
 using Microsoft.Win32;
 using Xunit;
+using static Hippo.Tests.TestEnv;
 
 namespace Hippo.Tests
 {
@@ -15,18 +16,6 @@ namespace Hippo.Tests
         const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
         public SystemTests() { TestEnv.Init(); }
 
-        static Dictionary<string, object> A(params object[] kv)
-        {
-            var d = new Dictionary<string, object>();
-            for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-            return d;
-        }
-        static object Data(string cmd, Dictionary<string, object> args = null)
-        {
-            var r = TestEnv.Call(cmd, args);
-            Assert.True((bool)r["ok"], cmd + ": " + (r.ContainsKey("error") ? r["error"] : ""));
-            return r["data"];
-        }
 
         [Fact]
         public void StartupListsRunEntriesAndSwitchesThemOff()

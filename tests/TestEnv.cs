@@ -42,5 +42,30 @@ namespace Hippo.Tests
         {
             return Bridge.Invoke(cmd, new Args(args));
         }
+
+        // argumentos como o painel manda: A("chave", valor, ...)
+        public static Dictionary<string, object> A(params object[] kv)
+        {
+            var d = new Dictionary<string, object>();
+            for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
+            return d;
+        }
+
+        // a resposta de um comando que tem de dar certo
+        public static object Data(string cmd, Dictionary<string, object> args = null)
+        {
+            var r = Call(cmd, args);
+            Xunit.Assert.True((bool)r["ok"], cmd + ": " + (r.ContainsKey("error") ? r["error"] : ""));
+            return r["data"];
+        }
+
+        // um processo com o nome pedido (cópia do sleep), como um jogo ou programa aberto
+        public static System.Diagnostics.Process Sleeper(string name)
+        {
+            string exe = Path.Combine(Root, "tmp", name);
+            File.Copy("/bin/sleep", exe, true);
+            System.Diagnostics.Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
+            return System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, "120") { UseShellExecute = false });
+        }
     }
 }

@@ -5,6 +5,7 @@ using System.Threading;
 using Ixnero;
 using Microsoft.Win32;
 using Xunit;
+using static Hippo.Tests.TestEnv;
 
 namespace Hippo.Tests
 {
@@ -14,7 +15,6 @@ namespace Hippo.Tests
         const string Iface = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\{hippo-test}";
         public TweakTests() { TestEnv.Init(); }
 
-        static Dictionary<string, object> A(string k, object v) { return new Dictionary<string, object> { { k, v } }; }
         static Tweak Find(string id) { return Catalog.All.First(t => t.Id == id); }
         static void WaitIdle(Tweak t) { for (int i = 0; i < 200 && (t.Busy || t.State == TweakState.NA && i < 5); i++) Thread.Sleep(25); Thread.Sleep(50); for (int i = 0; i < 200 && t.Busy; i++) Thread.Sleep(25); }
 
