@@ -65,11 +65,14 @@ namespace Ixnero
         // o formulário de config do jogo vem como dicionário com os nomes dos campos
         static T Form<T>(Args a) { return new System.Web.Script.Serialization.JavaScriptSerializer().ConvertToType<T>(a.O("settings")); }
 
+        // o Boost com as opções escolhidas na página
+        static BoostResult Activate() { return Booster.Activate(Settings.GetBool("boost.kill", true), Settings.GetBool("boost.ram", true), Settings.GetBool("boost.timer", true)); }
+
         // abrir o jogo com Boost: só no PRO
         static void BoostFor(string game, Args a)
         {
             if (!a.B("boost") || !Lic.Pro) return;
-            Booster.Activate(Settings.GetBool("boost.kill", true), Settings.GetBool("boost.ram", true), Settings.GetBool("boost.timer", true));
+            Activate();
             Booster.BeginSession(game);
         }
 
@@ -174,7 +177,7 @@ namespace Ixnero
             Bridge.On("boost.on", a =>
             {
                 if (!Lic.Pro) throw new UserError("Boost é do Hippo PRO", "pro");
-                var r = Booster.Activate(Settings.GetBool("boost.kill", true), Settings.GetBool("boost.ram", true), Settings.GetBool("boost.timer", true));
+                var r = Activate();
                 Toast.Show("Boost ligado", r.Killed + " apps fechados · " + Fmt.Size(r.RamFreed) + " de RAM · timer " + r.TimerMs.ToString("0.0") + " ms" + (r.Paused > 0 ? " · " + r.Paused + " serviços pausados" : ""), "ok");
                 return null;
             });

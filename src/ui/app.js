@@ -94,6 +94,7 @@ function jobPanel(j) {
     h('div', { class: 'bar' }, h('i', { style: 'width:' + Math.round(j.progress * 100) + '%' })),
     h('ul', { class: 'steps' }, j.steps.map(s => h('li', { class: s.state === 4 ? 'err' : s.state === 2 ? 'ok' : '' }, icons[s.state] + ' ' + s.name, s.detail ? h('small', {}, s.detail) : null))),
     j.summary ? h('p', {}, j.summary) : null,
+    j.notes.length ? h('ul', { class: 'dim' }, j.notes.map(n => h('li', {}, n))) : null,
     j.reboot ? h('p', { class: 'warn' }, 'Reinicie o PC pra tudo entrar em vigor.') : null,
     j.done ? h('button', { class: 'main', onclick: () => o.classList.add('hidden') }, 'Fechar') : null));
   o.classList.remove('hidden');

@@ -127,11 +127,12 @@ namespace Microsoft.Web.WebView2.Core
             if (listener == null)
             {
                 string port = Environment.GetEnvironmentVariable("HIPPO_WEBVIEW_PORT");
+                string root = "http://127.0.0.1:" + (string.IsNullOrEmpty(port) ? "7474" : port);
                 listener = new HttpListener();
-                listener.Prefixes.Add("http://127.0.0.1:" + (string.IsNullOrEmpty(port) ? "7474" : port) + "/");
+                listener.Prefixes.Add(root + "/");
                 listener.Start();
                 new Thread(Accept) { IsBackground = true, Name = "webview2-substituto" }.Start();
-                Address = listener.Prefixes.GetEnumerator().MoveNext() ? "http://127.0.0.1:" + (string.IsNullOrEmpty(port) ? "7474" : port) + u.PathAndQuery : null;
+                Address = root + u.PathAndQuery;
                 Console.WriteLine("Hippo Optimizer: abra a interface em " + Address);
                 AddressChanged?.Invoke(Address);
             }
@@ -233,7 +234,6 @@ namespace Microsoft.Web.WebView2.Core
         {
             var l = listener; listener = null;
             try { if (l != null) l.Close(); } catch { }
-            if (ProcessFailed == null && NewWindowRequested == null) { }
         }
     }
 }
