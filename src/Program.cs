@@ -23,11 +23,11 @@ namespace Ixnero
 
             SysInfo.LoadStatic();
             Bg.Run(SysInfo.LoadSlow);
-            Booster.AutoGame = Settings.GetBool("autogame", false);
             Booster.AutoRam = Settings.GetBool("autoram", false);
             Guarded("MemTools.RecoverFrozen", MemTools.RecoverFrozen);
             Guarded("Discord.LoadSaved", () => Discord.LoadSaved());
             Guarded("Lic.Boot", Lic.Boot);
+            Booster.AutoGame = Lic.Pro && Settings.GetBool("autogame", false);   // "Boost quando o jogo abrir" é do PRO
             Guarded("Automations.Boot", Automations.Boot);
             Commands.Register();
             Bg.Run(() => Stats.EnsureBaseline(null));

@@ -319,8 +319,8 @@ namespace Ixnero
             int voltaram = 0;
             foreach (string id in quais)
             {
-                Tweak t = Catalog.All.FirstOrDefault(x => x.Id == id) ?? Fortnite.Tweaks.FirstOrDefault(x => x.Id == id);
-                if (t == null || t.Busy) continue;
+                Tweak t = Catalog.All.FirstOrDefault(x => x.Id == id) ?? Fortnite.Tweaks.FirstOrDefault(x => x.Id == id) ?? Valorant.Tweaks.FirstOrDefault(x => x.Id == id);
+                if (t == null || t.Busy || !Commands.Allowed(t)) continue;
                 try
                 {
                     t.Refresh();

@@ -103,6 +103,28 @@ namespace Hippo.Tests
         }
 
         [Fact]
+        public void OnlyA200AnswerMakesAKeyActive()
+        {
+            var l = new System.Net.HttpListener();
+            l.Prefixes.Add("http://127.0.0.1:47823/");
+            l.Start();
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                var ctx = l.GetContext();
+                byte[] b = System.Text.Encoding.UTF8.GetBytes("{\"status\":\"active\"}");
+                ctx.Response.StatusCode = 403;
+                ctx.Response.OutputStream.Write(b, 0, b.Length);
+                ctx.Response.Close();
+            });
+            Settings.Set("cloud.url", "http://127.0.0.1:47823");
+            Discord.User = new DiscordUser { Id = "1", Username = "x" }; Discord.Token = "t";
+            try { Assert.Equal("Key não aceita.", Error("license.activate", A("key", "HIPPO-ACDEF-HJKMN-PRTWX-Y3467"))); }
+            finally { l.Close(); Discord.User = null; Discord.Token = null; }
+            Assert.Null(License.Stored());
+            Assert.False(Lic.Pro);
+        }
+
+        [Fact]
         public void LicenseCheckFormatsAndRefusals()
         {
             // um par de chaves só do teste: o app nunca aceita estas keys (a chave pública dele é outra)

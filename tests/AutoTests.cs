@@ -105,14 +105,20 @@ namespace Hippo.Tests
         {
             var menu = Catalog.All.First(t => t.Id == "menu_delay");
             var kb = Catalog.All.First(t => t.Id == "keyboard_fast");
-            Assert.True(menu.Apply()); Assert.True(kb.Apply());
+            var vl = Valorant.Tweaks.First(t => t.Id == "vl_cpu");
+            const string ifeo = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\VALORANT-Win64-Shipping.exe\PerfOptions";
+            Assert.True(menu.Apply()); Assert.True(kb.Apply()); Assert.True(vl.Apply());
             Reg.Set("HKCU", @"Control Panel\Desktop", "MenuShowDelay", "400", RegistryValueKind.String);   // "o Windows Update desfez"
+            Reg.Delete("HKLM", ifeo, "CpuPriorityClass");
             kb.Revert();                                                                                 // o usuário desligou
+            Guard.Mark("ipv4_pref", true);                                                               // nível 4: no plano grátis fica de fora
             string msg = (string)Data("auto.run", A("id", "guard"));
-            Assert.Equal("1 ajuste(s) reaplicado(s)", msg);
+            Assert.Equal("2 ajuste(s) reaplicado(s)", msg);
             Assert.Equal("0", Reg.Get("HKCU", @"Control Panel\Desktop", "MenuShowDelay"));
+            Assert.Equal(3, Reg.Get("HKLM", ifeo, "CpuPriorityClass"));
+            Assert.Null(Reg.Get("HKLM", @"SYSTEM\CurrentControlSet\Services\Tcpip6\Parameters", "DisabledComponents"));
             Assert.Equal(TweakState.NotApplied, kb.State);
-            menu.Revert();
+            menu.Revert(); vl.Revert(); Guard.Mark("ipv4_pref", false);
         }
 
         [Fact]

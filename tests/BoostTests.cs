@@ -104,6 +104,29 @@ namespace Hippo.Tests
         }
 
         [Fact]
+        public void StartOnTheFreePlanLeavesTheAutoBoostOffWhenAGameOpens()
+        {
+            // o programa como o README inicia, com um perfil só dele e "autogame=1" de um PRO que venceu
+            string home = Path.Combine(Root, "start"), data = Path.Combine(home, ".local", "share", "Hippo Optimizer");
+            Directory.CreateDirectory(data);
+            File.WriteAllText(Path.Combine(data, "config.txt"), "autogame=1\n");
+            var si = new ProcessStartInfo("mono", "\"" + Path.Combine(Repo, "src", "bin", "Debug", "net48", "HippoOptimizer.exe") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            si.EnvironmentVariables["HOME"] = home;
+            si.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
+            si.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
+            si.EnvironmentVariables["HIPPO_WEBVIEW_PORT"] = "47830";
+            var game = Sleeper("TheFinals");
+            var app = Process.Start(si);
+            try
+            {
+                Assert.Contains("127.0.0.1:47830", app.StandardOutput.ReadLine());
+                Thread.Sleep(6000);
+                Assert.DoesNotContain("Boost ativado", File.ReadAllText(Path.Combine(data, "hippo.log")));
+            }
+            finally { app.Kill(); game.Kill(); }
+        }
+
+        [Fact]
         public void SessionVerdictsComeFromTheSamples()
         {
             Func<int[][], SessionReport> finish = samples =>

@@ -96,7 +96,7 @@ namespace Ixnero
             if (code >= 500 || d == null) return new CloudCheck { Status = CloudStatus.Error, Reason = reason ?? "O servidor de licenças respondeu " + code + "." };
             string st = d.TryGetValue("status", out o) ? (o as string ?? string.Empty).ToLowerInvariant() : string.Empty;
             var c = new CloudCheck { Reason = reason ?? string.Empty };
-            c.Status = code == 404 ? CloudStatus.Invalid : st == "active" ? CloudStatus.Active : st == "expired" ? CloudStatus.Expired : st == "revoked" ? CloudStatus.Revoked : CloudStatus.Invalid;
+            c.Status = code == 404 ? CloudStatus.Invalid : st == "active" && code == 200 ? CloudStatus.Active : st == "expired" ? CloudStatus.Expired : st == "revoked" ? CloudStatus.Revoked : CloudStatus.Invalid;
             if (d.TryGetValue("expires", out o) && o != null) c.Expires = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(Convert.ToDouble(o, CultureInfo.InvariantCulture));
             c.Ok = c.Status == CloudStatus.Active && (!c.Expires.HasValue || DateTime.UtcNow < c.Expires.Value);
             if (c.Ok) c.GraceUntil = DateTime.UtcNow.AddDays(GraceDays);
