@@ -153,7 +153,7 @@ namespace Ixnero
                 string why;
                 if (Villains.TryGetValue(a.Exe, out why)) { a.Villain = true; a.VillainWhy = why; }
                 if (SysNames.Contains(a.Exe)) a.Keep = "Windows";
-                else if (a.Path != null && a.Path.StartsWith(win, StringComparison.OrdinalIgnoreCase)) a.Keep = "Windows";
+                else if (a.Path != null && win.Length > 0 && a.Path.StartsWith(win, StringComparison.OrdinalIgnoreCase)) a.Keep = "Windows";
                 else if (a.Path == null) a.Keep = "Windows";
                 else if (SysGuard.IsGuardedPath(a.Path)) a.Keep = "segurança";
                 else if (Game.Contains(a.Exe) || Booster.KnownGames.ContainsKey(a.Exe)) a.Keep = "jogo / anti-cheat";

@@ -12,7 +12,6 @@ namespace Ixnero
         const string Tcpip = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters";
         const string NetProfile = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile";
         const string WifiSub = "19cbb8fa-5279-450e-9fac-8a3d5fedd0c1", WifiSave = "12bbebe6-58d6-4636-95bb-3217ef867c1a";
-        const string CpuSub = "54533251-82be-4824-96c1-47b60b740d00", CoreMin = "0cc5b647-c1df-4637-891a-dec35c318583";
         const string MemMgmt = @"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management", Mouse = @"Control Panel\Mouse";
 
         static List<Tweak> all;
@@ -104,23 +103,10 @@ namespace Ixnero
                 Sz("HKCU", @"Control Panel\Desktop", "MenuShowDelay", "0", "400"));
             menu.After = Dyn.ApplyMenuDelay; l.Add(menu);
 
-            // ---------- Windows ----------
-            l.Add(T("telemetry_off", "DEF", 2, "Telemetria do Windows desligada", "O serviço que manda dados de uso pra Microsoft e as tarefas que analisam o PC param.",
-                new SvcOp("DiagTrack", 4, 2),
-                new TaskOp(@"\Microsoft\Windows\Application Experience\Microsoft Compatibility Appraiser"),
-                new TaskOp(@"\Microsoft\Windows\Customer Experience Improvement Program\Consolidator")));
-            l.Add(T("game_dvr_off", "GAME", 1, "Gravação em segundo plano (Game DVR) desligada", "O Windows para de gravar o jogo o tempo todo esperando você pedir um clipe.",
-                Dw("HKCU", @"System\GameConfigStore", "GameDVR_Enabled", 0, 1), Dw("HKLM", @"SOFTWARE\Policies\Microsoft\Windows\GameDVR", "AllowGameDVR", 0, null)));
-            l.Add(T("cpu_priority", "CPU", 2, "Processador focado no programa em primeiro plano", "O Windows dá fatias de tempo maiores pro jogo que está na tela.",
-                Dw("HKLM", @"SYSTEM\CurrentControlSet\Control\PriorityControl", "Win32PrioritySeparation", 0x26, 2)));
-
             // ---------- energia ----------
             var plan = T("hippo_plan", "PWR", 2, "Plano de energia Hippo Ultimate", "Uma cópia do Desempenho Máximo do Windows, ativa: processador sem frear e sem cochilo.",
                 new FuncOp(Plans.Detect, Plans.Apply, Plans.Revert));
             plan.LaptopSkip = true; l.Add(plan);
-            var park = T("core_parking_off", "PWR", 3, "Núcleos do processador sempre acordados", "O Windows para de desligar núcleos pra economizar: nada de esperar núcleo acordar no meio da partida.",
-                new PowerOp(CpuSub, CoreMin, 100, 5));
-            park.LaptopSkip = true; l.Add(park);
             return l;
         }
     }
@@ -206,6 +192,8 @@ namespace Ixnero
                 g = m.Groups[1].Value;
                 Shell.Run(Shell.Sys("powercfg.exe"), "/changename " + g + " \"" + OurName + "\"", 15000);
             }
+            var cur = List().FirstOrDefault(x => x.Groups[3].Success && x.Groups[2].Value.Trim() != OurName);
+            if (cur != null) Backup.Keep("PLAN|active", cur.Groups[1].Value);
             if (!Shell.Run(Shell.Sys("powercfg.exe"), "/setactive " + g, 15000).Ok) throw new Exception("O Windows não deixou ativar o plano " + OurName + ".");
         }
 
@@ -213,7 +201,9 @@ namespace Ixnero
         {
             string g = FindOurs();
             if (g == null) return;
-            Shell.Run(Shell.Sys("powercfg.exe"), "/setactive " + Balanced, 15000);
+            string prev;
+            Shell.Run(Shell.Sys("powercfg.exe"), "/setactive " + (Backup.TryGet("PLAN|active", out prev) ? prev : Balanced), 15000);
+            Backup.Remove("PLAN|active");
             Shell.Run(Shell.Sys("powercfg.exe"), "/delete " + g, 15000);
         }
     }

@@ -162,7 +162,7 @@ namespace Ixnero
                             finally { t.Busy = false; }
                             return t.State == TweakState.Applied ? "aplicado" : t.State == TweakState.Partial ? "aplicado em parte" : "não se aplica neste PC";
                         });
-                        if (done) { ok++; if (t.Reboot) job.Reboot = true; }
+                        if (done && (t.State == TweakState.Applied || t.State == TweakState.Partial)) { ok++; if (t.Reboot) job.Reboot = true; }
                     }
                     job.Summary = ok + " de " + total + " ajustes aplicados.";
                 });

@@ -67,20 +67,18 @@ namespace Hippo.Tests
                 {
                     Thread.Sleep(200);
                     var list = (List<BgApp>)Data("bg.scan");
-                    var me = list.First(a => a.Exe == "hippo-bg-test");
-                    Assert.NotNull(me.Keep);   // sob o Mono a pasta do Windows é "": todo caminho conta como do Windows
+                    Assert.Null(list.First(a => a.Exe == "hippo-bg-test").Keep);   // fora da pasta do Windows: pode fechar
                     Data("bg.keep", A("exe", "hippo-bg-test", "keep", true));
-                    Assert.Contains("hippo-bg-test", BgKiller.UserKeep);
                     Assert.True(((List<BgApp>)Data("bg.scan")).First(a => a.Exe == "hippo-bg-test").UserKeep);
                     var closed = (Dictionary<string, object>)Data("bg.close", A("exes", new[] { "hippo-bg-test" }));
                     Assert.Equal(0, closed["closed"]);   // mantido: o Close recusa
                     Assert.False(p.HasExited);
                     Assert.Equal(0, Data("bg.freeze", A("exes", new[] { "hippo-bg-test" })));
-                    Assert.Equal(0, Data("bg.unfreeze"));
                     Data("bg.keep", A("exe", "hippo-bg-test", "keep", false));
-                    Assert.DoesNotContain("hippo-bg-test", BgKiller.UserKeep);
+                    Assert.Equal(1, ((Dictionary<string, object>)Data("bg.close", A("exes", new[] { "hippo-bg-test" })))["closed"]);
+                    Assert.True(p.HasExited);
                 }
-                finally { p.Kill(); }
+                finally { if (!p.HasExited) p.Kill(); }
             }
         }
 
@@ -88,6 +86,7 @@ namespace Hippo.Tests
         public void GameTickFollowsTheGame()
         {
             Booster.AutoGame = true;
+            Settings.SetBool("boost.kill", false);   // sob o Mono o "fechar tudo" fecharia os programas desta máquina
             var p = Sleeper("cs2");
             try
             {
@@ -100,7 +99,7 @@ namespace Hippo.Tests
                 Booster.GameTick();
                 Assert.False(Booster.Active);
             }
-            finally { Booster.AutoGame = false; Booster.Active = false; if (!p.HasExited) p.Kill(); }
+            finally { Booster.AutoGame = false; Booster.Active = false; Settings.SetBool("boost.kill", true); if (!p.HasExited) p.Kill(); }
         }
 
         [Fact]

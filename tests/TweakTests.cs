@@ -25,7 +25,7 @@ namespace Hippo.Tests
             var list = (List<Dictionary<string, object>>)d["tweaks"];
             Assert.Contains(list, t => (string)t["id"] == "nagle_off" && (bool)t["allowed"]);
             Assert.Contains(list, t => (string)t["id"] == "int_moderation_off" && !(bool)t["allowed"]);
-            Assert.Equal(31, list.Count);
+            Assert.Equal(27, list.Count);
         }
 
         [Fact]
@@ -62,12 +62,14 @@ namespace Hippo.Tests
             SysInfo.Laptop = true;
             try
             {
-                var r = TestEnv.Call("tweaks.apply", A("ids", new[] { "menu_delay", "int_moderation_off", "usb_power" }));
+                var r = TestEnv.Call("tweaks.apply", A("ids", new[] { "menu_delay", "int_moderation_off", "usb_power", "fn_gpu" }));
                 Assert.True((bool)r["ok"]);
                 while (Job.Busy) Thread.Sleep(20);
                 var j = Job.Current;
-                Assert.Equal(new[] { "Ponto de restauração", Find("menu_delay").Name }, j.Steps.Select(s => s.Name).ToArray());
+                Assert.Equal(new[] { "Ponto de restauração", Find("menu_delay").Name, "Placa de vídeo dedicada para o jogo" }, j.Steps.Select(s => s.Name).ToArray());
                 Assert.All(j.Steps, s => Assert.Equal(2, s.State));
+                Assert.Equal("não se aplica neste PC", j.Steps[2].Detail);   // sem o Fortnite instalado
+                Assert.Equal("1 de 2 ajustes aplicados.", j.Summary);
                 Assert.Equal(2, j.Notes.Count);
                 Assert.Equal("0", Reg.Get("HKCU", @"Control Panel\Desktop", "MenuShowDelay"));
             }
@@ -138,6 +140,8 @@ namespace Hippo.Tests
         [Fact]
         public void PlanTweakCreatesActivatesAndRemovesOurPlan()
         {
+            const string high = "8c5e7fda-e8bf-4a96-9a85-a6e23a8c635c";
+            TestEnv.Standin("plans.txt", "381b4222-f694-41f0-9685-ff5bb260df2e Balanced", "*" + high + " High performance");
             var t = Find("hippo_plan");
             Assert.True(t.Apply());
             string ours = Plans.FindOurs();
@@ -146,6 +150,7 @@ namespace Hippo.Tests
             Assert.True(t.Revert());
             Assert.Null(Plans.FindOurs());
             Assert.Equal(TweakState.NotApplied, t.State);
+            Assert.Contains("*" + high + " High performance", System.IO.File.ReadAllLines(System.IO.Path.Combine(TestEnv.Root, "standin", "plans.txt")));   // o plano de antes volta
         }
 
         [Fact]

@@ -128,7 +128,7 @@ namespace Ixnero
             try
             {
                 var win2 = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-                if (!string.IsNullOrEmpty(e.ExePath) && e.ExePath.StartsWith(win2, StringComparison.OrdinalIgnoreCase)) return true;
+                if (!string.IsNullOrEmpty(e.ExePath) && win2.Length > 0 && e.ExePath.StartsWith(win2, StringComparison.OrdinalIgnoreCase)) return true;
             }
             catch { }
             return false;
