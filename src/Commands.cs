@@ -246,11 +246,12 @@ namespace Ixnero
             Bridge.On("vl.get", a =>
             {
                 var c = Valorant.Read();
+                var pod = Valorant.Regions.FirstOrDefault(r => r.Id == Valorant.LastPodRegion());
                 return new Dictionary<string, object> { { "installed", Valorant.Installed }, { "running", Valorant.Running() }, { "config", Valorant.ConfigExists },
                     { "backup", Valorant.HasBackup }, { "readOnly", Valorant.ReadOnly }, { "settings", c }, { "issues", Valorant.Audit(c) },
                     { "tweaks", Valorant.Tweaks.Select(TweakView).ToList() },
                     { "vanguard", Valorant.VanguardChecks().Select(v => new Dictionary<string, object> { { "title", v.Title }, { "detail", v.Detail }, { "ok", v.Ok }, { "fixText", v.Fix != null ? v.FixText : null } }).ToList() },
-                    { "pod", Valorant.LastPodRegion() },
+                    { "pod", pod != null ? pod.Name : null },
                     { "crosshairs", VlCrosshair.Presets.Select(x => { var c2 = VlCrosshair.Rgb(x.Color); return new Dictionary<string, object> { { "name", x.Name }, { "note", x.Note }, { "code", x.Code }, { "colour", "#" + c2.R.ToString("X2") + c2.G.ToString("X2") + c2.B.ToString("X2") } }; }).ToList() } };
             });
             Bridge.On("vl.save", a => Valorant.Write(Form<VlSettings>(a)));
@@ -424,7 +425,7 @@ namespace Ixnero
                 switch (Discord.Verify())
                 {
                     case MemberStatus.Member: break;
-                    case MemberStatus.NotMember: throw new UserError("Entre no servidor do Hippo no Discord e tente de novo.");
+                    case MemberStatus.NotMember: Discord.Forget(); throw new UserError("Entre no servidor do Hippo no Discord e tente de novo.");
                     case MemberStatus.Offline: throw new UserError("Sem conexão com o Discord. Tente de novo.");
                     default: throw new UserError("O Discord não aceitou o acesso. Tente entrar de novo.");
                 }

@@ -11,17 +11,20 @@ using static Hippo.Tests.TestEnv;
 
 namespace Hippo.Tests
 {
-    // o substituto do Discord e do servidor de licenças (stubs/Services), no ar durante os testes da Conta
+    // o substituto do Discord e do servidor de licenças (stubs/Services), no ar durante os testes da Conta:
+    // em 47820 um membro do servidor do Hippo, em 47822 alguém de fora dele
     public class ServicesFixture : IDisposable
     {
-        readonly Process p;
-        public ServicesFixture()
+        readonly Process[] ps;
+        public ServicesFixture() { ps = new[] { Start("47820 jogador YOUR_DISCORD_GUILD_ID"), Start("47822 visitante") }; }
+        static Process Start(string args)
         {
             string exe = Path.Combine(TestEnv.Repo, "stubs", "Services", "bin", "Debug", "net48", "HippoServices.exe");
-            p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" 47820") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            var p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             if (p.StandardOutput.ReadLine() == null) throw new InvalidOperationException("stubs/Services não subiu: " + p.StandardError.ReadToEnd());
+            return p;
         }
-        public void Dispose() { try { p.Kill(); } catch { } }
+        public void Dispose() { foreach (var p in ps) try { p.Kill(); } catch { } }
     }
 
     // Conta: login do Discord pelo substituto de stubs/Services e a licença, que continua valendo
@@ -68,6 +71,15 @@ namespace Hippo.Tests
             Data("account.logout");
             Assert.Null(((Dictionary<string, object>)Data("account.get"))["user"]);
             Assert.False(Discord.LoadSaved());
+        }
+
+        [Fact]
+        public void LoginOutsideTheHippoServerIsRefusedWithoutAUser()
+        {
+            Settings.Set("discord.url", "http://127.0.0.1:47822");
+            using (new Timer(_ => TestEnv.Call("account.cancel"), null, 20000, Timeout.Infinite))
+                Assert.Equal("Entre no servidor do Hippo no Discord e tente de novo.", Error("account.login"));
+            Assert.Null(((Dictionary<string, object>)Data("account.get"))["user"]);
         }
 
         [Fact]

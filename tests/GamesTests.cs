@@ -115,7 +115,7 @@ namespace Hippo.Tests
         {
             string gus = ValorantConfig();
             var d = (Dictionary<string, object>)Data("vl.get");
-            Assert.Equal("br", d["pod"]);
+            Assert.Equal("Brasil", d["pod"]);
             Assert.Contains(((List<CfgIssue>)d["issues"]), i => i.Title == "VSync ligado");
             var comp = Settings_(Data("vl.competitive"));
             Assert.Equal(0, comp["Quality"]); Assert.Equal(1920, comp["ResX"]);

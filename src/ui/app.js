@@ -304,7 +304,7 @@ page('system', 'Sistema', async el => {
   const again = () => show('system', true);
   const picks = {};
   const result = h('div');
-  const test = (label, cmd, args, view) => btn(label, async () => { result.replaceChildren(h('p', { class: 'dim' }, 'Testando…')); result.replaceChildren(view(await call(cmd, args && args()))); });
+  const test = (label, cmd, args, view) => btn(label, async () => { result.replaceChildren(h('p', { class: 'dim' }, 'Testando…')); try { result.replaceChildren(view(await call(cmd, args && args()))); } catch (e) { result.replaceChildren(); } });
   const secs = h('select', {}, [5, 10, 30].map(n => h('option', { value: n, selected: n === 10 }, n + ' s')));
   el.append(
     card('Inicialização do Windows', boot.length ? boot.map(e => row(
@@ -362,6 +362,8 @@ page('auto', 'Automações e processos', async el => {
 
 // ---------- Conta ----------
 const plans = { free: 'Grátis', keygen: 'Key do PC', monthly: 'Mensal' };
+const statuses = { none: 'Sem key', checking: 'Conferindo…', active: 'Ativa', invalid: 'Inválida', expired: 'Vencida', revoked: 'Desativada', relogin: 'Entre com o Discord de novo',
+  offline: 'Sem conexão com o servidor', error: 'Não deu pra conferir' };
 page('account', 'Conta', async el => {
   const d = await call('account.get');
   const lic = d.license;
@@ -375,7 +377,7 @@ page('account', 'Conta', async el => {
       : h('div', {}, h('p', { class: 'dim' }, 'Entre com o Discord pra usar a sua assinatura.'),
         btn('Entrar com Discord', () => call('account.login').then(again), 'main'), btn('Cancelar', () => call('account.cancel')))),
     card('Este PC', row('ID do PC', 'Mande este código pra receber uma key deste PC.', hwid)),
-    card('Plano', kv([['Plano', lic.pro ? 'PRO · ' + (plans[lic.plan] || lic.plan) : 'Grátis'], ['Situação', lic.status + (lic.offline ? ' (sem conexão, usando a última conferência)' : '')],
+    card('Plano', kv([['Plano', lic.pro ? 'PRO · ' + (plans[lic.plan] || lic.plan) : 'Grátis'], ['Situação', (statuses[lic.status] || lic.status) + (lic.offline ? ' (sem conexão, usando a última conferência)' : '')],
         ['Key', lic.key || '-'], ['Validade', lic.lifetime ? 'vitalícia' : when(lic.expires)]]), lic.reason ? h('p', { class: 'warn' }, lic.reason) : null,
       h('div', {}, key, btn('Ativar', () => call('license.activate', { key: key.value }).then(again), 'main')),
       lic.key ? btn('Remover', () => call('license.remove').then(again)) : null, lic.key ? btn('Verificar de novo', () => call('license.recheck').then(again)) : null));

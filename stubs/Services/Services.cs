@@ -3,6 +3,7 @@
 // - /oauth2/authorize entra como o usuário do 2º argumento (padrão "jogador") e volta pro
 //   redirect_uri com #access_token=..&expires_in=..&state=.. (o mesmo state);
 // - /api/v10/users/@me e /api/v10/users/@me/guilds/{id}/member respondem só pra token emitido aqui;
+//   o usuário é membro só dos servidores do 3º argumento (ids separados por vírgula), dos outros 404;
 // - /v1/license (a conferência de licença do Cloud) sempre recusa.
 using System;
 using System.Collections.Generic;
@@ -16,11 +17,13 @@ static class Services
 {
     static readonly Dictionary<string, string> tokens = new Dictionary<string, string>();   // token -> usuário
     static readonly JavaScriptSerializer js = new JavaScriptSerializer();
+    static string[] guilds = new string[0];   // servidores de que o usuário é membro
 
     static int Main(string[] args)
     {
         int port = args.Length > 0 ? int.Parse(args[0]) : 7480;
         string user = args.Length > 1 ? args[1] : "jogador";
+        if (args.Length > 2) guilds = args[2].Split(',');
         var l = new HttpListener();
         l.Prefixes.Add("http://127.0.0.1:" + port + "/");
         l.Start();
@@ -54,7 +57,11 @@ static class Services
             string token = auth.StartsWith("Bearer ") ? auth.Substring(7) : "";
             lock (tokens) if (!tokens.TryGetValue(token, out name)) { Send(res, 401, new { message = "401: Unauthorized", code = 0 }); return; }
             if (path == "/api/v10/users/@me") Send(res, 200, new Dictionary<string, object> { { "id", Id(name) }, { "username", name }, { "global_name", name }, { "avatar", null } });
-            else if (path.StartsWith("/api/v10/users/@me/guilds/") && path.EndsWith("/member")) Send(res, 200, new Dictionary<string, object> { { "nick", null }, { "roles", new string[0] } });
+            else if (path.StartsWith("/api/v10/users/@me/guilds/") && path.EndsWith("/member"))
+            {
+                if (Array.IndexOf(guilds, path.Split('/')[6]) >= 0) Send(res, 200, new Dictionary<string, object> { { "nick", null }, { "roles", new string[0] } });
+                else Send(res, 404, new { message = "Unknown Guild", code = 10004 });
+            }
             else Send(res, 404, new { message = "404: Not Found" });
             return;
         }
