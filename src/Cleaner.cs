@@ -10,7 +10,7 @@ namespace Ixnero
     {
         public class Item
         {
-            public string Id, Name;
+            public string Id;
             public Func<string[]> Folders;
             public long Size;
         }
@@ -21,11 +21,11 @@ namespace Ixnero
 
         public static readonly List<Item> Items = new List<Item>
         {
-            new Item { Id = "temp_user", Name = "Temporários do usuário", Folders = () => new[] { Path.GetTempPath() } },
-            new Item { Id = "temp_win",  Name = "Temporários do Windows", Folders = () => new[] { Win("Temp") } },
-            new Item { Id = "wer",       Name = "Relatórios de erro",     Folders = () => new[] { Common(@"Microsoft\Windows\WER\ReportArchive"), Common(@"Microsoft\Windows\WER\ReportQueue"), Local(@"Microsoft\Windows\WER") } },
-            new Item { Id = "delivery",  Name = "Cache do Windows Update", Folders = () => new[] { Win(@"SoftwareDistribution\Download") } },
-            new Item { Id = "dumps",     Name = "Despejos de memória",    Folders = () => new[] { Win("Minidump"), Local("CrashDumps") } },
+            new Item { Id = "temp_user", Folders = () => new[] { Path.GetTempPath() } },
+            new Item { Id = "temp_win", Folders = () => new[] { Win("Temp") } },
+            new Item { Id = "wer", Folders = () => new[] { Common(@"Microsoft\Windows\WER\ReportArchive"), Common(@"Microsoft\Windows\WER\ReportQueue"), Local(@"Microsoft\Windows\WER") } },
+            new Item { Id = "delivery", Folders = () => new[] { Win(@"SoftwareDistribution\Download") } },
+            new Item { Id = "dumps", Folders = () => new[] { Win("Minidump"), Local("CrashDumps") } },
         };
 
         // só pasta com caminho absoluto: um caminho relativo cairia na pasta atual do app

@@ -41,10 +41,7 @@ namespace Ixnero
         {
             var u = Discord.User;
             if (u == null) return null;
-            ulong id;
-            string avatar = !string.IsNullOrEmpty(u.Avatar) ? "https://cdn.discordapp.com/avatars/" + u.Id + "/" + u.Avatar + ".png?size=128"
-                : "https://cdn.discordapp.com/embed/avatars/" + ((ulong.TryParse(u.Id, out id) ? id >> 22 : 0) % 6) + ".png";
-            return new Dictionary<string, object> { { "id", u.Id }, { "name", string.IsNullOrEmpty(u.GlobalName) ? u.Username : u.GlobalName }, { "avatar", avatar } };
+            return new Dictionary<string, object> { { "id", u.Id }, { "name", string.IsNullOrEmpty(u.GlobalName) ? u.Username : u.GlobalName }, { "avatar", Discord.AvatarUrl } };
         }
 
         static AutoDef Auto(Args a)
@@ -307,7 +304,6 @@ namespace Ixnero
             Bridge.On("games.add", a =>
             {
                 string path = a.S("path").Trim().Trim('"');
-                if (!path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) throw new UserError("Escolha o arquivo .exe do jogo.");
                 var g = GameOpt.Games; g.Add(path); GameOpt.Games = g;
                 return GameOpt.Games;
             });
@@ -347,12 +343,7 @@ namespace Ixnero
                 bool wrong = Expert.WrongPort(out primary, out dedicated);
                 return new Dictionary<string, object> { { "gpus", Expert.Gpus() }, { "link", Expert.GpuLink() }, { "wrongPort", wrong }, { "primary", primary }, { "dedicated", dedicated } };
             });
-            Bridge.On("expert.latency", a =>
-            {
-                int sec = a.I("seconds", 10);
-                if (sec < 1 || sec > 60) throw new UserError("Escolha de 1 a 60 segundos.");
-                return Expert.TestLatency(sec);
-            });
+            Bridge.On("expert.latency", a => Expert.TestLatency(a.I("seconds", 10)));
             Bridge.On("expert.disk", a => Expert.TestDisk());
             Bridge.On("expert.bloat", a => Expert.TestBufferbloat());
             Bridge.On("expert.restartgpu", a => Expert.RestartGpuDriver());
@@ -387,7 +378,7 @@ namespace Ixnero
             Bridge.On("lasso.set", a =>
             {
                 string exe = a.S("exe").Trim();
-                if (exe.Length == 0 || exe.IndexOfAny(new[] { '\\', '/', ';', '|' }) >= 0) throw new UserError("Digite só o nome do programa, como jogo.exe.");
+                if (exe.IndexOf('|') >= 0) throw new UserError("Digite só o nome do programa, como jogo.exe.");
                 Lasso.SetRule(new ProcRule { Exe = exe, Priority = a.I("priority"), Cpu = a.I("cpu"), IoHigh = a.B("io"), NoEco = a.B("noEco") });
                 return null;
             });

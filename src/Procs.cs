@@ -8,7 +8,7 @@ namespace Ixnero
     /// <summary>Os processos que mais usaram CPU desde a última amostra (painel ao vivo).</summary>
     public static class Procs
     {
-        public class Item { public string Name; public int Pid; public double Cpu; public long Ram; }
+        public class Item { public string Name; public double Cpu; public long Ram; }
 
         static readonly object L = new object();
         static Dictionary<int, TimeSpan> prev = new Dictionary<int, TimeSpan>();
@@ -32,7 +32,7 @@ namespace Ixnero
                         TimeSpan t = p.TotalProcessorTime, before;
                         cur[p.Id] = t;
                         double pct = secs > 0 && prev.TryGetValue(p.Id, out before) ? (t - before).TotalSeconds / secs / cpus * 100.0 : 0;
-                        list.Add(new Item { Name = p.ProcessName, Pid = p.Id, Cpu = Math.Round(Math.Max(0, pct), 1), Ram = p.WorkingSet64 });
+                        list.Add(new Item { Name = p.ProcessName, Cpu = Math.Round(Math.Max(0, pct), 1), Ram = p.WorkingSet64 });
                     }
                     catch { }
                     finally { p.Dispose(); }

@@ -114,26 +114,49 @@ namespace Hippo.Tests
             Assert.Equal("free", ((Dictionary<string, object>)Data("license.remove"))["plan"]);
         }
 
-        [Fact]
-        public void OnlyA200AnswerMakesAKeyActive()
+        // um servidor de licenças que dá sempre a mesma resposta, com um usuário do Discord conectado
+        static System.Net.HttpListener LicenceServer(int code)
         {
             var l = new System.Net.HttpListener();
             l.Prefixes.Add("http://127.0.0.1:47823/");
             l.Start();
-            ThreadPool.QueueUserWorkItem(_ =>
+            new Thread(() =>
             {
-                var ctx = l.GetContext();
                 byte[] b = System.Text.Encoding.UTF8.GetBytes("{\"status\":\"active\"}");
-                ctx.Response.StatusCode = 403;
-                ctx.Response.OutputStream.Write(b, 0, b.Length);
-                ctx.Response.Close();
-            });
+                try { while (true) { var ctx = l.GetContext(); ctx.Response.StatusCode = code; ctx.Response.OutputStream.Write(b, 0, b.Length); ctx.Response.Close(); } }
+                catch { }
+            }) { IsBackground = true }.Start();
             Settings.Set("cloud.url", "http://127.0.0.1:47823");
             Discord.User = new DiscordUser { Id = "1", Username = "x" }; Discord.Token = "t";
+            return l;
+        }
+
+        [Fact]
+        public void OnlyA200AnswerMakesAKeyActive()
+        {
+            var l = LicenceServer(403);
             try { Assert.Equal("Key não aceita.", Error("license.activate", A("key", "HIPPO-ACDEF-HJKMN-PRTWX-Y3467"))); }
             finally { l.Close(); Discord.User = null; Discord.Token = null; }
             Assert.Null(License.Stored());
             Assert.False(Lic.Pro);
+        }
+
+        [Fact]
+        public void CachedAnswerIsRefusedForAnotherKeyOrAnotherPc()
+        {
+            const string key = "HIPPO-ACDEF-HJKMN-PRTWX-Y3467";
+            var hwid = typeof(Hwid).GetField("cached", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            string pc = Hwid.Get();
+            var l = LicenceServer(200);
+            try
+            {
+                Assert.True(Cloud.Check(key, true, false).Ok);   // a resposta fica guardada
+                Assert.True(Cloud.Cached(key).Ok);
+                Assert.Null(Cloud.Cached("HIPPO-ACDEF-HJKMN-PRTWX-Y3468"));
+                hwid.SetValue(null, "ACDE-FHJK-MNPR-TWXY");   // o mesmo arquivo em outro PC
+                Assert.Null(Cloud.Cached(key));
+            }
+            finally { hwid.SetValue(null, pc); l.Close(); Discord.User = null; Discord.Token = null; File.Delete(Path.Combine(Paths.User, "licenca.cache")); }
         }
 
         [Fact]

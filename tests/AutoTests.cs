@@ -152,7 +152,7 @@ namespace Hippo.Tests
                 Assert.False(Reg.KeyExists("HKLM", key));
                 p.Refresh();
                 Assert.Equal(ProcessPriorityClass.Normal, p.PriorityClass);
-                Assert.False((bool)TestEnv.Call("lasso.set", A("exe", @"C:\x\y.exe"))["ok"]);
+                Assert.False((bool)TestEnv.Call("lasso.set", A("exe", "a|b.exe"))["ok"]);   // quebraria a regra guardada
                 Assert.False((bool)TestEnv.Call("lasso.remove", A("exe", "nada"))["ok"]);
             }
             finally { p.Kill(); }

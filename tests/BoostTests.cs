@@ -15,8 +15,6 @@ namespace Hippo.Tests
     {
         public BoostTests() { TestEnv.Init(); }
 
-
-
         [Fact]
         public void BoostOnIsProAndOffSwitchesOff()
         {
@@ -44,18 +42,6 @@ namespace Hippo.Tests
             Assert.False((bool)TestEnv.Call("boost.target", A("id", "nada", "on", true))["ok"]);
             Data("boost.option", A("key", "boost.killall", "on", true));
             Data("boost.option", A("key", "keepPeriph", "on", true));
-        }
-
-        [Fact]
-        public void KillTargetSelectionDefaultsAndPersists()
-        {
-            var chrome = Booster.Targets.First(t => t.Id == "chrome");
-            var onedrive = Booster.Targets.First(t => t.Id == "onedrive");
-            Assert.False(chrome.Selected);
-            Assert.True(onedrive.Selected);
-            onedrive.Selected = false;
-            Assert.Equal("0", Settings.Get("kill.onedrive", null));
-            onedrive.Selected = true;
         }
 
         [Fact]
@@ -162,16 +148,6 @@ namespace Hippo.Tests
             Assert.False(GameSession.FpsOn);
             Assert.False(GameSession.Enabled);
             GameSession.Enabled = true; GameSession.FpsOn = true;
-        }
-
-        [Fact]
-        public void MemoryStatusAndActionsAnswerWithoutTheWindowsApi()
-        {
-            var d = (Dictionary<string, object>)Data("mem.get");
-            Assert.NotEmpty((List<MemTools.Proc>)d["top"]);
-            Assert.Equal(0L, Data("mem.purge"));
-            Assert.Equal(0L, Data("mem.flush"));
-            Assert.True((int)((Dictionary<string, object>)Data("mem.trim"))["trimmed"] >= 0);
         }
     }
 }

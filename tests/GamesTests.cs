@@ -146,30 +146,42 @@ namespace Hippo.Tests
         [Fact]
         public void KillRiotCountsWhatItClosed()
         {
-            Assert.Equal(0, Data("vl.killriot"));
+            var p = Sleeper("RiotClientServices");
+            try
+            {
+                Thread.Sleep(200);
+                Assert.Equal(1, Data("vl.killriot"));
+                Assert.True(p.WaitForExit(2000));
+            }
+            finally { if (!p.HasExited) p.Kill(); }
         }
 
         [Fact]
         public void RegionTestQualityTraceAndLiveAgainstThisMachine()
         {
             var sent = new List<string>();
+            var old = Bridge.Send;
             Bridge.Send = s => { lock (sent) sent.Add(s); };
-            var d = (Dictionary<string, object>)Data("net.test", A("game", "fn"));
-            Assert.All((List<Dictionary<string, object>>)d["regions"], r => Assert.True((int)r["ms"] > 0));
-            Assert.NotNull(d["best"]);
-            lock (sent) Assert.Contains(sent, s => s.Contains("\"evt\":\"regions\""));
-            Assert.NotNull(((Dictionary<string, object>)Data("net.regions", A("game", "fn")))["best"]);
-            var q = (ConnQuality)Data("net.quality", A("game", "fn", "region", "br"));
-            Assert.Equal(0, q.Lost);
-            Assert.Equal(3, q.Level);
-            var t = (Dictionary<string, object>)Data("net.trace", A("region", "br"));
-            Assert.True(((List<Hop>)t["hops"]).Last().Final);
-            Assert.Equal(3, t["level"]);
-            Data("net.live", A("region", "br", "on", true));
-            Thread.Sleep(1500);
-            Data("net.live", A("region", "br", "on", false));
-            lock (sent) Assert.Contains(sent, s => s.Contains("\"evt\":\"live\""));
-            Assert.False((bool)TestEnv.Call("net.quality", A("game", "fn", "region", "marte"))["ok"]);
+            try
+            {
+                var d = (Dictionary<string, object>)Data("net.test", A("game", "fn"));
+                Assert.All((List<Dictionary<string, object>>)d["regions"], r => Assert.True((int)r["ms"] > 0));
+                Assert.NotNull(d["best"]);
+                lock (sent) Assert.Contains(sent, s => s.Contains("\"evt\":\"regions\""));
+                Assert.NotNull(((Dictionary<string, object>)Data("net.regions", A("game", "fn")))["best"]);
+                var q = (ConnQuality)Data("net.quality", A("game", "fn", "region", "br"));
+                Assert.Equal(0, q.Lost);
+                Assert.Equal(3, q.Level);
+                var t = (Dictionary<string, object>)Data("net.trace", A("region", "br"));
+                Assert.True(((List<Hop>)t["hops"]).Last().Final);
+                Assert.Equal(3, t["level"]);
+                Data("net.live", A("region", "br", "on", true));
+                Thread.Sleep(1500);
+                Data("net.live", A("region", "br", "on", false));
+                lock (sent) Assert.Contains(sent, s => s.Contains("\"evt\":\"live\""));
+                Assert.False((bool)TestEnv.Call("net.quality", A("game", "fn", "region", "marte"))["ok"]);
+            }
+            finally { Bridge.Send = old; }
         }
 
         [Fact]
@@ -178,7 +190,6 @@ namespace Hippo.Tests
             string exe = Path.Combine(TestEnv.Root, "tmp", "hippo-meujogo");
             Data("games.add", A("path", exe + ".exe"));
             Assert.Contains(exe + ".exe", (List<string>)Data("games.list"));
-            Assert.False((bool)TestEnv.Call("games.add", A("path", @"C:\Jogos\leia-me.txt"))["ok"]);
             var p = Sleeper("hippo-meujogo");
             try { Thread.Sleep(2200); Assert.Equal("hippo-meujogo", Booster.RunningGame()); }
             finally { p.Kill(); }

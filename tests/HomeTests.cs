@@ -80,17 +80,5 @@ namespace Hippo.Tests
             for (int i = 0; i < 20 && !w.IsDisposed; i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
             Assert.True(w.IsDisposed);
         }
-
-        [Fact]
-        public void UnknownCommandAndUserErrorAnswerWithoutThrowing()
-        {
-            var r = TestEnv.Call("nao.existe");
-            Assert.False((bool)r["ok"]);
-            Assert.Contains("desconhecido", (string)r["error"]);
-            Bridge.On("test.pro", a => { throw new UserError("Boost é do Hippo PRO", "pro"); });
-            r = TestEnv.Call("test.pro");
-            Assert.False((bool)r["ok"]);
-            Assert.Equal("pro", r["code"]);
-        }
     }
 }

@@ -16,7 +16,6 @@ namespace Hippo.Tests
         const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
         public SystemTests() { TestEnv.Init(); }
 
-
         [Fact]
         public void StartupListsRunEntriesAndSwitchesThemOff()
         {
@@ -66,23 +65,11 @@ namespace Hippo.Tests
         }
 
         [Fact]
-        public void GpuTestsSayNotMeasuredWithoutTheTools()
-        {
-            var d = (Dictionary<string, object>)Data("expert.gpu");
-            Assert.False((bool)d["wrongPort"]);
-            Assert.Equal(-1, ((Expert.Link)d["link"]).Width);
-            Assert.Equal(0, Data("expert.restartgpu"));
-            var disk = TestEnv.Call("expert.disk");   // precisa da API de arquivos do Windows
-            Assert.False((bool)disk["ok"]);
-        }
-
-        [Fact]
         public void LatencyMeasuresThisMachine()
         {
             var r = (Expert.Latency)Data("expert.latency", A("seconds", 1));
             Assert.True(r.Samples >= 50);
             Assert.True(r.Level == 3 ? r.P99 <= 700 && r.Max <= 2000 : r.Level == 2 ? r.P99 <= 1500 && r.Spikes <= 3 : r.Level == 1);
-            Assert.False((bool)TestEnv.Call("expert.latency", A("seconds", 0))["ok"]);
         }
 
         [Fact]

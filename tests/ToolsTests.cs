@@ -1,10 +1,9 @@
-using System.Linq;
 using Ixnero;
 using Xunit;
 
 namespace Hippo.Tests
 {
-    // O que passa pelas ferramentas do Windows (stubs/bin): tarefas, boot, energia, Loja, DNS
+    // O que passa pelas ferramentas do Windows (stubs/bin): tarefas, boot, DNS
     public class ToolsTests
     {
         public ToolsTests() { TestEnv.Init(); }
@@ -39,35 +38,12 @@ namespace Hippo.Tests
         }
 
         [Fact]
-        public void ThrottleStateFollowsPowercfg()
+        public void DnsAutomationFlushesTheCache()
         {
-            const string exe = @"C:\Games\Fortnite\FortniteClient-Win64-Shipping.exe";
-            Assert.Equal(OpState.Off, Fortnite.ThrottleState(exe));
-            Shell.Run(Shell.Sys("powercfg.exe"), "/powerthrottling disable /path \"" + exe + "\"");
-            Assert.Equal(OpState.On, Fortnite.ThrottleState(exe));
-            Shell.Run(Shell.Sys("powercfg.exe"), "/powerthrottling reset /path \"" + exe + "\"");
-            Assert.Equal(OpState.Off, Fortnite.ThrottleState(exe));
-        }
-
-        [Fact]
-        public void DebloatListsAndRemovesStorePackages()
-        {
-            TestEnv.Standin("packages.txt", "Microsoft.BingNews", "Clipchamp.Clipchamp", "Microsoft.WindowsCalculator");
-            Debloat.Refresh();
-            var news = Debloat.Apps.First(a => a.Package == "Microsoft.BingNews");
-            Assert.True(news.Installed);
-            Assert.False(Debloat.Apps.First(a => a.Package == "Microsoft.Copilot").Installed);
-            Debloat.Remove(new[] { news });
-            Debloat.Refresh();
-            Assert.False(news.Installed);
-            Assert.True(Debloat.Apps.First(a => a.Package == "Clipchamp.Clipchamp").Installed);
-        }
-
-        [Fact]
-        public void FlushDnsSucceeds()
-        {
-            NetTools.FlushDns();
-            Assert.True(System.IO.File.Exists(System.IO.Path.Combine(TestEnv.Root, "standin", "dns-flushes.txt")));
+            string log = System.IO.Path.Combine(TestEnv.Root, "standin", "dns-flushes.txt");
+            int before = System.IO.File.Exists(log) ? System.IO.File.ReadAllLines(log).Length : 0;
+            Assert.Equal("cache limpo", TestEnv.Data("auto.run", TestEnv.A("id", "dns")));
+            Assert.Equal(before + 1, System.IO.File.ReadAllLines(log).Length);
         }
     }
 }

@@ -48,9 +48,11 @@ namespace Hippo.Tests
         public void ProTweakAnswersUpsellAndChangesNothing()
         {
             var sent = new List<string>();
+            var old = Bridge.Send;
             Bridge.Send = s => { lock (sent) sent.Add(s); };
             var t = Find("int_moderation_off"); var before = t.State;
-            Assert.True((bool)TestEnv.Call("tweaks.toggle", A("id", "int_moderation_off"))["ok"]);
+            try { Assert.True((bool)TestEnv.Call("tweaks.toggle", A("id", "int_moderation_off"))["ok"]); }
+            finally { Bridge.Send = old; }
             Assert.Contains(sent, s => s.Contains("\"evt\":\"upsell\""));
             Assert.Equal(before, t.State);
             Assert.False((bool)TestEnv.Call("tweaks.toggle", A("id", "nao_existe"))["ok"]);
@@ -91,6 +93,11 @@ namespace Hippo.Tests
         [Fact]
         public void RefreshCountsNaPartialAndApplied()
         {
+            bool on = true;
+            var onOff = new Tweak();
+            onOff.Ops.Add(new FuncOp(() => on ? OpState.On : OpState.Off, () => { }, () => { }));
+            onOff.Refresh(); Assert.Equal(TweakState.Applied, onOff.State);
+            on = false; onOff.Refresh(); Assert.Equal(TweakState.NotApplied, onOff.State);
             var t = new Tweak();
             t.Ops.Add(new FuncOp(() => OpState.NA, () => { }, () => { }));
             t.Refresh(); Assert.Equal(TweakState.NA, t.State);

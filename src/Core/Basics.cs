@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
@@ -39,13 +40,13 @@ namespace Ixnero
     public static class Settings
     {
         static readonly object L = new object();
-        static System.Collections.Generic.Dictionary<string, string> map;
+        static Dictionary<string, string> map;
         static string FilePath { get { return Path.Combine(Paths.Data, "config.txt"); } }
 
         static void Load()
         {
             if (map != null) return;
-            map = new System.Collections.Generic.Dictionary<string, string>(StringComparer.Ordinal);
+            map = new Dictionary<string, string>(StringComparer.Ordinal);
             try
             {
                 if (File.Exists(FilePath))
@@ -72,7 +73,7 @@ namespace Ixnero
                 try
                 {
                     Directory.CreateDirectory(Paths.Data);
-                    var lines = new System.Collections.Generic.List<string>();
+                    var lines = new List<string>();
                     foreach (var kv in map) lines.Add(kv.Key + "=" + kv.Value);
                     File.WriteAllLines(FilePath, lines, Encoding.UTF8);
                 }

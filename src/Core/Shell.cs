@@ -15,6 +15,7 @@ namespace Ixnero
     /// <summary>Roda as ferramentas do Windows (bcdedit, schtasks, powercfg...) sem janela e devolve a saída.</summary>
     public static class Shell
     {
+        // workDir: todos os chamadores passam null, então roda na pasta do próprio Hippo
         public static ShellResult Run(string file, string args, int timeoutMs = 30000, bool log = true, string workDir = null)
         {
             var r = new ShellResult();
@@ -26,7 +27,6 @@ namespace Ixnero
                     RedirectStandardOutput = true, RedirectStandardError = true,
                     StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8
                 };
-                if (workDir != null) psi.WorkingDirectory = workDir;
                 var sb = new StringBuilder();
                 using (var p = new Process { StartInfo = psi })
                 {

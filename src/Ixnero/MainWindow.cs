@@ -551,7 +551,7 @@ namespace Ixnero
                 {
                     long freed = Booster.PurgeStandby() + Ixnero.MemTools.FlushModified();
                     BeginInvoke(new Action(() =>   // o balão é da thread da janela (no Mono, fora dela não aparece)
-                    tray.ShowBalloonTip(3000, "Memória liberada", freed > 0 ? Fmt.Size(freed) + " liberados." : "A memória já estava livre.", ToolTipIcon.Info)));
+                        tray.ShowBalloonTip(3000, "Memória liberada", freed > 0 ? Fmt.Size(freed) + " liberados." : "A memória já estava livre.", ToolTipIcon.Info)));
                 });
             });
             menu.Items.Add(new ToolStripSeparator());

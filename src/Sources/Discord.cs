@@ -271,15 +271,24 @@ namespace Ixnero
             return MemberStatus.Member;
         }
 
+        // The profile picture's address (Discord's default one when the user has none).
+        public static string AvatarUrl
+        {
+            get
+            {
+                return !string.IsNullOrEmpty(User.Avatar)
+                    ? "https://cdn.discordapp.com/avatars/" + User.Id + "/" + User.Avatar + ".png?size=128"
+                    : "https://cdn.discordapp.com/embed/avatars/" + ((ulong.TryParse(User.Id, out ulong uid) ? uid >> 22 : 0) % 6) + ".png";
+            }
+        }
+
         // Download the profile picture once and cache it on the DiscordUser.
         public static void LoadAvatar()
         {
             if (User == null || User.AvatarImage != null) return;
             try
             {
-                string url = !string.IsNullOrEmpty(User.Avatar)
-                    ? "https://cdn.discordapp.com/avatars/" + User.Id + "/" + User.Avatar + ".png?size=128"
-                    : "https://cdn.discordapp.com/embed/avatars/" + ((ulong.TryParse(User.Id, out ulong uid) ? uid >> 22 : 0) % 6) + ".png";
+                string url = AvatarUrl;
                 using (var wc = new System.Net.WebClient())
                 {
                     wc.Headers["User-Agent"] = "HippoOptimizer/4.5.1";

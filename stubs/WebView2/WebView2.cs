@@ -39,13 +39,13 @@ namespace Microsoft.Web.WebView2.Core
         }
         public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers)
         {
-            return new CoreWebView2WebResourceResponse { Content = content, StatusCode = statusCode, ReasonPhrase = reasonPhrase, Headers = headers ?? string.Empty };
+            return new CoreWebView2WebResourceResponse { Content = content, StatusCode = statusCode, Headers = headers ?? string.Empty };
         }
     }
 
     public class CoreWebView2WebResourceResponse
     {
-        public Stream Content; public int StatusCode; public string ReasonPhrase, Headers;
+        public Stream Content; public int StatusCode; public string Headers;
     }
     public class CoreWebView2WebResourceRequest { public string Uri { get; internal set; } }
     public class CoreWebView2WebResourceRequestedEventArgs : EventArgs
@@ -56,7 +56,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2NavigationStartingEventArgs : EventArgs { public string Uri { get; internal set; } public bool Cancel { get; set; } }
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs { public string Uri { get; internal set; } public bool Handled { get; set; } }
     public class CoreWebView2ProcessFailedEventArgs : EventArgs { public CoreWebView2ProcessFailedKind ProcessFailedKind { get; internal set; } }
-    public class CoreWebView2NavigationCompletedEventArgs : EventArgs { public bool IsSuccess { get { return true; } } }
+    public class CoreWebView2NavigationCompletedEventArgs : EventArgs { }
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
         internal string Json;
@@ -102,7 +102,6 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public CoreWebView2MemoryUsageTargetLevel MemoryUsageTargetLevel { get; set; }
-        public string Address { get; private set; }
 
         public event EventHandler<CoreWebView2WebResourceRequestedEventArgs> WebResourceRequested;
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
@@ -132,9 +131,9 @@ namespace Microsoft.Web.WebView2.Core
                 listener.Prefixes.Add(root + "/");
                 listener.Start();
                 new Thread(Accept) { IsBackground = true, Name = "webview2-substituto" }.Start();
-                Address = root + u.PathAndQuery;
-                Console.WriteLine("Hippo Optimizer: abra a interface em " + Address);
-                AddressChanged?.Invoke(Address);
+                string address = root + u.PathAndQuery;
+                Console.WriteLine("Hippo Optimizer: abra a interface em " + address);
+                AddressChanged?.Invoke(address);
             }
         }
 
