@@ -198,6 +198,7 @@ namespace Ixnero
 
                 const uint FILE_SHARE_READ = 1;
                 h = CreateFile(path, GENERIC_READ, FILE_SHARE_READ, IntPtr.Zero, OPEN_EXISTING, 0x20000000 | 0x08000000, IntPtr.Zero);
+                if (h == new IntPtr(-1)) throw new Exception("não deu pra abrir o arquivo de teste");
                 sw.Restart();
                 int n;
                 for (long d = 0; d < total; d += tmp.Length) { if (!ReadFile(h, buf, tmp.Length, out n, IntPtr.Zero) || n == 0) break; }
