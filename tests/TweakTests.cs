@@ -121,6 +121,21 @@ namespace Hippo.Tests
         }
 
         [Fact]
+        public void WindowedGamesRevertKeepsTheOtherDirectXKeys()
+        {
+            const string Dx = @"Software\Microsoft\DirectX\UserGpuPreferences", Name = "DirectXUserGlobalSettings";
+            Reg.Set("HKCU", Dx, Name, "AutoHDREnable=1;", RegistryValueKind.String);
+            try
+            {
+                Assert.True(Find("windowed_games").Apply());
+                Assert.True(Find("dx_vrr").Apply());
+                Assert.True(Find("windowed_games").Revert());
+                Assert.Equal("AutoHDREnable=1;VRROptimizeEnable=0;", Reg.GetStr("HKCU", Dx, Name));
+            }
+            finally { Find("dx_vrr").Revert(); Reg.Delete("HKCU", Dx, Name); }
+        }
+
+        [Fact]
         public void AllowedByLevelWithoutLicence()
         {
             Assert.True(Commands.Allowed(new Tweak { Level = 2 }));

@@ -115,7 +115,8 @@ public static class Dyn {
     public static FuncOp WindowedGames() {
         return new FuncOp(() => { string v = ParseDx(Reg.GetStr("HKCU", DxPath, DxName)).TryGetValue("SwapEffectUpgradeEnable", out string o) ? o : null; return v == "1" ? OpState.Applied : OpState.NotApplied; },
         () => { string raw = Reg.GetStr("HKCU", DxPath, DxName); Backup.Keep("DXSTR", raw ?? "\x01absent"); var d = ParseDx(raw); d["SwapEffectUpgradeEnable"] = "1"; Reg.Set("HKCU", DxPath, DxName, JoinDx(d), RegistryValueKind.String); },
-        () => { if (Backup.TryGet("DXSTR", out string orig)) { if (orig == "\x01absent") Reg.Delete("HKCU", DxPath, DxName); else Reg.Set("HKCU", DxPath, DxName, orig, RegistryValueKind.String); Backup.Remove("DXSTR"); return; }
+        () => { if (Backup.TryGet("DXSTR", out string orig)) { var cur = ParseDx(Reg.GetStr("HKCU", DxPath, DxName)); if (ParseDx(orig).TryGetValue("SwapEffectUpgradeEnable", out string o)) cur["SwapEffectUpgradeEnable"] = o; else cur.Remove("SwapEffectUpgradeEnable");
+            if (cur.Count == 0) Reg.Delete("HKCU", DxPath, DxName); else Reg.Set("HKCU", DxPath, DxName, JoinDx(cur), RegistryValueKind.String); Backup.Remove("DXSTR"); return; }
             var d = ParseDx(Reg.GetStr("HKCU", DxPath, DxName)); d["SwapEffectUpgradeEnable"] = "0"; Reg.Set("HKCU", DxPath, DxName, JoinDx(d), RegistryValueKind.String); });
     }
     public static FuncOp DxKey(string key, string value) {
