@@ -108,9 +108,9 @@ namespace Ixnero
                 Bridge.Emit("upsell", t.Name);
                 return;
             }
+            lock (t) { if (t.Busy) return; t.Busy = true; }   // dois cliques antes da tarefa começar: só um passa
             Bg.Run(() =>
             {
-                t.Busy = true;
                 bool ok;
                 try { ok = wantOn ? t.Apply() : t.Revert(); }
                 finally { t.Busy = false; }
