@@ -333,7 +333,7 @@ namespace Ixnero
                 return Job.Start(new Job("debloat", "Removendo apps"), job =>
                 {
                     foreach (var app in apps)
-                        job.Run(job.Add(app.Name, "trash-2"), () => { Debloat.Remove(new[] { app }); return "removido"; });
+                        job.Run(job.Add(app.Name, "trash-2"), () => { if (Debloat.Remove(new[] { app }) == 0) throw new UserError("o Windows não deixou remover"); return "removido"; });
                     job.Summary = job.Steps.Count(x => x.State == 2) + " de " + apps.Count + " apps removidos.";
                 });
             });

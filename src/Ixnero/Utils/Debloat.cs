@@ -89,9 +89,9 @@ namespace Ixnero
             foreach (var a in apps.ToList())
             {
                 var r = Shell.PowerShell("Get-AppxPackage -Name '" + a.Package.Replace("'", string.Empty) + "' | Remove-AppxPackage -ErrorAction SilentlyContinue", 120000);
-                a.Installed = false;
+                a.Installed = !r.Ok;
                 a.Selected = false;
-                n++;
+                if (r.Ok) n++;
                 Log.Write("Debloat: " + a.Package + " " + r.Code);
             }
             return n;
