@@ -183,61 +183,64 @@ namespace Ixnero
             bool wasRo = ReadOnly;
             if (wasRo) ReadOnly = false;
 
-            IniFile ini = IniFile.Load(ConfigPath);
-            var inv = CultureInfo.InvariantCulture;
-
-            ini.Set(RHI, "PreferredFeatureLevel", s.Perf ? "es31" : "sm6");
-            string rhi = ini.Get(RHI, "PreferredRHI");
-            if (rhi != null && !rhi.Equals("dx12", StringComparison.OrdinalIgnoreCase)) ini.Set(RHI, "PreferredRHI", "dx12");
-
-            ini.Set(GS, "FrameRateLimit", s.Fps.ToString("0.000000", inv));
-            ini.Set(GS, "bUseVSync", s.VSync ? "True" : "False");
-            ini.Set(GS, "bMotionBlur", s.MotionBlur ? "True" : "False");
-            ini.Set(GS, "bShowGrass", s.Grass ? "True" : "False");
-            ini.Set(GS, "bShowFPS", s.ShowFps ? "True" : "False");
-            ini.Set(GS, "FullscreenMode", s.Window.ToString(inv));
-            ini.Set(GS, "LastConfirmedFullscreenMode", s.Window.ToString(inv));
-            ini.Set(GS, "PreferredFullscreenMode", s.Window.ToString(inv));
-            ini.Set(SG, "sg.ResolutionQuality", s.Res3D.ToString("0.000000", inv));
-            ini.Set(SG, "sg.ViewDistanceQuality", s.View.ToString(inv));
-            ini.Set(SG, "sg.TextureQuality", s.Textures.ToString(inv));
-            foreach (string k in new[] { "sg.AntiAliasingQuality", "sg.ShadowQuality", "sg.GlobalIlluminationQuality",
-                "sg.ReflectionQuality", "sg.PostProcessQuality", "sg.EffectsQuality", "sg.FoliageQuality", "sg.ShadingQuality", "sg.LandscapeQuality" })
-                ini.Set(SG, k, s.Effects.ToString(inv));
-            if (s.Perf) ini.Set("PerformanceMode", "MeshQuality", s.Effects >= 2 ? "1" : "0");
-
-            if (s.Reflex >= 0) ini.Set(GS, "LatencyTweak2", s.Reflex.ToString(inv));
-            ini.Set(GS, "FrontendFrameRateLimit", s.LobbyFps.ToString(inv));
-            ini.Set(GS, "bAllowMultithreadedRendering", s.MultiThread ? "True" : "False");
-            ini.Set(GS, "bDisableMouseAcceleration", s.MouseAccelOff ? "True" : "False");
-            if (s.ResX >= 800 && s.ResY >= 600)
+            try
             {
-                foreach (string pre in new[] { "ResolutionSize", "LastUserConfirmedResolutionSize" })
-                { ini.Set(GS, pre + "X", s.ResX.ToString(inv)); ini.Set(GS, pre + "Y", s.ResY.ToString(inv)); }
-                ini.Set(GS, "DesiredScreenWidth", s.ResX.ToString(inv));
-                ini.Set(GS, "DesiredScreenHeight", s.ResY.ToString(inv));
-                ini.Set(GS, "LastUserConfirmedDesiredScreenWidth", s.ResX.ToString(inv));
-                ini.Set(GS, "LastUserConfirmedDesiredScreenHeight", s.ResY.ToString(inv));
-            }
+                IniFile ini = IniFile.Load(ConfigPath);
+                var inv = CultureInfo.InvariantCulture;
 
-            // chaves que o Fortnite grava sozinho
-            ini.Set(GS, "bEnableDLSSFrameGeneration", "False");     // gera quadros falsos e adiciona input lag
-            ini.Set(GS, "bUseDynamicResolution", "False");
-            ini.Set(GS, "bUseGPUCrashDebugging", "False");
-            ini.Set(GS, "bLatencyFlash", "False");
-            ini.Set(GS, "bUseHeadphoneMode", s.Headphones3D ? "True" : "False");    // 3D pra quem usa fone
-            ini.Set(GS, "bUseHDRDisplayOutput", s.Hdr ? "True" : "False");          // HDR só pra quem quer; na dúvida fica desligado
-            if (s.Effects == 0 && !s.Perf) ini.Set(GS, "FortAntiAliasingMethod", "Disabled");
+                ini.Set(RHI, "PreferredFeatureLevel", s.Perf ? "es31" : "sm6");
+                string rhi = ini.Get(RHI, "PreferredRHI");
+                if (rhi != null && !rhi.Equals("dx12", StringComparison.OrdinalIgnoreCase)) ini.Set(RHI, "PreferredRHI", "dx12");
 
-            if (s.Effects <= 1)     // efeitos baixos: tudo isso some e ainda ganha FPS
-            {
-                ini.Set(GS, "bUseNanite", "False");
-                ini.Set(GS, "bRayTracing", "False");
-                ini.Set("RayTracing", "r.RayTracing.EnableInGame", "False");
-                ini.Set(GS, "bAllowUIParallax", "False");
+                ini.Set(GS, "FrameRateLimit", s.Fps.ToString("0.000000", inv));
+                ini.Set(GS, "bUseVSync", s.VSync ? "True" : "False");
+                ini.Set(GS, "bMotionBlur", s.MotionBlur ? "True" : "False");
+                ini.Set(GS, "bShowGrass", s.Grass ? "True" : "False");
+                ini.Set(GS, "bShowFPS", s.ShowFps ? "True" : "False");
+                ini.Set(GS, "FullscreenMode", s.Window.ToString(inv));
+                ini.Set(GS, "LastConfirmedFullscreenMode", s.Window.ToString(inv));
+                ini.Set(GS, "PreferredFullscreenMode", s.Window.ToString(inv));
+                ini.Set(SG, "sg.ResolutionQuality", s.Res3D.ToString("0.000000", inv));
+                ini.Set(SG, "sg.ViewDistanceQuality", s.View.ToString(inv));
+                ini.Set(SG, "sg.TextureQuality", s.Textures.ToString(inv));
+                foreach (string k in new[] { "sg.AntiAliasingQuality", "sg.ShadowQuality", "sg.GlobalIlluminationQuality",
+                    "sg.ReflectionQuality", "sg.PostProcessQuality", "sg.EffectsQuality", "sg.FoliageQuality", "sg.ShadingQuality", "sg.LandscapeQuality" })
+                    ini.Set(SG, k, s.Effects.ToString(inv));
+                if (s.Perf) ini.Set("PerformanceMode", "MeshQuality", s.Effects >= 2 ? "1" : "0");
+
+                if (s.Reflex >= 0) ini.Set(GS, "LatencyTweak2", s.Reflex.ToString(inv));
+                ini.Set(GS, "FrontendFrameRateLimit", s.LobbyFps.ToString(inv));
+                ini.Set(GS, "bAllowMultithreadedRendering", s.MultiThread ? "True" : "False");
+                ini.Set(GS, "bDisableMouseAcceleration", s.MouseAccelOff ? "True" : "False");
+                if (s.ResX >= 800 && s.ResY >= 600)
+                {
+                    foreach (string pre in new[] { "ResolutionSize", "LastUserConfirmedResolutionSize" })
+                    { ini.Set(GS, pre + "X", s.ResX.ToString(inv)); ini.Set(GS, pre + "Y", s.ResY.ToString(inv)); }
+                    ini.Set(GS, "DesiredScreenWidth", s.ResX.ToString(inv));
+                    ini.Set(GS, "DesiredScreenHeight", s.ResY.ToString(inv));
+                    ini.Set(GS, "LastUserConfirmedDesiredScreenWidth", s.ResX.ToString(inv));
+                    ini.Set(GS, "LastUserConfirmedDesiredScreenHeight", s.ResY.ToString(inv));
+                }
+
+                // chaves que o Fortnite grava sozinho
+                ini.Set(GS, "bEnableDLSSFrameGeneration", "False");     // gera quadros falsos e adiciona input lag
+                ini.Set(GS, "bUseDynamicResolution", "False");
+                ini.Set(GS, "bUseGPUCrashDebugging", "False");
+                ini.Set(GS, "bLatencyFlash", "False");
+                ini.Set(GS, "bUseHeadphoneMode", s.Headphones3D ? "True" : "False");    // 3D pra quem usa fone
+                ini.Set(GS, "bUseHDRDisplayOutput", s.Hdr ? "True" : "False");          // HDR só pra quem quer; na dúvida fica desligado
+                if (s.Effects == 0 && !s.Perf) ini.Set(GS, "FortAntiAliasingMethod", "Disabled");
+
+                if (s.Effects <= 1)     // efeitos baixos: tudo isso some e ainda ganha FPS
+                {
+                    ini.Set(GS, "bUseNanite", "False");
+                    ini.Set(GS, "bRayTracing", "False");
+                    ini.Set("RayTracing", "r.RayTracing.EnableInGame", "False");
+                    ini.Set(GS, "bAllowUIParallax", "False");
+                }
+                ini.Save();
             }
-            ini.Save();
-            if (wasRo) ReadOnly = true;
+            finally { if (wasRo) ReadOnly = true; }
             Log.Write("Fortnite config salva (perf=" + s.Perf + ", fps=" + s.Fps + ")");
         }
 
