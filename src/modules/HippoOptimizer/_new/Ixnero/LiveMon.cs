@@ -87,7 +87,7 @@ namespace Ixnero
             s.Cpu = SysInfo.CpuUsage();
             ulong tot, avail; SysInfo.Ram(out tot, out avail);
             s.RamTotal = tot; s.RamAvail = avail;
-            s.Gpu = full ? GpuSample() : new Gpu { Name = SysInfo.Gpu };
+            lock (eng) s.Gpu = full ? GpuSample() : new Gpu { Name = SysInfo.Gpu };
             NetSample(s);
             s.DiskFree = SysInfo.FreeDisk(); s.DiskTotal = SysInfo.TotalDisk();
             s.UptimeH = SysInfo.Uptime.TotalHours;
@@ -135,7 +135,7 @@ namespace Ixnero
         }
 
         /// <summary>Uma leitura única de GPU sob demanda (aba GPU): NVIDIA completo ou contador genérico.</summary>
-        public static Gpu GpuOnce() { try { return GpuSample(); } catch { return new Gpu(); } }
+        public static Gpu GpuOnce() { try { lock (eng) return GpuSample(); } catch { return new Gpu(); } }
 
         static Gpu GpuSample()
         {
