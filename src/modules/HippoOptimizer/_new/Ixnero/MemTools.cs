@@ -202,6 +202,7 @@ namespace Ixnero
             try
             {
                 if (!File.Exists(FrozenFile)) return;
+                DateTime salvo = File.GetLastWriteTime(FrozenFile);
                 lock (FL)
                 {
                     foreach (var ln in File.ReadAllLines(FrozenFile))
@@ -209,7 +210,8 @@ namespace Ixnero
                         var bits = ln.Trim().Split('|');
                         int pid, pr = (int)System.Diagnostics.ProcessPriorityClass.Normal;
                         if (bits.Length > 1) int.TryParse(bits[1], out pr);
-                        if (int.TryParse(bits[0], out pid)) frozen[pid] = pr;
+                        // pid que nasceu depois da lista é outro processo (PC reiniciou ou o congelado fechou)
+                        if (int.TryParse(bits[0], out pid)) try { using (var p = Process.GetProcessById(pid)) if (p.StartTime <= salvo) frozen[pid] = pr; } catch { }
                     }
                 }
                 Unfreeze();
