@@ -457,7 +457,7 @@ public static class Valorant {
                 }
             }
             return "Não encontrado. Ative na BIOS (Intel: PTT · AMD: fTPM).";
-        } catch { return null; }
+        } catch { return "Não deu pra conferir. Veja na BIOS se está ativo (Intel: PTT · AMD: fTPM)."; }
     }
     // Destrava o Riot Client: fecha so os processos do jogo e da Riot.
     public static int KillRiot() {
