@@ -231,7 +231,7 @@ namespace Ixnero
                     if (code == 429 && attempt == 0)
                     {
                         double delay = 1.5;
-                        try { double.TryParse(resp.Headers["Retry-After"], NumberStyles.Float, CultureInfo.InvariantCulture, out delay); } catch { }
+                        try { double ra; if (double.TryParse(resp.Headers["Retry-After"], NumberStyles.Float, CultureInfo.InvariantCulture, out ra)) delay = ra; } catch { }
                         Thread.Sleep((int)(Math.Min(5.0, Math.Max(0.5, delay)) * 1000));
                         continue;
                     }
@@ -293,7 +293,7 @@ namespace Ixnero
                 {
                     wc.Headers["User-Agent"] = "HippoOptimizer/4.5.1";
                     byte[] d = wc.DownloadData(url);
-                    using (var ms = new MemoryStream(d)) User.AvatarImage = new System.Drawing.Bitmap(System.Drawing.Image.FromStream(ms));
+                    using (var ms = new MemoryStream(d)) using (var img = System.Drawing.Image.FromStream(ms)) User.AvatarImage = new System.Drawing.Bitmap(img);
                 }
             }
             catch { }
