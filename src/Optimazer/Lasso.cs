@@ -533,7 +533,7 @@ namespace Ixnero
                     {
                         int size = Marshal.ReadInt32(buf, off);
                         if (size <= 0) break;
-                        int type = Marshal.ReadInt16(buf, off + 12);
+                        int type = Marshal.ReadInt32(buf, off + 4);
                         int order = Marshal.ReadByte(buf, off + 14);
                         int grp = Marshal.ReadByte(buf, off + 15);
                         int eff = Marshal.ReadByte(buf, off + 18);
