@@ -245,13 +245,17 @@ namespace Ixnero
                             System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
                             while (!stop.WaitOne(0))
                             {
-                                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(DownloadUrl);
-                                req.Timeout = 8000; req.ReadWriteTimeout = 8000; req.UserAgent = "Hippo Optimizer/" + Updater.Ver;
-                                using (var resp = req.GetResponse()) using (var s = resp.GetResponseStream())
+                                try
                                 {
-                                    byte[] b = new byte[65536]; int n;
-                                    while (!stop.WaitOne(0) && (n = s.Read(b, 0, b.Length)) > 0) System.Threading.Interlocked.Add(ref bytes, n);
+                                    var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(DownloadUrl);
+                                    req.Timeout = 8000; req.ReadWriteTimeout = 8000; req.UserAgent = "Hippo Optimizer/" + Updater.Ver;
+                                    using (var resp = req.GetResponse()) using (var s = resp.GetResponseStream())
+                                    {
+                                        byte[] b = new byte[65536]; int n;
+                                        while (!stop.WaitOne(0) && (n = s.Read(b, 0, b.Length)) > 0) System.Threading.Interlocked.Add(ref bytes, n);
+                                    }
                                 }
+                                catch { stop.WaitOne(500); }   // uma requisição que falhou não derruba a carga até o fim do teste
                             }
                         }
                         catch { }
