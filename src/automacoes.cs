@@ -100,23 +100,23 @@ namespace Ixnero
             lastTick = now; running = true;
             try
             {
-                bool agAfterGame = Settings.GetBool("auto.after_game", false);
-                bool ag_ig = All.Any(a => a.Interval && a.Heavy && IsOn(a));
-                string team = null;
-                if (agAfterGame || ag_ig || Settings.GetBool("auto.ram", false)) team = Booster.RunningGame();
-                if (agAfterGame)
+                bool afterGame = Settings.GetBool("auto.after_game", false);
+                bool heavyOn = All.Any(a => a.Interval && a.Heavy && IsOn(a));
+                string game = null;
+                if (afterGame || heavyOn || Settings.GetBool("auto.ram", false)) game = Booster.RunningGame();
+                if (afterGame)
                 {
-                    if (lastGame != null && team == null)
+                    if (lastGame != null && game == null)
                     {
                         long freed = Booster.PurgeStandby();
                         Add("Limpar RAM quando o jogo fechar", lastGame + " fechou · " + Fmt.Size(freed) + " liberados");
                     }
-                    lastGame = team;
+                    lastGame = game;
                 }
                 foreach (var a in All.Where(x => x.Interval && x.Run != null && IsOn(x)))
                 {
                     if (now < Next(a)) continue;
-                    if (a.Heavy && team != null) continue; // deixa a hora pra depois do jogo fechar
+                    if (a.Heavy && game != null) continue; // deixa a hora pra depois do jogo fechar
                     RunOne(a, false);
                 }
             }
@@ -276,7 +276,7 @@ namespace Ixnero
         }
     }
 
-    /// <summary>Memória do que pode ser desfeito pelo Windows Update (2.4.1). </summary>
+    /// <summary>Memória do que pode ser desfeito pelo Windows Update.</summary>
     public static class Guard
     {
         static readonly object L = new object();
@@ -311,7 +311,7 @@ namespace Ixnero
         public static int Count { get { lock (L) { Load(); return ids.Count; } } }
 
         /// <summary>Confere cada um e reaplica só se o Windows Update tiver desmarcado; o que o
-        /// usuário desmarcou ele não mexe. Devolve quantos voltaram (2.4.1).</summary>
+        /// usuário desmarcou ele não mexe. Devolve quantos voltaram.</summary>
         public static int Reapply()
         {
             string[] quais;
