@@ -22,7 +22,7 @@ namespace Ixnero
         static readonly List<SessionReport> history = new List<SessionReport>();
         static bool loaded;
 
-        static string File_ { get { return Path.Combine(Paths.Data, "partidas.log"); } }
+        static string HistoryFile { get { return Path.Combine(Paths.Data, "partidas.log"); } }
 
         static System.Diagnostics.PerformanceCounter perfLimit;
         static bool perfLimitTried;
@@ -195,7 +195,7 @@ namespace Ixnero
             {
                 Directory.CreateDirectory(Paths.Data);
                 var inv = System.Globalization.CultureInfo.InvariantCulture;
-                File.WriteAllLines(File_, history.Select(r => string.Join("\t", new[]
+                File.WriteAllLines(HistoryFile, history.Select(r => string.Join("\t", new[]
                 {
                     r.Game, r.Start.Ticks.ToString(inv), r.Minutes.ToString(inv), r.CpuAvg.ToString(inv), r.CoreMax.ToString(inv), r.GpuAvg.ToString(inv), r.RamMax.ToString(inv),
                     r.Key, r.Verdict, r.Tip, r.FpsAvg.ToString(inv), r.FpsLow.ToString(inv)
@@ -210,9 +210,9 @@ namespace Ixnero
             loaded = true;
             try
             {
-                if (!File.Exists(File_)) return;
+                if (!File.Exists(HistoryFile)) return;
                 var inv = System.Globalization.CultureInfo.InvariantCulture;
-                foreach (var line in File.ReadAllLines(File_, System.Text.Encoding.UTF8))
+                foreach (var line in File.ReadAllLines(HistoryFile, System.Text.Encoding.UTF8))
                 {
                     var p = line.Split('\t');
                     if (p.Length < 10) continue;

@@ -535,9 +535,9 @@ namespace Ixnero
                         if (size <= 0) break;
                         int type = Marshal.ReadInt32(buf, off + 4);
                         int order = Marshal.ReadByte(buf, off + 14);
-                        int grp = Marshal.ReadByte(buf, off + 15);
+                        int core = Marshal.ReadByte(buf, off + 15);
                         int eff = Marshal.ReadByte(buf, off + 18);
-                        if (type == 0 && order < 64) sets.Add(new int[] { order, grp, eff });
+                        if (type == 0 && order < 64) sets.Add(new int[] { order, core, eff });
                         off += size;
                     }
                     if (sets.Count == 0) return;
@@ -547,9 +547,9 @@ namespace Ixnero
                     long p = 0;
                     foreach (var e in sets) if (e[2] == maxEc) p |= 1L << e[0];
                     if (Hybrid && p != 0) PCoreMask = p;
-                    int minGrp = sets.Min(e => e[1]);
+                    int minCore = sets.Min(e => e[1]);
                     long nb = 0;
-                    foreach (var e in sets) if (e[1] != minGrp) nb |= 1L << e[0];
+                    foreach (var e in sets) if (e[1] != minCore) nb |= 1L << e[0];
                     if (nb != 0) NoCore0Mask = nb;
                     PCores = sets.Where(e => e[2] == maxEc).Select(e => e[1]).Distinct().Count();
                     ECores = Hybrid ? sets.Where(e => e[2] != maxEc).Select(e => e[1]).Distinct().Count() : 0;

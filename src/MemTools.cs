@@ -143,8 +143,8 @@ namespace Ixnero
         public static int Freeze(IEnumerable<string> exes)
         {
             int n = 0;
-            int self;
-            using (var me = Process.GetCurrentProcess()) self = me.SessionId;
+            int session;
+            using (var me = Process.GetCurrentProcess()) session = me.SessionId;
             var segura = new HashSet<string>(BgKiller.Scan().Where(a => a.Keep == null).Select(a => a.Exe), StringComparer.OrdinalIgnoreCase);
             lock (FL)
             {
@@ -155,7 +155,7 @@ namespace Ixnero
                     {
                         try
                         {
-                            if (p.SessionId != self || frozen.ContainsKey(p.Id)) continue;
+                            if (p.SessionId != session || frozen.ContainsKey(p.Id)) continue;
                             var prev = (int)p.PriorityClass;
                             p.PriorityClass = ProcessPriorityClass.Idle;
                             Eco(p, true);

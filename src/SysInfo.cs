@@ -176,12 +176,12 @@ namespace Ixnero
             {
                 Native.EnablePrivilege("SeProfileSingleProcessPrivilege");
                 const int len = 24;
-                int ptr = IntPtr.Size * len;
-                IntPtr buf = Marshal.AllocHGlobal(ptr);
+                int size = IntPtr.Size * len;
+                IntPtr buf = Marshal.AllocHGlobal(size);
                 try
                 {
                     int ret;
-                    if (Native.NtQuerySystemInformation(80, buf, ptr, out ret) != 0) return false;
+                    if (Native.NtQuerySystemInformation(80, buf, size, out ret) != 0) return false;
                     long ps = Environment.SystemPageSize;
                     Func<int, long> rd = i => IntPtr.Size == 8 ? Marshal.ReadInt64(buf, i * 8) : Marshal.ReadInt32(buf, i * 4);
                     long zero = rd(0), freeL = rd(1), modL = rd(2);

@@ -27,9 +27,9 @@ public static class Dyn {
     // Agrega várias operacoes 1:1 sob um unico item (estado estavel e backup ficam determinísticos).
     public static FuncOp Group(Func<List<RegOp>> build) {
         return new FuncOp(() => {
-            var ops0 = build();
-            if (ops0.Count == 0) return OpState.NA;
-            return ops0.All(o => o.Detect() == OpState.Applied) ? OpState.Applied : OpState.NotApplied;
+            var ops = build();
+            if (ops.Count == 0) return OpState.NA;
+            return ops.All(o => o.Detect() == OpState.Applied) ? OpState.Applied : OpState.NotApplied;
         }, () => {
             foreach (var o in build()) if (o.Detect() != OpState.Applied) o.Apply();
         }, () => {
@@ -65,8 +65,8 @@ public static class Dyn {
         foreach (string iface in SubKeys("HKLM", @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces")) {
             string p = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + iface;
             string dhcp = Reg.GetStr("HKLM", p, "DhcpIPAddress");
-            string[] static0 = Reg.Get("HKLM", p, "IPAddress") as string[];
-            bool hasIp = (!string.IsNullOrEmpty(dhcp) && dhcp != "0.0.0.0") || (static0 != null && static0.Any(x => !string.IsNullOrEmpty(x) && x != "0.0.0.0"));
+            string[] staticIps = Reg.Get("HKLM", p, "IPAddress") as string[];
+            bool hasIp = (!string.IsNullOrEmpty(dhcp) && dhcp != "0.0.0.0") || (staticIps != null && staticIps.Any(x => !string.IsNullOrEmpty(x) && x != "0.0.0.0"));
             if (!hasIp) continue;
             ops.Add(new RegOp("HKLM", p, "TcpAckFrequency", 1, RegistryValueKind.DWord, null));
             ops.Add(new RegOp("HKLM", p, "TCPNoDelay", 1, RegistryValueKind.DWord, null));

@@ -127,8 +127,8 @@ namespace Ixnero
             catch { }
             try
             {
-                var win2 = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-                if (!string.IsNullOrEmpty(e.ExePath) && win2.Length > 0 && e.ExePath.StartsWith(win2, StringComparison.OrdinalIgnoreCase)) return true;
+                var win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+                if (!string.IsNullOrEmpty(e.ExePath) && win.Length > 0 && e.ExePath.StartsWith(win, StringComparison.OrdinalIgnoreCase)) return true;
             }
             catch { }
             return false;
