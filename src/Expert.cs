@@ -197,7 +197,7 @@ namespace Ixnero
                 r.WriteMBs = (int)((total / (1024 * 1024.0)) / Math.Max(0.001, sw.Elapsed.TotalSeconds));
 
                 const uint FILE_SHARE_READ = 1;
-                h = CreateFile(path, GENERIC_READ, FILE_SHARE_READ, IntPtr.Zero, OPEN_EXISTING, 0x20000000 | 0x08000000, IntPtr.Zero);
+                h = CreateFile(path, GENERIC_READ, FILE_SHARE_READ, IntPtr.Zero, OPEN_EXISTING, FILE_FLAG_NO_BUFFERING | 0x08000000, IntPtr.Zero);
                 if (h == new IntPtr(-1)) throw new Exception("não deu pra abrir o arquivo de teste");
                 sw.Restart();
                 int n;

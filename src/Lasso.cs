@@ -118,9 +118,9 @@ namespace Ixnero
             Rules.Add(r);
             Save();
             string key = IFEO + r.Exe + "\\PerfOptions";
-            if (r.Priority > 0) Reg.Set("HKLM", key, "CpuPriorityClass", (object)r.Priority, RegistryValueKind.DWord);
+            if (r.Priority > 0) Reg.Set("HKLM", key, "CpuPriorityClass", r.Priority, RegistryValueKind.DWord);
             else Reg.Delete("HKLM", key, "CpuPriorityClass");
-            if (r.IoHigh) Reg.Set("HKLM", key, "IoPriority", (object)3, RegistryValueKind.DWord);
+            if (r.IoHigh) Reg.Set("HKLM", key, "IoPriority", 3, RegistryValueKind.DWord);
             else Reg.Delete("HKLM", key, "IoPriority");
             Reg.DeleteIfEmpty("HKLM", key, 1);
             lock (L) applied.Clear();

@@ -83,7 +83,7 @@ namespace Ixnero
                 switch (type)
                 {
                     case 4: return size >= 4 ? BitConverter.ToInt32(data, 0) : 0;
-                    case 11: return size >= 8 ? BitConverter.ToInt64(data, 0) : (long)0;
+                    case 11: return size >= 8 ? BitConverter.ToInt64(data, 0) : 0L;
                     case 3: var b = new byte[size]; Buffer.BlockCopy(data, 0, b, 0, size); return b;
                     case 7: return System.Text.Encoding.Unicode.GetString(data, 0, size).TrimEnd('\0').Split('\0');
                     default: return System.Text.Encoding.Unicode.GetString(data, 0, size).TrimEnd('\0');

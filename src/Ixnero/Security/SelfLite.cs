@@ -70,7 +70,7 @@ namespace Ixnero
                 using (var me = Process.GetCurrentProcess())
                 {
                     me.PriorityClass = want == 1 ? ProcessPriorityClass.BelowNormal : ProcessPriorityClass.Normal;
-                    var pt = new PowerThrottling { Version = 1, ControlMask = EXECUTION_SPEED, StateMask = (uint)(want == 1 ? EXECUTION_SPEED : 0) };
+                    var pt = new PowerThrottling { Version = 1, ControlMask = EXECUTION_SPEED, StateMask = want == 1 ? EXECUTION_SPEED : 0 };
                     try
                     {
                         SetProcessInformation(me.Handle, ProcessPowerThrottling, ref pt, (uint)Marshal.SizeOf(typeof(PowerThrottling)));
