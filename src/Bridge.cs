@@ -39,7 +39,7 @@ namespace Ixnero
     // handler, responde no mesmo id, e eventos vão de volta pelo mesmo canal
     public static class Bridge
     {
-        public static Action<string> Send;   // conectado ao WebView2 pelo MainForm
+        public static Action<string> Send;   // conectado ao WebView2 pelo MainWindow
         static readonly Dictionary<string, Func<Args, object>> handlers = new Dictionary<string, Func<Args, object>>(StringComparer.Ordinal);
         public static void On(string cmd, Func<Args, object> fn) { handlers[cmd] = fn; }
         public static bool Has(string cmd) { return handlers.ContainsKey(cmd); }

@@ -218,7 +218,7 @@ namespace Ixnero
                 try
                 {
                     var req = (HttpWebRequest)WebRequest.Create(Api + path);
-                    req.Method = "GET"; req.Headers["Authorization"] = "Bearer " + Token; req.UserAgent = "HippoOptimizer/4.5.1"; req.Timeout = 12000;
+                    req.Method = "GET"; req.Headers["Authorization"] = "Bearer " + Token; req.UserAgent = "HippoOptimizer/" + Updater.Ver; req.Timeout = 12000;
                     using (var resp = (HttpWebResponse)req.GetResponse())
                     using (var sr = new StreamReader(resp.GetResponseStream())) { body = sr.ReadToEnd(); return (int)resp.StatusCode; }
                 }
@@ -291,7 +291,7 @@ namespace Ixnero
                 string url = AvatarUrl;
                 using (var wc = new System.Net.WebClient())
                 {
-                    wc.Headers["User-Agent"] = "HippoOptimizer/4.5.1";
+                    wc.Headers["User-Agent"] = "HippoOptimizer/" + Updater.Ver;
                     byte[] d = wc.DownloadData(url);
                     using (var ms = new MemoryStream(d)) using (var img = System.Drawing.Image.FromStream(ms)) User.AvatarImage = new System.Drawing.Bitmap(img);
                 }
