@@ -224,13 +224,13 @@ function form(values, fields) {
   el.read = () => Object.assign({}, values, Object.fromEntries(Object.entries(inputs).map(([k, i]) => [k, i.type === 'checkbox' ? i.checked : +i.value])));
   return el;
 }
-const q4 = ['Baixa', 'Média', 'Alta', 'Épica'], win3 = ['Tela cheia', 'Janela sem borda', 'Janela'];
+const qualities = ['Baixa', 'Média', 'Alta', 'Épica'], windowModes = ['Tela cheia', 'Janela sem borda', 'Janela'];
 const reflex = Object.assign(['Desligado (sem NVIDIA)', 'Desligado', 'Ligado', 'Ligado + Boost'], { base: -1 });
 const fnFields = [['Perf', 'Modo Desempenho', null], ['Fps', 'Limite de FPS (0 = sem)', 'n'], ['LobbyFps', 'FPS no lobby', 'n'], ['Res3D', 'Resolução 3D (%)', 'n'],
-  ['View', 'Distância de visão', q4], ['Effects', 'Efeitos e sombras', q4], ['Textures', 'Texturas', q4], ['Window', 'Modo de tela', win3], ['Reflex', 'NVIDIA Reflex', reflex],
+  ['View', 'Distância de visão', qualities], ['Effects', 'Efeitos e sombras', qualities], ['Textures', 'Texturas', qualities], ['Window', 'Modo de tela', windowModes], ['Reflex', 'NVIDIA Reflex', reflex],
   ['VSync', 'VSync', null], ['MotionBlur', 'Desfoque de movimento', null], ['Grass', 'Grama', null], ['ShowFps', 'Mostrar FPS', null], ['MultiThread', 'Renderização multithread', null],
   ['Headphones3D', 'Áudio 3D', null], ['Hdr', 'HDR', null], ['MouseAccelOff', 'Sem aceleração do mouse', null], ['ResX', 'Largura', 'n'], ['ResY', 'Altura', 'n']];
-const vlFields = [['Quality', 'Qualidade gráfica', q4], ['Window', 'Modo de tela', win3], ['VSync', 'VSync', null], ['Letterbox', 'Letterbox', null],
+const vlFields = [['Quality', 'Qualidade gráfica', qualities], ['Window', 'Modo de tela', windowModes], ['VSync', 'VSync', null], ['Letterbox', 'Letterbox', null],
   ['Extras', 'Sem bloom e distorção', null], ['ResX', 'Largura', 'n'], ['ResY', 'Altura', 'n']];
 let netGame = 'fn';
 const issues = list => list.length ? h('ul', {}, list.map(i => h('li', {}, h('b', {}, i.Title), ' · ', h('span', { class: 'dim' }, i.Why)))) : h('p', { class: 'ok' }, 'Nada custando FPS na config.');

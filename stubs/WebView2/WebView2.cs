@@ -169,12 +169,12 @@ namespace Microsoft.Web.WebView2.Core
 
             var args = new CoreWebView2WebResourceRequestedEventArgs { Request = new CoreWebView2WebResourceRequest { Uri = origin + ctx.Request.Url.PathAndQuery.TrimStart('/') } };
             ui.Send(_ => WebResourceRequested?.Invoke(this, args), null);
-            var r2 = args.Response;
-            if (r2 == null) { Write(res, 404, "text/plain", Encoding.UTF8.GetBytes("Not Found")); return; }
+            var response = args.Response;
+            if (response == null) { Write(res, 404, "text/plain", Encoding.UTF8.GetBytes("Not Found")); return; }
             byte[] data = new byte[0];
-            if (r2.Content != null) using (var ms = new MemoryStream()) { r2.Content.CopyTo(ms); data = ms.ToArray(); }
+            if (response.Content != null) using (var ms = new MemoryStream()) { response.Content.CopyTo(ms); data = ms.ToArray(); }
             string type = null;
-            foreach (string line in r2.Headers.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string line in response.Headers.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int i = line.IndexOf(':');
                 if (i <= 0) continue;
@@ -192,7 +192,7 @@ namespace Microsoft.Web.WebView2.Core
                 html = h >= 0 ? html.Insert(h + 6, tag) : tag + html;
                 data = Encoding.UTF8.GetBytes(html);
             }
-            Write(res, r2.StatusCode, type, data);
+            Write(res, response.StatusCode, type, data);
         }
 
         static void Write(HttpListenerResponse res, int status, string type, byte[] data)
